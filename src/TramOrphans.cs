@@ -110,9 +110,12 @@ public static class TramOrphans
             List<ZDO> strays = new List<ZDO>();
             int cursor = 0;
             // Each call fills the batch and moves the cursor forward; the batch is emptied after
-            // each call so handled ZDOs are not seen again.
-            while (zdos.GetAllZDOsWithPrefabIterative(names[n], strays, ref cursor))
+            // each call so handled ZDOs are not seen again. The call returns true once the scan is
+            // finished, so the last batch is read too before the loop stops.
+            bool done;
+            do
             {
+                done = zdos.GetAllZDOsWithPrefabIterative(names[n], strays, ref cursor);
                 for (int i = 0; i < strays.Count; i++)
                 {
                     ZDO stray = strays[i];
@@ -174,6 +177,7 @@ public static class TramOrphans
 
                 strays.Clear();
             }
+            while (!done);
         }
 
         if (DvergrSkyTramPlugin.Log != null)
