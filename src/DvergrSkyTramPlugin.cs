@@ -21,7 +21,7 @@ namespace DvergrSkyTram
     public class DvergrSkyTramPlugin : BaseUnityPlugin
     {
         /// <summary>
-        /// The GUID is also the Harmony instance id, so UnpatchSelf in OnDestroy removes only the
+        /// The GUID is also the Harmony instance id, so UnpatchAll(Id) in OnDestroy removes only the
         /// patches applied under this id. Changing it also changes which plugin other mods see in
         /// their dependency attributes.
         /// </summary>
@@ -265,7 +265,7 @@ namespace DvergrSkyTram
             TramRpc.Shutdown();
             TramNetwork.Shutdown();
             TramPiece.Shutdown();
-            if (m_harmony != null) m_harmony.UnpatchSelf();
+            if (m_harmony != null) m_harmony.UnpatchAll(m_harmony.Id);
         }
 
         /// <summary>

@@ -465,6 +465,13 @@ namespace DvergrSkyTram
             int tier = TierOf(ship);
             if (tier < 1 || ship == null) return null;
             Tier def = s_tiers[tier - 1];
+            return def.Name + "   " + Doing(ship) + "   " + TramPower.CellLine(ship);
+        }
+
+        /// <summary>What a ship is doing: docked, in storage, or flying to where with its time
+        /// left. The hall board reads it for every hull.</summary>
+        internal static string Doing(ZDO ship)
+        {
             int state = ship.GetInt("tram_state", 0);
             string doing;
             if (state == 2)
@@ -481,7 +488,7 @@ namespace DvergrSkyTram
             }
             else if (state == 3) doing = "in storage";
             else doing = "docked";
-            return def.Name + "   " + doing + "   " + TramPower.CellLine(ship);
+            return doing;
         }
 
         /// <summary>"[CLEARED] Meadows [LOCKED: Defeat Moder] Plains ...": the gates in world order.</summary>

@@ -915,7 +915,7 @@ namespace DvergrSkyTram
         /// Fills `into` with every airship this world holds, walking each airship prefab with
         /// the game's incremental lookup until it reports that it is done.
         /// </summary>
-        private static void GatherShips(List<ZDO> into)
+        internal static void GatherShips(List<ZDO> into)
         {
             into.Clear();
             PullShips("ELVOTIA_SkyTram", into);

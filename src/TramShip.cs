@@ -42,15 +42,17 @@ namespace DvergrSkyTram
         /// </summary>
         public string DisplayName
         {
-            get
-            {
-                ZDO z = Zdo;
-                string named = z != null ? z.GetString(KeyShipName, string.Empty) : string.Empty;
-                if (!string.IsNullOrEmpty(named)) return named;
-                int tier = TramHeavy.TierOf(z);
-                if (tier > 0) return TramHeavy.NameOf(tier);
-                return IsSmallHull(z) ? "Small airship" : "Airship";
-            }
+            get { return NameOf(Zdo); }
+        }
+
+        /// <summary>The same name for a hull read from its ZDO alone, loaded or not.</summary>
+        internal static string NameOf(ZDO z)
+        {
+            string named = z != null ? z.GetString(KeyShipName, string.Empty) : string.Empty;
+            if (!string.IsNullOrEmpty(named)) return named;
+            int tier = TramHeavy.TierOf(z);
+            if (tier > 0) return TramHeavy.NameOf(tier);
+            return IsSmallHull(z) ? "Small airship" : "Airship";
         }
 
         /// <summary>Which hull this is, read from the ZDO written by whoever placed it.</summary>
