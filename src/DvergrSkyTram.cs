@@ -28,7 +28,7 @@ public static class PlayerUpdatePlacementGhostPatch
 
         // Only vent ghosts are checked, matched by an ordinal name prefix, so clone suffixes added
         // to the name still match.
-        if (ghost == null || !ghost.name.StartsWith("DFG_SkyTramVent", System.StringComparison.Ordinal))
+        if (ghost == null || !ghost.name.StartsWith("ELVOTIA_SkyTramVent", System.StringComparison.Ordinal))
             return;
 
         string reason;

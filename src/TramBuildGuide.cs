@@ -505,25 +505,25 @@ public static class TramBuildGuide
             s_pieceLabel = "Base Power";
             s_maxRange = GetMaxCableDistance();
         }
-        else if (name.StartsWith("DFG_SkyTramTurbine", StringComparison.Ordinal))
+        else if (name.StartsWith("ELVOTIA_SkyTramTurbine", StringComparison.Ordinal))
         {
             isMachine = true;
             s_pieceLabel = "Water Turbine";
             s_maxRange = DvergrSkyTramPlugin.TurbineBindRange != null ? Mathf.Max(5f, DvergrSkyTramPlugin.TurbineBindRange.Value) : 30f;
         }
-        else if (name.StartsWith("DFG_SkyTramVent", StringComparison.Ordinal))
+        else if (name.StartsWith("ELVOTIA_SkyTramVent", StringComparison.Ordinal))
         {
             isMachine = true;
             s_pieceLabel = "Geothermal Generator";
             s_maxRange = DvergrSkyTramPlugin.TurbineBindRange != null ? Mathf.Max(5f, DvergrSkyTramPlugin.TurbineBindRange.Value) : 30f;
         }
-        else if (name.StartsWith("DFG_SkyTramFurnace", StringComparison.Ordinal) ||
-                 name.StartsWith("DFG_SkyTramHearth", StringComparison.Ordinal) ||
-                 name.StartsWith("DFG_SkyTramSpindle", StringComparison.Ordinal) ||
-                 name.StartsWith("DFG_SkyTramDynamo", StringComparison.Ordinal) ||
-                 name.StartsWith("DFG_SkyTramCell", StringComparison.Ordinal) ||
-                 name.StartsWith("DFG_SkyTramCoal", StringComparison.Ordinal) ||
-                 name.StartsWith("DFG_SkyTramTar", StringComparison.Ordinal))
+        else if (name.StartsWith("ELVOTIA_SkyTramFurnace", StringComparison.Ordinal) ||
+                 name.StartsWith("ELVOTIA_SkyTramHearth", StringComparison.Ordinal) ||
+                 name.StartsWith("ELVOTIA_SkyTramSpindle", StringComparison.Ordinal) ||
+                 name.StartsWith("ELVOTIA_SkyTramDynamo", StringComparison.Ordinal) ||
+                 name.StartsWith("ELVOTIA_SkyTramCell", StringComparison.Ordinal) ||
+                 name.StartsWith("ELVOTIA_SkyTramCoal", StringComparison.Ordinal) ||
+                 name.StartsWith("ELVOTIA_SkyTramTar", StringComparison.Ordinal))
         {
             isMachine = true;
             s_pieceLabel = "Grid Machine";

@@ -24,14 +24,14 @@ namespace DvergrSkyTram
     public static class TramPiece
     {
         // Internal prefab names. Never shown to players.
-        public const string DepotPrefab = "ELVOTIA_SkyTramDepot";
+        public const string DepotPrefab = "DFG_SkyTramDepot";
         // Four berths over one walkway.
-        public const string Dock4Prefab = "ELVOTIA_SkyTramDock4";
+        public const string Dock4Prefab = "DFG_SkyTramDock4";
         // A two-level base platform with an elevator and four berths.
-        public const string PowerPrefab = "ELVOTIA_SkyTramPower";
-        public const string PylonPrefab = "ELVOTIA_SkyTramPylon";
+        public const string PowerPrefab = "DFG_SkyTramPower";
+        public const string PylonPrefab = "DFG_SkyTramPylon";
         // Not a station.
-        public const string RelayPrefab = "ELVOTIA_SkyTramRelay";
+        public const string RelayPrefab = "DFG_SkyTramRelay";
         public const string TramPrefab = "ELVOTIA_SkyTram";
         // The big airship, the default build.
         public const string BigPrefab = "ELVOTIA_SkyTramBig";

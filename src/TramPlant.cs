@@ -23,15 +23,15 @@ namespace DvergrSkyTram
         public const int Tar = 7;
         public const int Geothermal = 8;
 
-        public const string HearthPrefab = "DFG_SkyTramHearth";
-        public const string FurnacePrefab = "DFG_SkyTramFurnace";
-        public const string SpindlePrefab = "DFG_SkyTramSpindle";
-        public const string DynamoPrefab = "DFG_SkyTramDynamo";
-        public const string TurbinePrefab = "DFG_SkyTramTurbine";
-        public const string CellPrefab = "DFG_SkyTramCell";
-        public const string CoalPrefab = "DFG_SkyTramCoal";
-        public const string TarPrefab = "DFG_SkyTramTar";
-        public const string GeothermalPrefab = "DFG_SkyTramVent";
+        public const string HearthPrefab = "ELVOTIA_SkyTramHearth";
+        public const string FurnacePrefab = "ELVOTIA_SkyTramFurnace";
+        public const string SpindlePrefab = "ELVOTIA_SkyTramSpindle";
+        public const string DynamoPrefab = "ELVOTIA_SkyTramDynamo";
+        public const string TurbinePrefab = "ELVOTIA_SkyTramTurbine";
+        public const string CellPrefab = "ELVOTIA_SkyTramCell";
+        public const string CoalPrefab = "ELVOTIA_SkyTramCoal";
+        public const string TarPrefab = "ELVOTIA_SkyTramTar";
+        public const string GeothermalPrefab = "ELVOTIA_SkyTramVent";
 
         /// <summary>
         /// One row per machine. Kind must equal the row's index in s_specs, since Cost and the

@@ -647,11 +647,11 @@ namespace DvergrSkyTram
         private static void PullNodes(ZDOMan manager)
         {
             s_found.Clear();
-            Pull(manager, "ELVOTIA_SkyTramDepot", s_found);
-            Pull(manager, "ELVOTIA_SkyTramDock4", s_found);
-            Pull(manager, "ELVOTIA_SkyTramPower", s_found);
-            Pull(manager, "ELVOTIA_SkyTramPylon", s_found);
-            Pull(manager, "ELVOTIA_SkyTramRelay", s_found);
+            Pull(manager, "DFG_SkyTramDepot", s_found);
+            Pull(manager, "DFG_SkyTramDock4", s_found);
+            Pull(manager, "DFG_SkyTramPower", s_found);
+            Pull(manager, "DFG_SkyTramPylon", s_found);
+            Pull(manager, "DFG_SkyTramRelay", s_found);
             for (int i = 0; i < s_nodes.Count; i++) { Pull(manager, s_nodes[i].Prefab, s_found); }
         }
 
@@ -720,10 +720,10 @@ namespace DvergrSkyTram
             string name = zdo.GetString("tram_name", string.Empty);
             if (!string.IsNullOrEmpty(name)) { return name; }
             int prefab = zdo.GetPrefab();
-            if (prefab == "ELVOTIA_SkyTramPylon".GetStableHashCode()) { return "pylon"; }
-            if (prefab == "ELVOTIA_SkyTramRelay".GetStableHashCode()) { return "relay"; }
-            if (prefab == "ELVOTIA_SkyTramDock4".GetStableHashCode()) { return "quay"; }
-            if (prefab == "ELVOTIA_SkyTramPower".GetStableHashCode()) { return "base power"; }
+            if (prefab == "DFG_SkyTramPylon".GetStableHashCode()) { return "pylon"; }
+            if (prefab == "DFG_SkyTramRelay".GetStableHashCode()) { return "relay"; }
+            if (prefab == "DFG_SkyTramDock4".GetStableHashCode()) { return "quay"; }
+            if (prefab == "DFG_SkyTramPower".GetStableHashCode()) { return "base power"; }
             return "depot";
         }
 

@@ -319,10 +319,10 @@ namespace DvergrSkyTram
             if (zdo == null) return false;
             int prefab = zdo.GetPrefab();
             // Depots are recognised by prefab hash, so a renamed prefab stops counting as a depot.
-            return prefab == "ELVOTIA_SkyTramDepot".GetStableHashCode()
-                 || prefab == "ELVOTIA_SkyTramDock4".GetStableHashCode()
+            return prefab == "DFG_SkyTramDepot".GetStableHashCode()
+                 || prefab == "DFG_SkyTramDock4".GetStableHashCode()
                  // The power station keeps the depot's cargo bay too.
-                 || prefab == "ELVOTIA_SkyTramPower".GetStableHashCode();
+                 || prefab == "DFG_SkyTramPower".GetStableHashCode();
         }
 
         // ---- internals -------------------------------------------------------
