@@ -13,8 +13,10 @@ namespace DvergrSkyTram;
 ///  2. INPUT. While the panel is open, `Player.TakeInput` and `PlayerController.TakeInput`
 ///     report false, and `PlayerController.InInventoryEtc` reports true.
 ///
-/// All of these act only while `TramNodePanel.IsOpen`.
+/// All of these act only while `TramNodePanel.IsOpen`. The class-level attribute is what makes
+/// Harmony's PatchAll look at the patch methods inside.
 /// </summary>
+[HarmonyPatch]
 internal static class TramPanelInput
 {
     /// <summary>

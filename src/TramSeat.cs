@@ -114,11 +114,18 @@ namespace DvergrSkyTram
             "SecondaryAttackHold", "Block", "BlockHold"
         };
 
-        [HarmonyPatch(typeof(ZInput), nameof(ZInput.GetButton))]
-        [HarmonyPatch(typeof(ZInput), nameof(ZInput.GetButtonDown))]
-        [HarmonyPatch(typeof(ZInput), nameof(ZInput.GetButtonUp))]
+        // Harmony merges class-level attributes into one target, so the three buttons are named
+        // by TargetMethods instead.
+        [HarmonyPatch]
         private static class BlockWalk
         {
+            private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
+            {
+                yield return AccessTools.Method(typeof(ZInput), nameof(ZInput.GetButton));
+                yield return AccessTools.Method(typeof(ZInput), nameof(ZInput.GetButtonDown));
+                yield return AccessTools.Method(typeof(ZInput), nameof(ZInput.GetButtonUp));
+            }
+
             private static bool Prefix(string name, ref bool __result)
             {
                 // While the cable panel is open, movement, combat and jump read as released.
