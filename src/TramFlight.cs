@@ -937,7 +937,7 @@ namespace DvergrSkyTram
             }
         }
 
-        private static Player PlayerOf(long sender)
+        internal static Player PlayerOf(long sender)
         {
             ZNet net = ZNet.instance;
             if (net != null)

@@ -105,7 +105,7 @@ namespace DvergrSkyTram
             if ( zdo == null ) return;
             if ( zdo.GetPrefab() != "DFG_SkyTramPower".GetStableHashCode() ) return;
 
-            Player player = Player.GetPlayer( sender );
+            Player player = TramFlight.PlayerOf( sender );
             if ( player == null ) return;
             if ( Vector3.Distance( player.transform.position, zdo.GetPosition() ) > 64f ) return;
 

@@ -376,7 +376,7 @@ namespace DvergrSkyTram
             if (first == null)
             {
                 DvergrSkyTramPlugin.Log.LogWarning("Sky-Tram: cable refused, the new end is not on the server yet.");
-                Player say = Player.GetPlayer(sender);
+                Player say = TramFlight.PlayerOf(sender);
                 if (say != null)
                 {
                     say.Message(MessageHud.MessageType.Center, "That pole is not on the server yet. Stay next to it and try again.");
@@ -637,7 +637,7 @@ namespace DvergrSkyTram
             {
                 return;
             }
-            Player peer = Player.GetPlayer(sender);
+            Player peer = TramFlight.PlayerOf(sender);
             if (peer != null)
             {
                 peer.Message(MessageHud.MessageType.Center, message);
