@@ -20,6 +20,7 @@ namespace DvergrSkyTram.Tests
     {
         public static DvergrSkyTramPlugin Plugin { get; private set; }
         public static string ConfigDir { get; private set; }
+        public static int WebPort { get; private set; }
         static int s_spots;
 
         public Game()
@@ -28,6 +29,13 @@ namespace DvergrSkyTram.Tests
             Directory.CreateDirectory(ConfigDir);
             Paths.ConfigPath = ConfigDir;
             Paths.PluginPath = AppContext.BaseDirectory;
+            // A free port for the landing-spot page, so that runs side by side do not collide.
+            System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            WebPort = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            File.WriteAllText(Path.Combine(ConfigDir, DvergrSkyTramPlugin.PluginGUID + ".cfg"),
+                "[4 - Models]\nWebPort = " + WebPort + "\n");
             World.Start();
             Plugin = new GameObject("BepInEx_Manager").AddComponent<DvergrSkyTramPlugin>();
             PrefabManager.RaiseVanillaPrefabsAvailable();

@@ -16,7 +16,8 @@ namespace DvergrSkyTram.Tests
             string cfg = File.ReadAllText(Path.Combine(Game.ConfigDir, DvergrSkyTramPlugin.PluginGUID + ".cfg"));
             Assert.Contains("[1 - General]", cfg);
             Assert.Contains("Enabled = true", cfg);
-            Assert.Contains("WebPort = 8792", cfg);
+            Assert.Contains("WebPort = " + Game.WebPort, cfg);
+            Assert.Contains("TramSpeed = 8", cfg);
 
             GameObject hammer = ObjectDB.instance.GetItemPrefab("Hammer");
             PieceTable table = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
