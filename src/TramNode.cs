@@ -496,6 +496,12 @@ namespace DvergrSkyTram
             return z != null && index >= 0 && index < EdgeCount ? z.GetVec3(KeyEdgePos(index), transform.position) : transform.position;
         }
 
+        // A node already linked to the target keeps that cable; any other needs a free slot.
+        public bool HasRoomForCable(ZDOID target)
+        {
+            return HasEdgeTo(target) || EdgeCount < MaxLinks;
+        }
+
         public bool HasEdgeTo(ZDOID target)
         {
             int count = EdgeCount;

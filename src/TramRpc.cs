@@ -68,6 +68,13 @@ namespace DvergrSkyTram
         // The ends this client owns save the cable right now; the server then checks it and commits it.
         public static void RequestLink(ZDOID from, ZDOID to)
         {
+            // On the server the request below is handled here at once and commits both ends
+            // itself; saving first would keep a cable it refuses.
+            if (ZNet.instance != null && ZNet.instance.IsServer())
+            {
+                Send(Link, from, to);
+                return;
+            }
             bool saved = RememberLocally(from, to);
             TramNode a = TramNode.Find(from);
             TramNode b = TramNode.Find(to);
@@ -407,6 +414,12 @@ namespace DvergrSkyTram
             if (first.HasEdgeTo(b) && second.HasEdgeTo(a))
             {
                 Reply(sender, first, "There is already a cable there.");
+                return;
+            }
+            if (!first.HasRoomForCable(b) || !second.HasRoomForCable(a))
+            {
+                DvergrSkyTramPlugin.Log.LogInfo("Sky-Tram: cable refused, a pole has no free cable slot.");
+                Reply(sender, first, "That pole already holds all the cables it can take.");
                 return;
             }
 
