@@ -756,6 +756,11 @@ public class Player : Humanoid
                 t.gameObject.layer = layer;
             }
         }
+        // A preview is not solid: no ray or overlap finds it.
+        foreach (Collider c in ghost.GetComponentsInChildren<Collider>(true))
+        {
+            c.enabled = false;
+        }
         return ghost;
     }
 

@@ -242,15 +242,25 @@ namespace StandIn
             player.SetPlacementAim(pos, rot);
             player.m_lastPlaced = null;
             int messages = player.m_messages.Count;
+            int errors = Frames.Errors.Count;
             player.RequestPlace();
             Frames.Step(1);
             GameObject placed = player.m_lastPlaced;
             player.m_lastPlaced = null;
             if (placed == null)
             {
-                LastPlaceProblem = player.m_messages.Count > messages
-                    ? "refused: " + player.m_messages[player.m_messages.Count - 1]
-                    : "refused (input not taken, or a patch skipped PlacePiece)";
+                if (Frames.Errors.Count > errors)
+                {
+                    LastPlaceProblem = "failed: " + Frames.Errors[Frames.Errors.Count - 1].Message;
+                }
+                else if (player.m_messages.Count > messages)
+                {
+                    LastPlaceProblem = "refused: " + player.m_messages[player.m_messages.Count - 1];
+                }
+                else
+                {
+                    LastPlaceProblem = "refused (input not taken, or a patch skipped PlacePiece)";
+                }
             }
             return placed;
         }

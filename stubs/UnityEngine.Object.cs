@@ -296,7 +296,7 @@ namespace UnityEngine
                     | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     bool serialised = f.IsPublic || f.IsDefined(typeof(SerializeField), false);
-                    if (!serialised || f.IsInitOnly || f.IsNotSerialized || f.IsLiteral)
+                    if (!serialised || f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false) || f.IsLiteral)
                     {
                         continue;
                     }
@@ -305,7 +305,7 @@ namespace UnityEngine
             }
             if (from is Behaviour b)
             {
-                ((Behaviour)to).m_enabled = b.m_enabled;
+                ((Behaviour)to).m_isEnabled = b.m_isEnabled;
             }
             if (map == null || IsEngineData(from.GetType()))
             {
@@ -647,7 +647,7 @@ namespace UnityEngine
         {
             foreach (Component c in m_components.ToArray())
             {
-                if (c is Behaviour b && b.m_awake && b.m_enabled)
+                if (c is Behaviour b && b.m_awake && b.m_isEnabled)
                 {
                     b.Message("OnDisable");
                 }
@@ -791,7 +791,7 @@ namespace UnityEngine
             }
             if (this is Behaviour b && b.m_awake)
             {
-                if (b.m_enabled && m_gameObject.activeInHierarchy)
+                if (b.m_isEnabled && m_gameObject.activeInHierarchy)
                 {
                     b.Message("OnDisable");
                 }
@@ -807,20 +807,20 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        internal bool m_enabled = true;
+        internal bool m_isEnabled = true;
         internal bool m_awake;
         internal bool m_started;
 
         public bool enabled
         {
-            get { return m_enabled; }
+            get { return m_isEnabled; }
             set
             {
-                if (m_enabled == value)
+                if (m_isEnabled == value)
                 {
                     return;
                 }
-                m_enabled = value;
+                m_isEnabled = value;
                 if (m_awake && gameObject.activeInHierarchy)
                 {
                     Message(value ? "OnEnable" : "OnDisable");
@@ -830,7 +830,7 @@ namespace UnityEngine
 
         public bool isActiveAndEnabled
         {
-            get { return m_enabled && m_gameObject != null && m_gameObject.activeInHierarchy; }
+            get { return m_isEnabled && m_gameObject != null && m_gameObject.activeInHierarchy; }
         }
 
         internal void Wake()
@@ -840,7 +840,7 @@ namespace UnityEngine
                 m_awake = true;
                 Message("Awake");
             }
-            if (m_enabled && !m_destroyed && gameObject.activeInHierarchy)
+            if (m_isEnabled && !m_destroyed && gameObject.activeInHierarchy)
             {
                 Message("OnEnable");
             }
@@ -1405,7 +1405,7 @@ namespace StandIn
                 }
                 foreach (Component c in go.m_components)
                 {
-                    if (c is MonoBehaviour b && b.m_awake && b.m_enabled)
+                    if (c is MonoBehaviour b && b.m_awake && b.m_isEnabled)
                     {
                         live.Add(b);
                     }
