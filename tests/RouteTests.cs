@@ -1,0 +1,172 @@
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+namespace DvergrSkyTram.Tests
+{
+    [Collection("game")]
+    public class RouteTests
+    {
+        [Fact]
+        public void ARouteCarriesTheStoreToTheOtherDepotWhenSentAndOnItsOwn()
+        {
+            Vector3 spot = Game.Spot();
+            float frame = Frames.FrameSeconds;
+            try
+            {
+                TramNode origin = PlaceDepot(spot + new Vector3(0f, 0f, 5f));
+                TramNode dest = PlaceDepot(spot + new Vector3(60f, 0f, 5f));
+                Link(origin, dest);
+                Inventory from = origin.GetComponent<Container>().GetInventory();
+                Inventory to = dest.GetComponent<Container>().GetInventory();
+                from.AddItem("Wood", 20);
+                OpenRoutes(origin);
+                Choose("Mode: Manual", "Mode: Auto (30s)", "Mode: Manual");
+                Click("+ Establish Route");
+                Assert.NotNull(GUI.FindText("To: Tram Depot"));
+                Assert.NotNull(GUI.FindText("Auto: OFF"));
+
+                Click("Send Now");
+                Assert.Equal(0, from.CountItems("$item_wood"));
+                Assert.NotNull(GUI.FindText("ETA"));
+                Assert.Equal(0, to.CountItems("$item_wood"));
+
+                // 60 m at 8 m/s is 7.5 s on the way; a quarter second a frame keeps it short.
+                Frames.FrameSeconds = 0.25f;
+                Frames.Step(40);
+                Assert.Equal(20, to.CountItems("$item_wood"));
+                Assert.Null(GUI.FindText("ETA"));
+
+                // Switched to auto, the route sends what is stocked again 30 s after the last run.
+                from.AddItem("Stone", 10);
+                Click("Auto: OFF");
+                Assert.NotNull(GUI.FindText("Auto: ON"));
+                Frames.Step(20);
+                Assert.Equal(10, from.CountItems("$item_stone"));
+                Frames.Step(120);
+                Assert.Equal(0, from.CountItems("$item_stone"));
+                Assert.Equal(10, to.CountItems("$item_stone"));
+
+                Click("Delete");
+                Assert.NotNull(GUI.FindText("No cargo routes configured"));
+                from.AddItem("Stone", 5);
+                Frames.Step(140);
+                Assert.Equal(5, from.CountItems("$item_stone"));
+            }
+            finally
+            {
+                Frames.FrameSeconds = frame;
+                TramNodePanel.Close();
+            }
+        }
+
+        [Fact]
+        public void TheFilterPicksTheCargoCoresStayAndAMissingDestinationSendsItBack()
+        {
+            Vector3 spot = Game.Spot();
+            float frame = Frames.FrameSeconds;
+            try
+            {
+                TramNode origin = PlaceDepot(spot + new Vector3(0f, 0f, 5f));
+                TramNode dest = PlaceDepot(spot + new Vector3(60f, 0f, 5f));
+                Link(origin, dest);
+                Inventory from = origin.GetComponent<Container>().GetInventory();
+                from.AddItem("Wood", 10);
+                from.AddItem("SurtlingCore", 3);
+                OpenRoutes(origin);
+                Choose("Mode: Manual", "Mode: Auto (30s)", "Mode: Manual");
+                Choose("Ore & Metals", s_filters);
+                Click("+ Establish Route");
+                Assert.NotNull(GUI.FindText("Filter: Ore & Metals"));
+
+                Click("Send Now");
+                Assert.NotNull(GUI.FindText("No cargo matching filter in dock store."));
+                Assert.Equal(10, from.CountItems("$item_wood"));
+
+                from.AddItem("Iron", 6);
+                Click("Send Now");
+                Assert.Equal(0, from.CountItems("$item_iron"));
+                Assert.Equal(10, from.CountItems("$item_wood"));
+                Assert.Equal(3, from.CountItems("$item_surtlingcore"));
+
+                // The destination is torn down while the iron is on its way: it comes home.
+                dest.GetComponent<WearNTear>().Remove();
+                Frames.FrameSeconds = 0.25f;
+                Frames.Step(40);
+                Assert.Equal(6, from.CountItems("$item_iron"));
+                Assert.Null(GUI.FindText("ETA"));
+            }
+            finally
+            {
+                Frames.FrameSeconds = frame;
+                TramNodePanel.Close();
+            }
+        }
+
+        // Strings the cable from the first depot's panel when the placement did not already.
+        private static void Link(TramNode from, TramNode to)
+        {
+            if (!from.HasEdgeTo(to.Id))
+            {
+                try
+                {
+                    from.Interact(World.LocalPlayer, false, false);
+                    Frames.Step(1);
+                    Click("Link");
+                }
+                finally
+                {
+                    TramNodePanel.Close();
+                }
+            }
+            Assert.True(from.HasEdgeTo(to.Id) && to.HasEdgeTo(from.Id), "no cable between the depots");
+        }
+
+        private static TramNode PlaceDepot(Vector3 at)
+        {
+            World.Give("BlackMarble", 20);
+            World.Give("Copper", 10);
+            World.Give("SurtlingCore", 4);
+            World.Give("BronzeNails", 2);
+            GameObject placed = World.Place(TramPiece.DepotPrefab, at, Quaternion.identity);
+            Assert.True(placed != null, World.LastPlaceProblem);
+            World.LocalPlayer.ExitPlaceMode();
+            Frames.Step(2);
+            return placed.GetComponent<TramNode>();
+        }
+
+        private static void OpenRoutes(TramNode depot)
+        {
+            depot.Interact(World.LocalPlayer, false, false);
+            Frames.Step(1);
+            Click("Routes");
+        }
+
+        // A click lands on the next frame's pass, and that pass still draws the old state.
+        private static void Click(string text)
+        {
+            Assert.True(GUI.ClickText(text), "no control shows '" + text + "':\n" + GUI.Dump());
+            Frames.Step(2);
+        }
+
+        private static readonly string[] s_filters =
+            { "All Cargo", "Ore & Metals", "Wood & Stone", "Food & Crops", "Valuables (Coins/Gems)" };
+
+        // The creator's choices cycle on each click and stay as the last panel left them, so the
+        // choice shown is clicked until it is the wanted one.
+        private static void Choose(string choice, params string[] cycle)
+        {
+            for (int i = 0; i < cycle.Length && !ShowsButton(choice); i++)
+            {
+                Click(System.Array.Find(cycle, ShowsButton));
+            }
+            Assert.True(ShowsButton(choice), "the creator does not offer '" + choice + "':\n" + GUI.Dump());
+        }
+
+        private static bool ShowsButton(string text)
+        {
+            GUI.Entry e = GUI.FindText(text);
+            return e != null && e.Kind == "Button";
+        }
+    }
+}
