@@ -134,7 +134,7 @@ namespace DvergrSkyTram
             // The tier is stored on the ZDO, so Tier reads the new value from then on.
             ship.Set(Keys[track], current + 1);
             DvergrSkyTramPlugin.Log.LogInfo("Sky-Tram: " + Title(track) + " upgraded to tier " + (current + 1) + ".");
-            return Title(track) + " is now tier " + (current + 1) + ". " + Describe(track, current + 1) + ".";
+            return Title(track) + " is now tier " + (current + 1) + ". " + Describe(track, current + 1, ship) + ".";
         }
 
         internal static string NextCost(Player player, ZDO ship, int track)
