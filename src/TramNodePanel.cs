@@ -368,6 +368,12 @@ public static class TramNodePanel
             TramRpc.RequestStore(parked);
             ShowNote(TramRpc.LastStoreResult ?? "Storing the airship.");
         }
+        // The name field above names the docked ship too.
+        if (DrawButton(new Rect(470, y, 140, 26), "Rename ship"))
+        {
+            TramRpc.RequestName(parked, s_name);
+            ShowNote("The airship is now " + ship.DisplayName + ".");
+        }
         GUI.enabled = true;
         y += Row + 4;
 
@@ -393,7 +399,7 @@ public static class TramNodePanel
 
     private static float HullButton(float x, float y, int hull, string label)
     {
-        float w = 140f;
+        float w = 120f;
         if (DrawButton(new Rect(x, y, w, 26), hull == s_hull ? "[" + label + "]" : label))
         {
             s_hull = hull;
