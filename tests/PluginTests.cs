@@ -49,7 +49,11 @@ namespace DvergrSkyTram.Tests
             using Child off = Child.Start("[1 - General]\nEnabled = false\n\n[4 - Models]\nWebPort = " + offPort + "\n", 300);
             using HttpClient http = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(5) };
 
-            // While the host runs: the page answers with the four quay pads; the disabled one's is shut.
+            // While the hosts run: the disabled one's page is shut; the other answers with the four
+            // quay pads.
+            Assert.True(off.WaitFor("Dvergr Sky-Tram is disabled in config."), off.Output);
+            await Assert.ThrowsAsync<HttpRequestException>(() => http.GetStringAsync("http://127.0.0.1:" + offPort + "/state"));
+            Assert.False(off.Process.HasExited);
             string state = null;
             while (state == null && !on.Process.HasExited)
             {
@@ -57,15 +61,12 @@ namespace DvergrSkyTram.Tests
                 {
                     state = await http.GetStringAsync("http://127.0.0.1:" + onPort + "/state");
                 }
-                catch (HttpRequestException)
+                catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException)
                 {
                     await Task.Delay(100);
                 }
             }
             Assert.Matches(@"^\{""pads"":\[\[[-0-9.,]+\](,\[[-0-9.,]+\]){3}\]\}$", state);
-            Assert.True(off.WaitFor("Dvergr Sky-Tram is disabled in config."), off.Output);
-            await Assert.ThrowsAsync<HttpRequestException>(() => http.GetStringAsync("http://127.0.0.1:" + offPort + "/state"));
-            Assert.False(off.Process.HasExited);
 
             on.Finish();
             off.Finish();
