@@ -37,9 +37,15 @@ namespace DvergrSkyTram.Tests
             File.WriteAllText(Path.Combine(ConfigDir, DvergrSkyTramPlugin.PluginGUID + ".cfg"),
                 "[4 - Models]\nWebPort = " + WebPort + "\n");
             World.Start();
-            Plugin = new GameObject("BepInEx_Manager").AddComponent<DvergrSkyTramPlugin>();
+            Load();
             PrefabManager.RaiseVanillaPrefabsAvailable();
             Frames.Step(5);
+        }
+
+        /// <summary>Adds the plug-in to a GameObject, as BepInEx does; Unity runs its Awake.</summary>
+        public static void Load()
+        {
+            Plugin = new GameObject("BepInEx_Manager").AddComponent<DvergrSkyTramPlugin>();
         }
 
         public void Dispose()

@@ -33,19 +33,52 @@ namespace DvergrSkyTram.Tests
             Assert.Contains(TramPiece.RelayPrefab, names);
         }
 
+        [Fact]
+        public async Task OnDestroyStopsThePagePatchesAndPanelAndTheHostCanLoadItAgain()
+        {
+            Vector3 spot = Game.Spot();
+            TramNode depot = Terminal.Node(TramPiece.DepotPrefab, spot);
+            Terminal.Use(depot);
+            string page = "http://127.0.0.1:" + Game.WebPort + "/state";
+            using HttpClient http = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(5) };
+            Assert.True(TramNodePanel.IsOpen);
+            Assert.NotEmpty(Patched());
+            await http.GetStringAsync(page);
+
+            UnityEngine.Object.DestroyImmediate(Game.Plugin.gameObject);
+            try
+            {
+                Assert.False(TramNodePanel.IsOpen);
+                Assert.Empty(Patched());
+                await Assert.ThrowsAsync<HttpRequestException>(() => http.GetStringAsync(page));
+            }
+            finally
+            {
+                Game.Load();
+                StandIn.Frames.Step(1);
+            }
+            Assert.NotEmpty(Patched());
+            await http.GetStringAsync(page);
+        }
+
+        private static IEnumerable<System.Reflection.MethodBase> Patched()
+        {
+            return HarmonyLib.Harmony.GetAllPatchedMethods()
+                .Where(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Contains(DvergrSkyTramPlugin.PluginGUID));
+        }
+
         /// <summary>
-        /// The shared game cannot load the plug-in a second time nor destroy it, so this runs the
-        /// example host twice in child processes, each from its own folder with its own .cfg and a
-        /// free port: once as is (the page answers while it runs) and once with Enabled = false
-        /// (nothing starts). Both end through OnDestroy without an error; as the process ends right
-        /// after it, what OnDestroy stops cannot be seen from here.
+        /// A disabled load cannot share the running game, so this runs the example host twice in
+        /// child processes, each from its own folder with its own .cfg and a free port: once with
+        /// FreeBuild on (the page answers while it runs) and once with Enabled = false (nothing
+        /// starts). Both end through OnDestroy without an error.
         /// </summary>
         [Fact]
         public async Task TheExampleHostRunsThePluginAndADisabledConfigLeavesItOff()
         {
             int onPort = FreePort();
             int offPort = FreePort();
-            using Child on = Child.Start("[4 - Models]\nWebPort = " + onPort + "\n", 300);
+            using Child on = Child.Start("[1 - General]\nFreeBuild = true\n\n[4 - Models]\nWebPort = " + onPort + "\n", 300);
             using Child off = Child.Start("[1 - General]\nEnabled = false\n\n[4 - Models]\nWebPort = " + offPort + "\n", 300);
             using HttpClient http = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(5) };
 
@@ -72,6 +105,8 @@ namespace DvergrSkyTram.Tests
             off.Finish();
             Assert.Contains("Dvergr Sky-Tram v" + DvergrSkyTramPlugin.PluginVersion + " loaded.", on.Output);
             Assert.Contains("pieces are on the Hammer", on.Output);
+            // FreeBuild waives the pieces' costs.
+            Assert.Contains("FreeBuild is on, so DepotCost has no material cost.", on.Output);
             // OnDestroy ran on both paths without an error (the stand-in reports one on stderr).
             Assert.Equal(0, on.Process.ExitCode);
             Assert.Equal(0, off.Process.ExitCode);
