@@ -8,7 +8,7 @@ namespace DvergrSkyTram;
 /// open. Every action goes through the existing requests (TramRpc, TramYard, TramHold, TramSeat,
 /// TramRoutes); the panel itself only lays them out and shows the answer each one leaves.
 ///
-/// Tabs: Cables and Machines on every node; Airship, Upgrades and Routes on a depot, quay or
+/// Tabs: Cables and Machines on every node; Ship, Upgrades and Routes on a depot, quay or
 /// Base Power as well.
 /// </summary>
 public static class TramNodePanel
@@ -22,7 +22,7 @@ public static class TramNodePanel
     // A note stays on the panel this long, in seconds.
     private const float NoteSeconds = 8f;
 
-    private static readonly string[] s_tabs = { "Cables", "Machines", "Airship", "Upgrades", "Routes" };
+    private static readonly string[] s_tabs = { "Cables", "Machines", "Ship", "Upgrades", "Routes" };
     private static readonly List<TramNetwork.Candidate> s_wired = new List<TramNetwork.Candidate>();
     private static readonly List<TramNetwork.Candidate> s_machines = new List<TramNetwork.Candidate>();
     private static readonly List<TramGraph.Trip> s_trips = new List<TramGraph.Trip>();

@@ -24,7 +24,7 @@ namespace DvergrSkyTram.Tests
                     Terminal.Empty(item);
                 }
                 Terminal.Use(depot);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Pick("Small airship", true);
                 Assert.True(Terminal.Shows("Cost: Fine wood 0/30, Iron 0/20, Troll hide 0/10, Surtling core 0/5"), GUI.Dump());
 
@@ -77,13 +77,13 @@ namespace DvergrSkyTram.Tests
                 Terminal.Empty("SurtlingCore");
                 Terminal.GiveAll("SurtlingCore:2,Wood:5");
                 Terminal.Use(depot);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Click("Open hold");
                 Terminal.Stow(ship.GetComponent<Container>(), "Wood", 5);
                 InventoryGui.instance.Hide();
 
                 Terminal.Use(depot);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Assert.True(Terminal.Shows("Tram Depot   201 m   1 core(s)"), GUI.Dump());
                 Terminal.Click("Send");
                 Assert.True(Terminal.Shows("The airship is away to Tram Depot (201 m, 1 core)."), GUI.Dump());
@@ -110,7 +110,7 @@ namespace DvergrSkyTram.Tests
                 Assert.Contains("The airship has arrived at Tram Depot. 5 items are in the dock store.", World.LocalPlayer.m_messages);
 
                 Terminal.Use(depot);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Click("Call nearest airship");
                 Assert.True(Terminal.Shows("The airship is coming (201 m, 1 core)."), GUI.Dump());
                 Assert.Equal(0, Terminal.Pockets("SurtlingCore"));
@@ -138,7 +138,7 @@ namespace DvergrSkyTram.Tests
                 GameObject hearth = Terminal.Place("ELVOTIA_SkyTramHearth", spot + new Vector3(-8f, 0f, 8f));
                 Terminal.Empty("SurtlingCore");
                 Terminal.Use(depot);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Click("Send");
                 Assert.True(Terminal.Shows("Need 1 Surtling core for that trip. The hold has 0 and your pockets have 0."), GUI.Dump());
                 Assert.Equal(TramShip.Docked, zdo.GetInt(TramShip.KeyState, 0));
@@ -155,7 +155,7 @@ namespace DvergrSkyTram.Tests
                 float cell = zdo.GetFloat(TramPower.KeyCell, 0f);
 
                 Terminal.Use(depot);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Click("Send");
                 Assert.True(Terminal.Shows("The airship is away to Tram Depot (201 m, 0.2 charge)."), GUI.Dump());
                 Assert.Equal(TramShip.EnRoute, zdo.GetInt(TramShip.KeyState, 0));
@@ -206,7 +206,7 @@ namespace DvergrSkyTram.Tests
 
                 // Cruising along the cable at 8 m/s x 1.25.
                 Terminal.GiveAll("SurtlingCore:1");
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Click("Send");
                 Terminal.RunUntil(() => zdo.GetFloat(TramShip.KeyTravel, 0f) > 30f);
                 float from = zdo.GetFloat(TramShip.KeyTravel, 0f);
@@ -229,7 +229,7 @@ namespace DvergrSkyTram.Tests
                 TramNode depot = Terminal.Node(TramPiece.DepotPrefab, spot);
                 Terminal.GiveAll(Terminal.ShipCost);
                 Terminal.Use(depot);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Pick("Airship", true);
                 Terminal.Click("Build");
                 TramShip ship = TramShip.Find(depot.ParkedId());
@@ -276,13 +276,13 @@ namespace DvergrSkyTram.Tests
                 ZDOID id = ship.Zdo.m_uid;
                 Terminal.GiveAll("Wood:5");
                 Terminal.Use(depot);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Click("Open hold");
                 Terminal.Stow(ship.GetComponent<Container>(), "Wood", 5);
                 InventoryGui.instance.Hide();
 
                 Terminal.Use(depot);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Click("Store");
                 Assert.True(Terminal.Shows("Stored small airship."), GUI.Dump());
                 Frames.Step(1);
@@ -292,7 +292,7 @@ namespace DvergrSkyTram.Tests
                 Assert.True(Terminal.Shows("No airship on the pad."));
 
                 Terminal.Use(quay);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.ClickPlace(id);
                 Assert.True(Terminal.Shows("Placed small airship in berth 2."), GUI.Dump());
                 TramShip placed = TramShip.Find(id);
@@ -323,18 +323,18 @@ namespace DvergrSkyTram.Tests
                 ZDO zdo = ship.Zdo;
                 Terminal.GiveAll("SurtlingCore:1");
                 Terminal.Use(depot);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Click("Take a seat");
                 Assert.True(ship.Interact(World.LocalPlayer, false, false));
                 Frames.Step(1);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Click("Store");
                 Assert.True(Terminal.Shows("Someone is aboard. They need to stand up first."), GUI.Dump());
                 Assert.Equal(TramShip.Docked, zdo.GetInt(TramShip.KeyState, 0));
                 World.LocalPlayer.AttachStop();
 
                 Terminal.Use(depot);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Click("Send");
                 Terminal.Click("Store");
                 Assert.True(Terminal.Shows("The airship is flying. It has to be docked before it can be stored."), GUI.Dump());
@@ -345,16 +345,16 @@ namespace DvergrSkyTram.Tests
                 TramShip second = Terminal.BuildShip(depot);
                 ZDOID id = second.Zdo.m_uid;
                 Terminal.Use(depot);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Click("Store");
                 Terminal.Use(far);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.ClickPlace(id);
                 Assert.True(Terminal.Shows("Every berth at this depot is full."), GUI.Dump());
                 Assert.Equal(TramShip.Stored, ZDOMan.instance.GetZDO(id).GetInt(TramShip.KeyState, 0));
 
                 Terminal.Use(depot);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.ClickPlace(id);
                 Assert.Equal(id, depot.DockedAt(0));
             }
@@ -378,7 +378,7 @@ namespace DvergrSkyTram.Tests
                 Player player = World.LocalPlayer;
                 Terminal.GiveAll("SurtlingCore:1");
                 Terminal.Use(depot);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Click("Open hold");
                 Assert.False(TramNodePanel.IsOpen);
                 Assert.True(InventoryGui.IsVisible());
@@ -386,7 +386,7 @@ namespace DvergrSkyTram.Tests
                 InventoryGui.instance.Hide();
 
                 Terminal.Use(depot);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Click("Take a seat");
                 Assert.False(TramNodePanel.IsOpen);
                 Assert.True(player.IsAttached());
@@ -403,7 +403,7 @@ namespace DvergrSkyTram.Tests
                 // Using the airship opens its depot's panel: the rider sends it off with them aboard.
                 Assert.True(ship.Interact(player, false, false));
                 Frames.Step(1);
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Click("Send");
                 float gap = 0f;
                 Terminal.RunUntil(() => zdo.GetInt(TramShip.KeyState, 0) == TramShip.Docked,
@@ -441,7 +441,7 @@ namespace DvergrSkyTram.Tests
                 Assert.True(Terminal.Shows("Sky Harbour of the Nor   Depot"), GUI.Dump());
 
                 // The same field names the docked airship from its tab.
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Type("Kestrel");
                 Terminal.Click("Rename ship");
                 Assert.Equal("Kestrel", ship.DisplayName);

@@ -23,7 +23,7 @@ namespace DvergrSkyTram.Tests
 
             near.Interact(World.LocalPlayer, false, false);
             Frames.Step(1);
-            Assert.True(GUI.ClickText("Airship"));
+            Assert.True(GUI.ClickText("Ship"));
             Frames.Step(1);
             Assert.True(GUI.ClickText("Build"));
             Frames.Step(2);

@@ -22,7 +22,7 @@ namespace DvergrSkyTram.Tests
                 TramNode depot = Terminal.Line(spot, out pylon, out far);
                 GameObject hearth = Terminal.Place("ELVOTIA_SkyTramHearth", spot + new Vector3(-8f, 0f, 8f));
                 Terminal.Use(depot);
-                foreach (string tab in new[] { "[Cables]", "Machines", "Airship", "Upgrades", "Routes" })
+                foreach (string tab in new[] { "[Cables]", "Machines", "Ship", "Upgrades", "Routes" })
                 {
                     Assert.True(Terminal.Shows(tab), tab + " missing:\n" + GUI.Dump());
                 }
@@ -50,7 +50,7 @@ namespace DvergrSkyTram.Tests
                 Terminal.Click("Rename");
                 Assert.Equal("North Yard", depot.DisplayName);
 
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Pick("Small airship", true);
                 Terminal.GiveAll(Terminal.ShipCost);
                 Terminal.Click("Build");
@@ -62,7 +62,7 @@ namespace DvergrSkyTram.Tests
                 Terminal.Click("Buy Storage");
                 Assert.Equal(1, TramShip.Find(id).Zdo.GetInt("tram_store", 0));
 
-                Terminal.Pick("Airship");
+                Terminal.Pick("Ship");
                 Terminal.Click("Store");
                 Assert.Null(TramShip.Find(id));
                 Terminal.ClickPlace(id);
@@ -363,7 +363,7 @@ namespace DvergrSkyTram.Tests
         {
             GiveAll(ShipCost);
             Use(depot);
-            Pick("Airship");
+            Pick("Ship");
             Pick("Small airship", true);
             Click("Build");
             TramShip ship = TramShip.Find(depot.ParkedId());

@@ -153,7 +153,7 @@ namespace DvergrSkyTram.Tests
             }
             depot.Interact(player, false, false);
             Frames.Step(1);
-            GUI.ClickText("Airship");
+            GUI.ClickText("Ship");
             Frames.Step(1);
             GUI.ClickText("Small airship");
             Frames.Step(1);
@@ -223,7 +223,7 @@ namespace DvergrSkyTram.Tests
             Assert.NotNull(ZDOMan.instance.GetZDO(mastZdo.m_uid));
             depot.Interact(player, false, false);
             Frames.Step(1);
-            GUI.ClickText("Airship");
+            GUI.ClickText("Ship");
             Frames.Step(1);
             Assert.True(GUI.FindText("No other depot on this cable network.") == null, GUI.Dump());
             Assert.NotNull(GUI.FindText("Send"));

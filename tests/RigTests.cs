@@ -38,7 +38,7 @@ namespace DvergrSkyTram.Tests
                 Vector3 offset = rig.transform.InverseTransformPoint(chest.transform.position);
 
                 World.Give("Wood", 1);
-                OpenTab(home, "Airship");
+                OpenTab(home, "Ship");
                 Click("Send");
                 Assert.NotNull(GUI.FindText("away to Tram Depot"));
                 Assert.Equal(0, Pockets("Wood"));
@@ -83,7 +83,7 @@ namespace DvergrSkyTram.Tests
             ZoneSystem zones = ZoneSystem.instance;
             try
             {
-                OpenTab(home, "Airship");
+                OpenTab(home, "Ship");
                 Click("Bog Hauler");
                 Assert.NotNull(GUI.FindText("[LOCKED: Defeat the Elder]"));
                 Assert.False(GUI.FindText("Build").Enabled);
@@ -98,7 +98,7 @@ namespace DvergrSkyTram.Tests
                 Vector3 between = spot + new Vector3(30f, 0f, 5f);
                 WorldGenerator.instance.AddBiomeArea(between, 10f, Heightmap.Biome.Swamp);
                 World.Give("Wood", 1);
-                OpenTab(home, "Airship");
+                OpenTab(home, "Ship");
                 Click("Send");
                 Assert.NotNull(GUI.FindText("Sylvan Skiff: the line crosses the Swamp, and this hull cannot. The rig stays docked."));
 
@@ -147,7 +147,7 @@ namespace DvergrSkyTram.Tests
                 // Scars are off at the default Health of -1. The hull's wear was made immune when
                 // its prefab was built at -1, so here the scar shows only as its stamp.
                 DvergrSkyTramPlugin.Health.Value = 500f;
-                OpenTab(home, "Airship");
+                OpenTab(home, "Ship");
                 Click("Send");
                 Click("Close");
                 Frames.FrameSeconds = 0.25f;
@@ -421,7 +421,7 @@ namespace DvergrSkyTram.Tests
             }
             try
             {
-                OpenTab(depot, "Airship");
+                OpenTab(depot, "Ship");
                 Click(hull);
                 Click("Build");
                 Assert.NotNull(GUI.FindText("is built. It is in berth 1."));
