@@ -46,34 +46,14 @@ namespace DvergrSkyTram.Tests
         /// <summary>
         /// The near one of two depots 100 m apart with a pylon between, placed from the Hammer
         /// with just the materials they cost, cabled as the panel's Link does and named as its
-        /// Rename does.
+        /// Rename does; the pockets also hold an airship's cost and one trip's core.
         /// </summary>
         private static TramNode Line(Vector3 spot)
         {
-            World.Give("BlackMarble", 40);
-            World.Give("Copper", 20);
-            World.Give("SurtlingCore", 8 + 5 + 1);
-            World.Give("BronzeNails", 4);
-            World.Give("Wood", 10);
-            World.Give("Iron", 4 + 20);
-            World.Give("Chain", 2);
-            World.Give("FineWood", 30);
-            World.Give("TrollHide", 10);
-            GameObject[] placed = new GameObject[3];
-            for (int i = 0; i < 3; i++)
-            {
-                World.LocalPlayer.transform.position = spot + new Vector3(50f * i, 0f, 0f);
-                string prefab = i == 1 ? TramPiece.PylonPrefab : TramPiece.DepotPrefab;
-                placed[i] = World.Place(prefab, spot + new Vector3(50f * i, 0f, 5f), Quaternion.identity);
-                Assert.True(placed[i] != null, World.LastPlaceProblem);
-            }
-            // The Hammer put away, so its placement ghost does not stand in a cable's way.
-            World.LocalPlayer.ExitPlaceMode();
-            World.LocalPlayer.transform.position = spot;
-            Frames.Step(2);
-            TramNode near = placed[0].GetComponent<TramNode>();
-            TramNode pylon = placed[1].GetComponent<TramNode>();
-            TramNode far = placed[2].GetComponent<TramNode>();
+            Terminal.GiveAll(Terminal.ShipCost + ",SurtlingCore:1");
+            TramNode near = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(0f, 0f, 5f));
+            TramNode pylon = Hands.BuildNode(TramPiece.PylonPrefab, spot + new Vector3(50f, 0f, 5f));
+            TramNode far = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(100f, 0f, 5f));
             TramRpc.RequestLink(near.Id, pylon.Id);
             TramRpc.RequestLink(pylon.Id, far.Id);
             TramRpc.RequestName(near.Id, "Near Dock");

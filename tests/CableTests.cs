@@ -17,23 +17,23 @@ namespace DvergrSkyTram.Tests
         [Fact]
         public void PanelCutsAndStringsACableOnBothEndsAndTheCableIsDrawn()
         {
-            Vector3 spot = Arrive();
+            Vector3 spot = Game.Arrive();
             Player player = World.LocalPlayer;
-            TramNode depot = Build(TramPiece.DepotPrefab, spot + new Vector3(3f, 0f, 0f));
+            TramNode depot = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(3f, 0f, 0f));
             // Placing the pylon in reach strings the first cable (the build guide asks the same RPC).
-            TramNode pylon = Build(TramPiece.PylonPrefab, spot + new Vector3(60f, 0f, 0f));
+            TramNode pylon = Hands.BuildNode(TramPiece.PylonPrefab, spot + new Vector3(60f, 0f, 0f));
             Assert.True(depot.HasEdgeTo(pylon.Id) && pylon.HasEdgeTo(depot.Id), "placing the pylon in reach strung no cable");
             int said = player.m_messages.Count;
 
             depot.Interact(player, false, false);
             Frames.Step(1);
-            ClickRow("Tram Pylon", "Unlink");
+            Hands.ClickRow("Tram Pylon", "Unlink");
             Frames.Step(15);
             Assert.False(depot.HasEdgeTo(pylon.Id));
             Assert.False(pylon.HasEdgeTo(depot.Id));
             Assert.Null(CableLine(depot.Anchor, pylon.Anchor));
 
-            ClickRow("Tram Pylon", "Link");
+            Hands.ClickRow("Tram Pylon", "Link");
             Frames.Step(15);
             Assert.True(depot.HasEdgeTo(pylon.Id));
             Assert.True(pylon.HasEdgeTo(depot.Id));
@@ -49,27 +49,27 @@ namespace DvergrSkyTram.Tests
         [Fact]
         public void RefusedCablesAreToldToThePlayerAndLeaveNoCable()
         {
-            Vector3 spot = Arrive();
+            Vector3 spot = Game.Arrive();
             Player player = World.LocalPlayer;
 
             // Too far: 150 m is past the 120 m span. The panel offers only towers in reach, so this
             // is the request a client with a longer span setting sends; the host refuses it.
-            TramNode near = Build(TramPiece.PylonPrefab, spot);
-            TramNode far = Build(TramPiece.PylonPrefab, spot + new Vector3(150f, 0f, 0f));
+            TramNode near = Hands.BuildNode(TramPiece.PylonPrefab, spot);
+            TramNode far = Hands.BuildNode(TramPiece.PylonPrefab, spot + new Vector3(150f, 0f, 0f));
             TramRpc.RequestLink(near.Id, far.Id);
             Assert.Equal("That is 150 m away; the limit is 120 m.", player.LastMessage());
 
             // Blocked: a pylon stands on the line from the depot to the far pylon, which the
             // panel marks but still offers.
             Vector3 row = spot + new Vector3(0f, 0f, 400f);
-            TramNode depot = Build(TramPiece.DepotPrefab, row);
-            Build(TramPiece.PylonPrefab, row + new Vector3(30f, 0f, 0f));
-            TramNode behind = Build(TramPiece.PylonPrefab, row + new Vector3(60f, 0f, 0f));
+            TramNode depot = Hands.BuildNode(TramPiece.DepotPrefab, row);
+            Hands.BuildNode(TramPiece.PylonPrefab, row + new Vector3(30f, 0f, 0f));
+            TramNode behind = Hands.BuildNode(TramPiece.PylonPrefab, row + new Vector3(60f, 0f, 0f));
             player.transform.position = row;
             depot.Interact(player, false, false);
             Frames.Step(1);
             Assert.NotNull(GUI.FindText("blocked"));
-            ClickRow("Tram Pylon", "Link");
+            Hands.ClickRow("Tram Pylon", "Link");
             Frames.Step(1);
             GUI.ClickText("Close");
             Frames.Step(1);
@@ -85,10 +85,10 @@ namespace DvergrSkyTram.Tests
         [Fact]
         public void AFullPylonRefusesAnotherCableAndThePlayerIsTold()
         {
-            Vector3 spot = Arrive();
+            Vector3 spot = Game.Arrive();
             Player player = World.LocalPlayer;
-            TramNode first = Build(TramPiece.PylonPrefab, spot);
-            Build(TramPiece.PylonPrefab, spot + new Vector3(40f, 0f, 0f));
+            TramNode first = Hands.BuildNode(TramPiece.PylonPrefab, spot);
+            Hands.BuildNode(TramPiece.PylonPrefab, spot + new Vector3(40f, 0f, 0f));
             int was = DvergrSkyTramPlugin.MaxLinksPerNode.Value;
             try
             {
@@ -96,7 +96,7 @@ namespace DvergrSkyTram.Tests
                 // for a cable to it.
                 DvergrSkyTramPlugin.MaxLinksPerNode.Value = 1;
                 int said = player.m_messages.Count;
-                TramNode late = Build(TramPiece.PylonPrefab, spot + new Vector3(-40f, 0f, 0f));
+                TramNode late = Hands.BuildNode(TramPiece.PylonPrefab, spot + new Vector3(-40f, 0f, 0f));
                 Assert.False(late.HasEdgeTo(first.Id), "a half cable was kept to the full pylon");
                 Assert.False(first.HasEdgeTo(late.Id));
                 Assert.True(player.m_messages.Count > said, "the player was not told the pylon is full");
@@ -110,9 +110,9 @@ namespace DvergrSkyTram.Tests
         [Fact]
         public void RepairEdgesRebindsACableToTheNodeStandingWhereItsFarEndWas()
         {
-            Vector3 spot = Arrive();
-            TramNode a = Build(TramPiece.PylonPrefab, spot);
-            TramNode b = Build(TramPiece.PylonPrefab, spot + new Vector3(40f, 0f, 0f));
+            Vector3 spot = Game.Arrive();
+            TramNode a = Hands.BuildNode(TramPiece.PylonPrefab, spot);
+            TramNode b = Hands.BuildNode(TramPiece.PylonPrefab, spot + new Vector3(40f, 0f, 0f));
             Assert.True(a.HasEdgeTo(b.Id), "placing the pylon in reach strung no cable");
 
             // The world as saved: a's cable names the pole that stood where b stands now (since
@@ -127,41 +127,6 @@ namespace DvergrSkyTram.Tests
             Assert.Equal(b.Id, a.EdgeTarget(0));
             Assert.Equal(b.Anchor, a.EdgePosition(0));
             Assert.True(b.HasEdgeTo(a.Id));
-        }
-
-        // A fresh spot of the world; a panel or store left open elsewhere closes as the player
-        // walks away from it.
-        private static Vector3 Arrive()
-        {
-            Vector3 spot = Game.Spot();
-            Frames.Step(1);
-            return spot;
-        }
-
-        // Places a piece as the player does, paying its cost, then puts the hammer away.
-        private static TramNode Build(string prefab, Vector3 pos)
-        {
-            GameObject hammer = ObjectDB.instance.GetItemPrefab("Hammer");
-            Piece piece = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.GetPiece(prefab);
-            foreach (Piece.Requirement req in piece.m_resources)
-            {
-                World.Give(req.m_resItem.gameObject.name, req.m_amount);
-            }
-            GameObject placed = World.Place(prefab, pos, Quaternion.identity);
-            Assert.True(placed != null, World.LastPlaceProblem);
-            World.LocalPlayer.ExitPlaceMode();
-            Frames.Step(2);
-            return placed.GetComponent<TramNode>();
-        }
-
-        // Clicks the button with this text on the panel row whose label starts with `row`.
-        private static void ClickRow(string row, string button)
-        {
-            GUI.Entry hit = GUI.Drawn.Where(l => l.Kind == "Label" && GUI.StripTags(l.Text).StartsWith(row))
-                .Select(l => GUI.Drawn.FirstOrDefault(e => e.Kind == "Button" && e.Text == button && Mathf.Abs(e.Rect.y - l.Rect.y) < 6f))
-                .FirstOrDefault(e => e != null);
-            Assert.True(hit != null, "no " + button + " button on a row '" + row + "':\n" + GUI.Dump());
-            GUI.QueueClick(hit.Visible.center);
         }
 
         // The drawn cable line between two points, either way round, or null.

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using DvergrSkyTram;
 using Jotunn.Managers;
@@ -61,6 +62,90 @@ namespace DvergrSkyTram.Tests
             Vector3 spot = new Vector3(5000f * s_spots, 0f, 0f);
             World.LocalPlayer.transform.position = spot;
             return spot;
+        }
+
+        /// <summary>
+        /// A fresh spot and one frame: a panel or store left open elsewhere closes as the player
+        /// walks away from it.
+        /// </summary>
+        public static Vector3 Arrive()
+        {
+            Vector3 spot = Spot();
+            Frames.Step(1);
+            return spot;
+        }
+    }
+
+    /// <summary>
+    /// The player's hands, shared by the test classes: building a piece from the pockets, using
+    /// a node's panel and clicking its buttons by their text.
+    /// </summary>
+    public static class Hands
+    {
+        /// <summary>
+        /// Places a piece as the player does, paying what the Hammer asks for it, then puts the
+        /// Hammer away, so its placement ghost does not stand in a cable's way.
+        /// </summary>
+        public static GameObject Build(string prefab, Vector3 at)
+        {
+            GameObject hammer = ObjectDB.instance.GetItemPrefab("Hammer");
+            Piece piece = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.GetPiece(prefab);
+            foreach (Piece.Requirement need in piece.m_resources)
+            {
+                Assert.True(World.Give(need.m_resItem.gameObject.name, need.m_amount), "the pockets are full");
+            }
+            GameObject placed = World.Place(prefab, at, Quaternion.identity);
+            Assert.True(placed != null, prefab + ": " + World.LastPlaceProblem);
+            World.LocalPlayer.ExitPlaceMode();
+            Frames.Step(2);
+            return placed;
+        }
+
+        public static TramNode BuildNode(string prefab, Vector3 at)
+        {
+            return Build(prefab, at).GetComponent<TramNode>();
+        }
+
+        /// <summary>Uses the node, which opens its panel, and clicks a tab or button on it.</summary>
+        public static void Open(TramNode node, string click)
+        {
+            node.Interact(World.LocalPlayer, false, false);
+            Frames.Step(1);
+            Click(click);
+        }
+
+        // A click lands on the next frame's pass, and that pass still draws the old state.
+        public static void Click(string text)
+        {
+            Assert.True(GUI.ClickText(text), "no control shows '" + text + "':\n" + GUI.Dump());
+            Frames.Step(2);
+        }
+
+        // Clicks the button with this text on the panel row whose label starts with `row`.
+        public static void ClickRow(string row, string button)
+        {
+            GUI.Entry hit = GUI.Drawn.Where(l => l.Kind == "Label" && GUI.StripTags(l.Text).StartsWith(row))
+                .Select(l => GUI.Drawn.FirstOrDefault(e => e.Kind == "Button" && e.Text == button && Mathf.Abs(e.Rect.y - l.Rect.y) < 6f))
+                .FirstOrDefault(e => e != null);
+            Assert.True(hit != null, "no " + button + " button on a row '" + row + "':\n" + GUI.Dump());
+            GUI.QueueClick(hit.Visible.center);
+        }
+
+        // Strings the cable from the first depot's panel when the placement did not already.
+        public static void Link(TramNode from, TramNode to)
+        {
+            if (!from.HasEdgeTo(to.Id))
+            {
+                try
+                {
+                    Open(from, "Link");
+                }
+                finally
+                {
+                    TramNodePanel.Close();
+                }
+            }
+            Assert.True(from.HasEdgeTo(to.Id) && to.HasEdgeTo(from.Id), "no cable between the depots");
         }
     }
 

@@ -228,24 +228,11 @@ namespace DvergrSkyTram.Tests
         /// <summary>What the depot charges for an airship, by default.</summary>
         public const string ShipCost = "FineWood:30,Iron:20,TrollHide:10,SurtlingCore:5";
 
-        /// <summary>
-        /// Builds a Hammer piece with the player beside it, its cost given to the pockets first,
-        /// then puts the Hammer away.
-        /// </summary>
+        /// <summary>Builds a Hammer piece with the player beside it, paying its cost.</summary>
         public static GameObject Place(string prefab, Vector3 at)
         {
-            Piece piece = ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>();
-            foreach (Piece.Requirement need in piece.m_resources)
-            {
-                Assert.True(World.Give(need.m_resItem.gameObject.name, need.m_amount), "the pockets are full");
-            }
             World.LocalPlayer.transform.position = at + new Vector3(0f, 0f, -4f);
-            GameObject placed = World.Place(prefab, at, Quaternion.identity);
-            Assert.True(placed != null, prefab + ": " + World.LastPlaceProblem);
-            // The Hammer goes away, and its placement ghost with it, out of the cables' way.
-            World.LocalPlayer.ExitPlaceMode();
-            Frames.Step(1);
-            return placed;
+            return Hands.Build(prefab, at);
         }
 
         public static TramNode Node(string prefab, Vector3 at)

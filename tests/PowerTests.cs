@@ -18,23 +18,23 @@ namespace DvergrSkyTram.Tests
         [Fact]
         public void PanelWiresAMachineToTheNodeAndDrawsItsWire()
         {
-            Vector3 spot = Arrive();
+            Vector3 spot = Game.Arrive();
             Player player = World.LocalPlayer;
-            TramNode depot = Build(TramPiece.DepotPrefab, spot + new Vector3(3f, 0f, 0f)).GetComponent<TramNode>();
-            ZDO hearth = Zdo(Build(TramPlant.HearthPrefab, spot + new Vector3(6f, 0f, 4f)));
+            TramNode depot = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(3f, 0f, 0f));
+            ZDO hearth = Zdo(Hands.Build(TramPlant.HearthPrefab, spot + new Vector3(6f, 0f, 4f)));
 
             depot.Interact(player, false, false);
             Frames.Step(1);
             GUI.ClickText("Machines");
             Frames.Step(1);
-            ClickRow("Hearth boiler", "Wire");
+            Hands.ClickRow("Hearth boiler", "Wire");
             Frames.Step(15);
             Assert.Equal(depot.Id, hearth.GetZDOID(TramPower.KeyBus));
             Assert.Equal(1, hearth.GetInt(TramPower.KeyWire));
             Assert.NotNull(GUI.FindText("Unwire"));
             Assert.NotNull(WireLine(depot.Anchor, TramPlant.WirePoint(hearth)));
 
-            ClickRow("Hearth boiler", "Unwire");
+            Hands.ClickRow("Hearth boiler", "Unwire");
             Frames.Step(15);
             Assert.Equal(0, hearth.GetInt(TramPower.KeyWire));
             Assert.True(hearth.GetZDOID(TramPower.KeyBus).IsNone());
@@ -47,19 +47,19 @@ namespace DvergrSkyTram.Tests
         [Fact]
         public void AFuelledHearthWiredToADepotChargesItAndTheBankAndReadoutsShowIt()
         {
-            Vector3 spot = Arrive();
+            Vector3 spot = Game.Arrive();
             Player player = World.LocalPlayer;
-            TramNode depot = Build(TramPiece.DepotPrefab, spot + new Vector3(3f, 0f, 0f)).GetComponent<TramNode>();
-            GameObject hearth = Build(TramPlant.HearthPrefab, spot + new Vector3(6f, 0f, 4f));
-            Build(TramPlant.CellPrefab, spot + new Vector3(0f, 0f, 5f));
+            TramNode depot = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(3f, 0f, 0f));
+            GameObject hearth = Hands.Build(TramPlant.HearthPrefab, spot + new Vector3(6f, 0f, 4f));
+            Hands.Build(TramPlant.CellPrefab, spot + new Vector3(0f, 0f, 5f));
 
             depot.Interact(player, false, false);
             Frames.Step(1);
             GUI.ClickText("Machines");
             Frames.Step(1);
-            ClickRow("Hearth boiler", "Wire");
+            Hands.ClickRow("Hearth boiler", "Wire");
             Frames.Step(2);
-            ClickRow("Capacitor bank", "Wire");
+            Hands.ClickRow("Capacitor bank", "Wire");
             Frames.Step(2);
             GUI.ClickText("Close");
             Frames.Step(1);
@@ -93,21 +93,21 @@ namespace DvergrSkyTram.Tests
         [Fact]
         public void EachMachineMakesPowerOnlyWhereItCan()
         {
-            Vector3 spot = Arrive();
+            Vector3 spot = Game.Arrive();
             ZoneSystem zones = ZoneSystem.instance;
             float sea = zones.m_waterLevel;
             try
             {
-                TramNode depot = Build(TramPiece.DepotPrefab, spot + new Vector3(3f, 0f, 0f)).GetComponent<TramNode>();
+                TramNode depot = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(3f, 0f, 0f));
                 World.Spawn("fire_hole", spot + new Vector3(-6f, 0f, 0f), Quaternion.identity);
                 // Geysers are part of the world long before a generator is placed on one.
                 Frames.Step(61);
                 ZDO[] plants =
                 {
-                    Zdo(Build(TramPlant.SpindlePrefab, spot + new Vector3(6f, 0f, 6f))),
-                    Zdo(Build(TramPlant.TurbinePrefab, spot + new Vector3(0f, 0f, 8f))),
-                    Zdo(Build(TramPlant.GeothermalPrefab, spot + new Vector3(-6f, 0f, 0f))),
-                    Zdo(Build(TramPlant.HearthPrefab, spot + new Vector3(6f, 0f, -6f))),
+                    Zdo(Hands.Build(TramPlant.SpindlePrefab, spot + new Vector3(6f, 0f, 6f))),
+                    Zdo(Hands.Build(TramPlant.TurbinePrefab, spot + new Vector3(0f, 0f, 8f))),
+                    Zdo(Hands.Build(TramPlant.GeothermalPrefab, spot + new Vector3(-6f, 0f, 0f))),
+                    Zdo(Hands.Build(TramPlant.HearthPrefab, spot + new Vector3(6f, 0f, -6f))),
                 };
                 foreach (ZDO plant in plants)
                 {
@@ -137,20 +137,17 @@ namespace DvergrSkyTram.Tests
         [Fact]
         public void ChargeMadeAtAPylonRunsAlongTheCableIntoTheAirshipDockedAtTheDepot()
         {
-            Vector3 spot = Arrive();
+            Vector3 spot = Game.Arrive();
             Player player = World.LocalPlayer;
-            TramNode depot = Build(TramPiece.DepotPrefab, spot + new Vector3(3f, 0f, 0f)).GetComponent<TramNode>();
-            TramNode pylon = Build(TramPiece.PylonPrefab, spot + new Vector3(60f, 0f, 0f)).GetComponent<TramNode>();
+            TramNode depot = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(3f, 0f, 0f));
+            TramNode pylon = Hands.BuildNode(TramPiece.PylonPrefab, spot + new Vector3(60f, 0f, 0f));
             Assert.True(depot.HasEdgeTo(pylon.Id), "placing the pylon in reach strung no cable");
             World.Spawn("fire_hole", spot + new Vector3(64f, 0f, 0f), Quaternion.identity);
             // Geysers are part of the world long before a generator is placed on one.
             Frames.Step(61);
-            ZDO vent = Zdo(Build(TramPlant.GeothermalPrefab, spot + new Vector3(64f, 0f, 0f)));
+            ZDO vent = Zdo(Hands.Build(TramPlant.GeothermalPrefab, spot + new Vector3(64f, 0f, 0f)));
             TramRpc.RequestWire(pylon.Id, vent.m_uid);
-            foreach ((string item, int amount) in new[] { ("FineWood", 30), ("Iron", 20), ("TrollHide", 10), ("SurtlingCore", 5) })
-            {
-                World.Give(item, amount);
-            }
+            Terminal.GiveAll(Terminal.ShipCost);
             depot.Interact(player, false, false);
             Frames.Step(1);
             GUI.ClickText("Ship");
@@ -174,7 +171,7 @@ namespace DvergrSkyTram.Tests
         [Fact]
         public void AnotherPluginsNodeMachineAndDrawJoinTheGrid()
         {
-            Vector3 spot = Arrive();
+            Vector3 spot = Game.Arrive();
             Player player = World.LocalPlayer;
             // The other plug-in: a mast that is a node of the grid making 0.5 a second, a pump that
             // takes a wire, and a lamp that draws 0.01 a second from each node it is given.
@@ -185,9 +182,9 @@ namespace DvergrSkyTram.Tests
             PrefabManager.Instance.RegisterToZNetScene(mastPrefab);
             PrefabManager.Instance.RegisterToZNetScene(PrefabManager.Instance.CreateEmptyPrefab("OtherMod_Pump"));
 
-            TramNode depot = Build(TramPiece.DepotPrefab, spot + new Vector3(3f, 0f, 0f)).GetComponent<TramNode>();
+            TramNode depot = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(3f, 0f, 0f));
             // A second depot beyond the mast, out of the first one's reach.
-            TramNode beyond = Build(TramPiece.DepotPrefab, spot + new Vector3(197f, 0f, 0f)).GetComponent<TramNode>();
+            TramNode beyond = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(197f, 0f, 0f));
             GameObject mast = World.Spawn("OtherMod_Mast", spot + new Vector3(100f, 0f, 0f), Quaternion.identity);
             ZDO pump = Zdo(World.Spawn("OtherMod_Pump", spot + new Vector3(6f, 0f, 4f), Quaternion.identity));
             ZDO node = depot.Zdo;
@@ -196,11 +193,11 @@ namespace DvergrSkyTram.Tests
 
             depot.Interact(player, false, false);
             Frames.Step(1);
-            ClickRow("Tram Pylon", "Link");
+            Hands.ClickRow("Tram Pylon", "Link");
             Frames.Step(2);
             GUI.ClickText("Machines");
             Frames.Step(1);
-            ClickRow("Other Pump", "Wire");
+            Hands.ClickRow("Other Pump", "Wire");
             Frames.Step(2);
             GUI.ClickText("Close");
             Frames.Step(1);
@@ -231,31 +228,6 @@ namespace DvergrSkyTram.Tests
             Frames.Step(1);
         }
 
-        // A fresh spot of the world; a panel or store left open elsewhere closes as the player
-        // walks away from it.
-        private static Vector3 Arrive()
-        {
-            Vector3 spot = Game.Spot();
-            Frames.Step(1);
-            return spot;
-        }
-
-        // Places a piece as the player does, paying its cost, then puts the hammer away.
-        private static GameObject Build(string prefab, Vector3 pos)
-        {
-            GameObject hammer = ObjectDB.instance.GetItemPrefab("Hammer");
-            Piece piece = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.GetPiece(prefab);
-            foreach (Piece.Requirement req in piece.m_resources)
-            {
-                World.Give(req.m_resItem.gameObject.name, req.m_amount);
-            }
-            GameObject placed = World.Place(prefab, pos, Quaternion.identity);
-            Assert.True(placed != null, World.LastPlaceProblem);
-            World.LocalPlayer.ExitPlaceMode();
-            Frames.Step(2);
-            return placed;
-        }
-
         private static ZDO Zdo(GameObject go)
         {
             return go.GetComponent<ZNetView>().GetZDO();
@@ -269,16 +241,6 @@ namespace DvergrSkyTram.Tests
                 Frames.Step(1);
             }
             return done();
-        }
-
-        // Clicks the button with this text on the panel row whose label starts with `row`.
-        private static void ClickRow(string row, string button)
-        {
-            GUI.Entry hit = GUI.Drawn.Where(l => l.Kind == "Label" && GUI.StripTags(l.Text).StartsWith(row))
-                .Select(l => GUI.Drawn.FirstOrDefault(e => e.Kind == "Button" && e.Text == button && Mathf.Abs(e.Rect.y - l.Rect.y) < 6f))
-                .FirstOrDefault(e => e != null);
-            Assert.True(hit != null, "no " + button + " button on a row '" + row + "':\n" + GUI.Dump());
-            GUI.QueueClick(hit.Visible.center);
         }
 
         // The drawn wire from a node's anchor to a machine's wire point, or null.

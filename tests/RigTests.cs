@@ -18,15 +18,15 @@ namespace DvergrSkyTram.Tests
         public void AHeavyRigFromTheDepotFliesItsDeckPiecesToTheNextDepotForAWoodFare()
         {
             Vector3 spot = Game.Spot();
-            TramNode home = PlaceDepot(spot + new Vector3(0f, 0f, 5f));
-            TramNode next = PlaceDepot(spot + new Vector3(60f, 0f, 5f));
-            Link(home, next);
+            TramNode home = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(0f, 0f, 5f));
+            TramNode next = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(60f, 0f, 5f));
+            Hands.Link(home, next);
             float frame = Frames.FrameSeconds;
             try
             {
                 TramShip rig = BuildRig(home, "Sylvan Skiff");
                 Assert.Equal("Sylvan Skiff", rig.DisplayName);
-                Assert.Equal(0, Pockets("Wood"));
+                Assert.Equal(0, Terminal.Pockets("Wood"));
 
                 // A chest built beside the rig rides with it.
                 World.Give("Wood", 10);
@@ -38,11 +38,11 @@ namespace DvergrSkyTram.Tests
                 Vector3 offset = rig.transform.InverseTransformPoint(chest.transform.position);
 
                 World.Give("Wood", 1);
-                OpenTab(home, "Ship");
-                Click("Send");
+                Hands.Open(home, "Ship");
+                Hands.Click("Send");
                 Assert.NotNull(GUI.FindText("away to Tram Depot"));
-                Assert.Equal(0, Pockets("Wood"));
-                Click("Close");
+                Assert.Equal(0, Terminal.Pockets("Wood"));
+                Hands.Click("Close");
                 Assert.Equal(1, chest.GetComponent<ZNetView>().GetZDO().GetInt(TramHeavy.KeyDeck));
 
                 Frames.FrameSeconds = 0.25f;
@@ -77,14 +77,14 @@ namespace DvergrSkyTram.Tests
         public void RigsAreHeldToTheirBossKeysBiomesAndFare()
         {
             Vector3 spot = Game.Spot();
-            TramNode home = PlaceDepot(spot + new Vector3(0f, 0f, 5f));
-            TramNode next = PlaceDepot(spot + new Vector3(60f, 0f, 5f));
-            Link(home, next);
+            TramNode home = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(0f, 0f, 5f));
+            TramNode next = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(60f, 0f, 5f));
+            Hands.Link(home, next);
             ZoneSystem zones = ZoneSystem.instance;
             try
             {
-                OpenTab(home, "Ship");
-                Click("Bog Hauler");
+                Hands.Open(home, "Ship");
+                Hands.Click("Bog Hauler");
                 Assert.NotNull(GUI.FindText("[LOCKED: Defeat the Elder]"));
                 Assert.False(GUI.FindText("Build").Enabled);
                 zones.SetGlobalKey("defeated_gdking");
@@ -92,34 +92,34 @@ namespace DvergrSkyTram.Tests
                 Assert.NotNull(GUI.FindText("[CLEARED] through the Swamp and Ocean"));
                 Assert.True(GUI.FindText("Build").Enabled);
                 zones.RemoveGlobalKey("defeated_gdking");
-                Click("Close");
+                Hands.Click("Close");
 
                 TramShip rig = BuildRig(home, "Sylvan Skiff");
                 Vector3 between = spot + new Vector3(30f, 0f, 5f);
                 WorldGenerator.instance.AddBiomeArea(between, 10f, Heightmap.Biome.Swamp);
                 World.Give("Wood", 1);
-                OpenTab(home, "Ship");
-                Click("Send");
+                Hands.Open(home, "Ship");
+                Hands.Click("Send");
                 Assert.NotNull(GUI.FindText("Sylvan Skiff: the line crosses the Swamp, and this hull cannot. The rig stays docked."));
 
                 WorldGenerator.instance.AddBiomeArea(between, 10f, Heightmap.Biome.BlackForest);
-                Click("Send");
+                Hands.Click("Send");
                 Assert.NotNull(GUI.FindText("the line crosses the Black Forest. Defeat Eikthyr first."));
                 Assert.Equal(TramShip.Docked, rig.Zdo.GetInt("tram_state"));
-                Assert.Equal(1, Pockets("Wood"));
+                Assert.Equal(1, Terminal.Pockets("Wood"));
                 Assert.True(next.HasRoom);
 
                 zones.SetGlobalKey("defeated_eikthyr");
                 World.LocalPlayer.GetInventory().RemoveItem("$item_wood", 1);
-                Click("Send");
+                Hands.Click("Send");
                 Assert.NotNull(GUI.FindText("or 1 wood in the hold."));
                 Assert.Equal(TramShip.Docked, rig.Zdo.GetInt("tram_state"));
 
                 World.Give("Wood", 1);
-                Click("Send");
+                Hands.Click("Send");
                 Assert.NotNull(GUI.FindText("away to Tram Depot"));
                 Assert.Equal(TramShip.EnRoute, rig.Zdo.GetInt("tram_state"));
-                Assert.Equal(0, Pockets("Wood"));
+                Assert.Equal(0, Terminal.Pockets("Wood"));
             }
             finally
             {
@@ -134,9 +134,9 @@ namespace DvergrSkyTram.Tests
         public void ARigMeetingAClosedLineTurnsBackScarredToTheDockItLeft()
         {
             Vector3 spot = Game.Spot();
-            TramNode home = PlaceDepot(spot + new Vector3(0f, 0f, 5f));
-            TramNode next = PlaceDepot(spot + new Vector3(60f, 0f, 5f));
-            Link(home, next);
+            TramNode home = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(0f, 0f, 5f));
+            TramNode next = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(60f, 0f, 5f));
+            Hands.Link(home, next);
             TramShip rig = BuildRig(home, "Sylvan Skiff");
             Vector3 berth = rig.transform.position;
             World.Give("Wood", 1);
@@ -147,9 +147,9 @@ namespace DvergrSkyTram.Tests
                 // Scars are off at the default Health of -1. The hull's wear was made immune when
                 // its prefab was built at -1, so here the scar shows only as its stamp.
                 DvergrSkyTramPlugin.Health.Value = 500f;
-                OpenTab(home, "Ship");
-                Click("Send");
-                Click("Close");
+                Hands.Open(home, "Ship");
+                Hands.Click("Send");
+                Hands.Click("Close");
                 Frames.FrameSeconds = 0.25f;
                 for (int i = 0; i < 40 && rig.Zdo.GetFloat("tram_travel") < 4f; i++)
                 {
@@ -198,7 +198,7 @@ namespace DvergrSkyTram.Tests
         public void TheBasePowerCallButtonsRideTheCarAndItsRiderBetweenTheDecks()
         {
             Vector3 spot = Game.Spot();
-            GameObject power = PlacePower(spot + new Vector3(0f, 0f, 20f));
+            GameObject power = Hands.Build(TramPiece.PowerPrefab, spot + new Vector3(0f, 0f, 20f));
             Transform car = power.transform.Find("PowerLift");
             Player player = World.LocalPlayer;
             float low = power.transform.position.y + TramPiece.PowerLiftLow;
@@ -220,7 +220,7 @@ namespace DvergrSkyTram.Tests
         public void ALandingButtonSummonsTheCarOrSendsItAwayAndAHeldPressDoesNothing()
         {
             Vector3 spot = Game.Spot();
-            GameObject power = PlacePower(spot + new Vector3(0f, 0f, 20f));
+            GameObject power = Hands.Build(TramPiece.PowerPrefab, spot + new Vector3(0f, 0f, 20f));
             Transform car = power.transform.Find("PowerLift");
             GameObject top = power.transform.Find("PowerCallHighB").gameObject;
             float low = power.transform.position.y + TramPiece.PowerLiftLow;
@@ -257,7 +257,7 @@ namespace DvergrSkyTram.Tests
         public void AnAirshipHangsItsLanternsOnce()
         {
             Vector3 spot = Game.Spot();
-            TramNode depot = PlaceDepot(spot + new Vector3(0f, 0f, 5f));
+            TramNode depot = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(0f, 0f, 5f));
             int lines = ManualLogSource.Lines.Count;
             TramShip ship = BuildRig(depot, "Small airship");
             Frames.Step(60);
@@ -348,62 +348,11 @@ namespace DvergrSkyTram.Tests
 
         // ---- helpers ----------------------------------------------------------------------
 
-        // Strings the cable from the first depot's panel when the placement did not already.
-        private static void Link(TramNode from, TramNode to)
-        {
-            if (!from.HasEdgeTo(to.Id))
-            {
-                try
-                {
-                    from.Interact(World.LocalPlayer, false, false);
-                    Frames.Step(1);
-                    Click("Link");
-                }
-                finally
-                {
-                    TramNodePanel.Close();
-                }
-            }
-            Assert.True(from.HasEdgeTo(to.Id) && to.HasEdgeTo(from.Id), "no cable between the depots");
-        }
-
-        private static TramNode PlaceDepot(Vector3 at)
-        {
-            World.Give("BlackMarble", 20);
-            World.Give("Copper", 10);
-            World.Give("SurtlingCore", 4);
-            World.Give("BronzeNails", 2);
-            GameObject placed = World.Place(TramPiece.DepotPrefab, at, Quaternion.identity);
-            Assert.True(placed != null, World.LastPlaceProblem);
-            World.LocalPlayer.ExitPlaceMode();
-            Frames.Step(2);
-            return placed.GetComponent<TramNode>();
-        }
-
-        private static GameObject PlacePower(Vector3 at)
-        {
-            World.Give("BlackMarble", 50);
-            World.Give("Iron", 24);
-            World.Give("Copper", 16);
-            World.Give("SurtlingCore", 8);
-            GameObject placed = World.Place(TramPiece.PowerPrefab, at, Quaternion.identity);
-            Assert.True(placed != null, World.LastPlaceProblem);
-            World.LocalPlayer.ExitPlaceMode();
-            Frames.Step(2);
-            return placed;
-        }
-
         // A capacitor bank straight ahead of the player, who looks at it; returns its antenna.
         private static Transform PlaceCell(Vector3 at)
         {
             World.LocalPlayer.transform.rotation = Quaternion.identity;
-            World.Give("Iron", 8);
-            World.Give("Copper", 4);
-            GameObject placed = World.Place(TramPlant.CellPrefab, at, Quaternion.identity);
-            Assert.True(placed != null, World.LastPlaceProblem);
-            World.LocalPlayer.ExitPlaceMode();
-            Frames.Step(2);
-            Transform mast = placed.transform.Find("tram_antenna");
+            Transform mast = Hands.Build(TramPlant.CellPrefab, at).transform.Find("tram_antenna");
             Assert.NotNull(mast);
             return mast;
         }
@@ -411,19 +360,16 @@ namespace DvergrSkyTram.Tests
         // Pays for the hull at the depot's terminal and builds it there, as the player does.
         private static TramShip BuildRig(TramNode depot, string hull)
         {
-            World.Give("FineWood", 30);
-            World.Give("Iron", 20);
-            World.Give("TrollHide", 10);
-            World.Give("SurtlingCore", 5);
+            Terminal.GiveAll(Terminal.ShipCost);
             if (hull == "Sylvan Skiff")
             {
                 World.Give("Wood", 40);
             }
             try
             {
-                OpenTab(depot, "Ship");
-                Click(hull);
-                Click("Build");
+                Hands.Open(depot, "Ship");
+                Hands.Click(hull);
+                Hands.Click("Build");
                 Assert.NotNull(GUI.FindText("is built. It is in berth 1."));
             }
             finally
@@ -433,20 +379,6 @@ namespace DvergrSkyTram.Tests
             TramShip ship = TramShip.Find(depot.ParkedId());
             Assert.NotNull(ship);
             return ship;
-        }
-
-        private static void OpenTab(TramNode node, string tab)
-        {
-            node.Interact(World.LocalPlayer, false, false);
-            Frames.Step(1);
-            Click(tab);
-        }
-
-        // A click lands on the next frame's pass, and that pass still draws the old state.
-        private static void Click(string text)
-        {
-            Assert.True(GUI.ClickText(text), "no control shows '" + text + "':\n" + GUI.Dump());
-            Frames.Step(2);
         }
 
         // The player looks at the thing and presses the use key.
@@ -470,11 +402,6 @@ namespace DvergrSkyTram.Tests
         private static float CarTop(Transform car)
         {
             return car.position.y + car.lossyScale.y * 0.5f;
-        }
-
-        private static int Pockets(string item)
-        {
-            return World.LocalPlayer.GetInventory().CountItems("$item_" + item.ToLowerInvariant());
         }
 
         private static string MastUrl

@@ -14,19 +14,19 @@ namespace DvergrSkyTram.Tests
             float frame = Frames.FrameSeconds;
             try
             {
-                TramNode origin = PlaceDepot(spot + new Vector3(0f, 0f, 5f));
-                TramNode dest = PlaceDepot(spot + new Vector3(60f, 0f, 5f));
-                Link(origin, dest);
+                TramNode origin = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(0f, 0f, 5f));
+                TramNode dest = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(60f, 0f, 5f));
+                Hands.Link(origin, dest);
                 Inventory from = origin.GetComponent<Container>().GetInventory();
                 Inventory to = dest.GetComponent<Container>().GetInventory();
                 from.AddItem("Wood", 20);
-                OpenRoutes(origin);
+                Hands.Open(origin, "Routes");
                 Choose("Mode: Manual", "Mode: Auto (30s)", "Mode: Manual");
-                Click("+ Establish Route");
+                Hands.Click("+ Establish Route");
                 Assert.NotNull(GUI.FindText("To: Tram Depot"));
                 Assert.NotNull(GUI.FindText("Auto: OFF"));
 
-                Click("Send Now");
+                Hands.Click("Send Now");
                 Assert.Equal(0, from.CountItems("$item_wood"));
                 Assert.NotNull(GUI.FindText("ETA"));
                 Assert.Equal(0, to.CountItems("$item_wood"));
@@ -39,7 +39,7 @@ namespace DvergrSkyTram.Tests
 
                 // Switched to auto, the route sends what is stocked again 30 s after the last run.
                 from.AddItem("Stone", 10);
-                Click("Auto: OFF");
+                Hands.Click("Auto: OFF");
                 Assert.NotNull(GUI.FindText("Auto: ON"));
                 Frames.Step(20);
                 Assert.Equal(10, from.CountItems("$item_stone"));
@@ -47,7 +47,7 @@ namespace DvergrSkyTram.Tests
                 Assert.Equal(0, from.CountItems("$item_stone"));
                 Assert.Equal(10, to.CountItems("$item_stone"));
 
-                Click("Delete");
+                Hands.Click("Delete");
                 Assert.NotNull(GUI.FindText("No cargo routes configured"));
                 from.AddItem("Stone", 5);
                 Frames.Step(140);
@@ -67,24 +67,24 @@ namespace DvergrSkyTram.Tests
             float frame = Frames.FrameSeconds;
             try
             {
-                TramNode origin = PlaceDepot(spot + new Vector3(0f, 0f, 5f));
-                TramNode dest = PlaceDepot(spot + new Vector3(60f, 0f, 5f));
-                Link(origin, dest);
+                TramNode origin = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(0f, 0f, 5f));
+                TramNode dest = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(60f, 0f, 5f));
+                Hands.Link(origin, dest);
                 Inventory from = origin.GetComponent<Container>().GetInventory();
                 from.AddItem("Wood", 10);
                 from.AddItem("SurtlingCore", 3);
-                OpenRoutes(origin);
+                Hands.Open(origin, "Routes");
                 Choose("Mode: Manual", "Mode: Auto (30s)", "Mode: Manual");
                 Choose("Ore & Metals", s_filters);
-                Click("+ Establish Route");
+                Hands.Click("+ Establish Route");
                 Assert.NotNull(GUI.FindText("Filter: Ore & Metals"));
 
-                Click("Send Now");
+                Hands.Click("Send Now");
                 Assert.NotNull(GUI.FindText("No cargo matching filter in dock store."));
                 Assert.Equal(10, from.CountItems("$item_wood"));
 
                 from.AddItem("Iron", 6);
-                Click("Send Now");
+                Hands.Click("Send Now");
                 Assert.Equal(0, from.CountItems("$item_iron"));
                 Assert.Equal(10, from.CountItems("$item_wood"));
                 Assert.Equal(3, from.CountItems("$item_surtlingcore"));
@@ -103,52 +103,6 @@ namespace DvergrSkyTram.Tests
             }
         }
 
-        // Strings the cable from the first depot's panel when the placement did not already.
-        private static void Link(TramNode from, TramNode to)
-        {
-            if (!from.HasEdgeTo(to.Id))
-            {
-                try
-                {
-                    from.Interact(World.LocalPlayer, false, false);
-                    Frames.Step(1);
-                    Click("Link");
-                }
-                finally
-                {
-                    TramNodePanel.Close();
-                }
-            }
-            Assert.True(from.HasEdgeTo(to.Id) && to.HasEdgeTo(from.Id), "no cable between the depots");
-        }
-
-        private static TramNode PlaceDepot(Vector3 at)
-        {
-            World.Give("BlackMarble", 20);
-            World.Give("Copper", 10);
-            World.Give("SurtlingCore", 4);
-            World.Give("BronzeNails", 2);
-            GameObject placed = World.Place(TramPiece.DepotPrefab, at, Quaternion.identity);
-            Assert.True(placed != null, World.LastPlaceProblem);
-            World.LocalPlayer.ExitPlaceMode();
-            Frames.Step(2);
-            return placed.GetComponent<TramNode>();
-        }
-
-        private static void OpenRoutes(TramNode depot)
-        {
-            depot.Interact(World.LocalPlayer, false, false);
-            Frames.Step(1);
-            Click("Routes");
-        }
-
-        // A click lands on the next frame's pass, and that pass still draws the old state.
-        private static void Click(string text)
-        {
-            Assert.True(GUI.ClickText(text), "no control shows '" + text + "':\n" + GUI.Dump());
-            Frames.Step(2);
-        }
-
         private static readonly string[] s_filters =
             { "All Cargo", "Ore & Metals", "Wood & Stone", "Food & Crops", "Valuables (Coins/Gems)" };
 
@@ -158,7 +112,7 @@ namespace DvergrSkyTram.Tests
         {
             for (int i = 0; i < cycle.Length && !ShowsButton(choice); i++)
             {
-                Click(System.Array.Find(cycle, ShowsButton));
+                Hands.Click(System.Array.Find(cycle, ShowsButton));
             }
             Assert.True(ShowsButton(choice), "the creator does not offer '" + choice + "':\n" + GUI.Dump());
         }
