@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine): colliders, rigidbodies and physics queries. There is
 // no simulation (bodies do not fall or collide); the queries are answered from the colliders' shapes:
-// boxes, spheres and mesh bounds are tested exactly as oriented boxes / spheres, capsules and
-// character controllers as the box around the capsule. A TerrainCollider has no terrain data here
+// boxes and mesh bounds are tested exactly as oriented boxes, and the
+// character controller as the box around its capsule. A TerrainCollider has no terrain data here
 // and is never hit.
 using System;
 using System.Collections.Generic;
@@ -315,135 +315,6 @@ namespace UnityEngine
         }
     }
 
-    public class SphereCollider : Collider
-    {
-        Vector3 m_center;
-        float m_radius = 0.5f;
-
-        public Vector3 center
-        {
-            get { return m_center; }
-            set { m_center = value; }
-        }
-
-        public float radius
-        {
-            get { return m_radius; }
-            set { m_radius = value; }
-        }
-
-        Vector3 WorldCenter
-        {
-            get { return transform.TransformPoint(m_center); }
-        }
-
-        // The sphere grows with the largest axis of the object's scale.
-        float WorldRadius
-        {
-            get
-            {
-                Vector3 s = transform.lossyScale;
-                return Math.Abs(m_radius) * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
-            }
-        }
-
-        internal override bool LocalBox(out Vector3 c, out Vector3 s)
-        {
-            c = m_center;
-            s = Vector3.one * (m_radius * 2f);
-            return true;
-        }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                if (!Live)
-                {
-                    return new Bounds();
-                }
-                return new Bounds(WorldCenter, Vector3.one * (WorldRadius * 2f));
-            }
-        }
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Vector3 c = WorldCenter;
-            Vector3 d = position - c;
-            float r = WorldRadius;
-            return d.magnitude <= r ? position : c + d.normalized * r;
-        }
-
-        internal override bool RayTest(Ray ray, float maxDistance, out RaycastHit hit)
-        {
-            hit = new RaycastHit();
-            Vector3 c = WorldCenter;
-            float r = WorldRadius;
-            Vector3 oc = ray.origin - c;
-            if (oc.sqrMagnitude <= r * r)
-            {
-                return false;
-            }
-            float b = Vector3.Dot(oc, ray.direction);
-            float disc = b * b - (oc.sqrMagnitude - r * r);
-            if (disc < 0f)
-            {
-                return false;
-            }
-            float t = -b - Mathf.Sqrt(disc);
-            if (t < 0f || t > maxDistance)
-            {
-                return false;
-            }
-            hit.m_Collider = this;
-            hit.m_Distance = t;
-            hit.m_Point = ray.GetPoint(t);
-            hit.m_Normal = (hit.m_Point - c).normalized;
-            return true;
-        }
-    }
-
-    public class CapsuleCollider : Collider
-    {
-        Vector3 m_center;
-        float m_radius = 0.5f;
-        float m_height = 2f;
-        int m_direction = 1;
-
-        public Vector3 center
-        {
-            get { return m_center; }
-            set { m_center = value; }
-        }
-
-        public float radius
-        {
-            get { return m_radius; }
-            set { m_radius = value; }
-        }
-
-        public float height
-        {
-            get { return m_height; }
-            set { m_height = value; }
-        }
-
-        /// <summary>Axis of the capsule: 0 x, 1 y, 2 z.</summary>
-        public int direction
-        {
-            get { return m_direction; }
-            set { m_direction = value; }
-        }
-
-        internal override bool LocalBox(out Vector3 c, out Vector3 s)
-        {
-            c = m_center;
-            s = Vector3.one * (m_radius * 2f);
-            s[Mathf.Clamp(m_direction, 0, 2)] = Math.Max(m_height, m_radius * 2f);
-            return true;
-        }
-    }
-
     public class MeshCollider : Collider
     {
         Mesh m_mesh;
@@ -590,9 +461,7 @@ namespace UnityEngine
     {
         public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
 
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
 
         static bool Passes(Collider c, int layerMask, QueryTriggerInteraction q)
@@ -627,110 +496,9 @@ namespace UnityEngine
             return hits;
         }
 
-        static bool Nearest(List<RaycastHit> hits, out RaycastHit nearest)
-        {
-            nearest = new RaycastHit();
-            bool any = false;
-            foreach (RaycastHit h in hits)
-            {
-                if (!any || h.distance < nearest.distance)
-                {
-                    nearest = h;
-                    any = true;
-                }
-            }
-            return any;
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction)
-        {
-            RaycastHit hit;
-            return Raycast(new Ray(origin, direction), out hit, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance)
-        {
-            RaycastHit hit;
-            return Raycast(new Ray(origin, direction), out hit, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
-        {
-            RaycastHit hit;
-            return Raycast(new Ray(origin, direction), out hit, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo)
-        {
-            return Raycast(new Ray(origin, direction), out hitInfo, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
-        {
-            return Raycast(new Ray(origin, direction), out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
-        {
-            return Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
-            QueryTriggerInteraction queryTriggerInteraction)
-        {
-            return Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo)
-        {
-            return Raycast(ray, out hitInfo, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            return Raycast(ray, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
-        {
-            return Raycast(ray, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask,
-            QueryTriggerInteraction queryTriggerInteraction)
-        {
-            return Nearest(Cast(ray, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        }
-
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results)
-        {
-            return RaycastNonAlloc(new Ray(origin, direction), results, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance)
         {
             return RaycastNonAlloc(new Ray(origin, direction), results, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask)
-        {
-            return RaycastNonAlloc(new Ray(origin, direction), results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask,
-            QueryTriggerInteraction queryTriggerInteraction)
-        {
-            return RaycastNonAlloc(new Ray(origin, direction), results, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance)
-        {
-            return RaycastNonAlloc(ray, results, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask)
-        {
-            return RaycastNonAlloc(ray, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
         }
 
         /// <summary>Fills results with hits in no particular order; hits beyond its length are dropped.</summary>
@@ -746,46 +514,6 @@ namespace UnityEngine
             return n;
         }
 
-        /// <summary>A sphere swept along a ray: the ray against each shape grown by the radius (corners rounded off loosely).</summary>
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance,
-            int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            hitInfo = new RaycastHit();
-            Ray ray = new Ray(origin, direction);
-            bool any = false;
-            foreach (Collider c in Object.FindObjectsOfType<Collider>())
-            {
-                if (!Passes(c, layerMask, queryTriggerInteraction))
-                {
-                    continue;
-                }
-                Bounds b = c.bounds;
-                b.Expand(radius * 2f);
-                float t;
-                if (b.IntersectRay(ray, out t) && t <= maxDistance && (!any || t < hitInfo.distance))
-                {
-                    any = true;
-                    hitInfo.m_Collider = c;
-                    hitInfo.m_Distance = t;
-                    Vector3 centre = ray.GetPoint(t);
-                    Vector3 touch = c.ClosestPoint(centre);
-                    hitInfo.m_Point = touch;
-                    hitInfo.m_Normal = (centre - touch).sqrMagnitude > 0f ? (centre - touch).normalized : -ray.direction;
-                }
-            }
-            return any;
-        }
-
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
-        {
-            return SphereCast(origin, radius, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance, int layerMask)
-        {
-            return SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
         /// <summary>Every collider whose shape comes within radius of position.</summary>
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask,
             QueryTriggerInteraction queryTriggerInteraction)
@@ -799,23 +527,13 @@ namespace UnityEngine
                 }
                 Vector3 cc;
                 Vector3 cs;
-                bool shaped = c is SphereCollider || c.LocalBox(out cc, out cs);
+                bool shaped = c.LocalBox(out cc, out cs);
                 if (shaped && (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius)
                 {
                     found.Add(c);
                 }
             }
             return found.ToArray();
-        }
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask)
-        {
-            return OverlapSphere(position, radius, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius)
-        {
-            return OverlapSphere(position, radius, AllLayers, QueryTriggerInteraction.UseGlobal);
         }
     }
 }

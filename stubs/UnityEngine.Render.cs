@@ -33,14 +33,10 @@ namespace UnityEngine
 {
     using UnityEngine.Rendering;
 
+    // Only the cube is made here: it is the one primitive the plug-in asks for.
     public enum PrimitiveType
     {
-        Sphere,
-        Capsule,
-        Cylinder,
-        Cube,
-        Plane,
-        Quad
+        Cube = 3
     }
 
     public enum LineAlignment
@@ -449,15 +445,7 @@ namespace UnityEngine
             {
                 return mesh;
             }
-            switch (type)
-            {
-                case PrimitiveType.Cube: mesh = BuildCube(); break;
-                case PrimitiveType.Quad: mesh = BuildGrid(1f, 1, false); break;
-                case PrimitiveType.Plane: mesh = BuildGrid(10f, 10, true); break;
-                case PrimitiveType.Sphere: mesh = BuildLathe(SphereProfile(0f, 0.5f), 24); break;
-                case PrimitiveType.Capsule: mesh = BuildLathe(SphereProfile(0.5f, 0.5f), 24); break;
-                default: mesh = BuildLathe(CylinderProfile(), 24); break;
-            }
+            mesh = BuildCube();
             mesh.name = type.ToString();
             s_primitives[type] = mesh;
             return mesh;
@@ -490,96 +478,6 @@ namespace UnityEngine
         }
 
         // A flat square in x/z (Plane, facing +y) or x/y (Quad, facing -z).
-        static Mesh BuildGrid(float size, int cells, bool horizontal)
-        {
-            List<Vector3> v = new List<Vector3>();
-            List<Vector2> uv = new List<Vector2>();
-            List<int> t = new List<int>();
-            for (int j = 0; j <= cells; j++)
-            {
-                for (int i = 0; i <= cells; i++)
-                {
-                    float a = ((float)i / cells - 0.5f) * size;
-                    float b = ((float)j / cells - 0.5f) * size;
-                    v.Add(horizontal ? new Vector3(a, 0f, b) : new Vector3(a, b, 0f));
-                    uv.Add(new Vector2((float)i / cells, (float)j / cells));
-                }
-            }
-            for (int j = 0; j < cells; j++)
-            {
-                for (int i = 0; i < cells; i++)
-                {
-                    int p = j * (cells + 1) + i;
-                    int q = p + cells + 1;
-                    if (horizontal)
-                    {
-                        t.AddRange(new[] { p, q, p + 1, p + 1, q, q + 1 });
-                    }
-                    else
-                    {
-                        t.AddRange(new[] { p, q, q + 1, p, q + 1, p + 1 });
-                    }
-                }
-            }
-            return Assemble(v, uv, t);
-        }
-
-        // Profile points (radius, y) from bottom to top: half circles of the given radius at the
-        // ends, pulled apart by halfSpan (0 for a sphere).
-        static List<Vector2> SphereProfile(float halfSpan, float radius)
-        {
-            List<Vector2> p = new List<Vector2>();
-            const int Rings = 8;
-            for (int i = 0; i <= Rings; i++)
-            {
-                float a = -Mathf.PI * 0.5f + Mathf.PI * 0.5f * i / Rings;
-                p.Add(new Vector2(Mathf.Cos(a) * radius, Mathf.Sin(a) * radius - halfSpan));
-            }
-            for (int i = 0; i <= Rings; i++)
-            {
-                float a = Mathf.PI * 0.5f * i / Rings;
-                p.Add(new Vector2(Mathf.Cos(a) * radius, Mathf.Sin(a) * radius + halfSpan));
-            }
-            return p;
-        }
-
-        // Height 2, radius 0.5, with the rim points doubled so the caps keep their own normals.
-        static List<Vector2> CylinderProfile()
-        {
-            return new List<Vector2>
-            {
-                new Vector2(0f, -1f), new Vector2(0.5f, -1f), new Vector2(0.5f, -1f),
-                new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, 1f)
-            };
-        }
-
-        static Mesh BuildLathe(List<Vector2> profile, int segments)
-        {
-            List<Vector3> v = new List<Vector3>();
-            List<Vector2> uv = new List<Vector2>();
-            List<int> t = new List<int>();
-            for (int s = 0; s <= segments; s++)
-            {
-                float a = Mathf.PI * 2f * s / segments;
-                for (int k = 0; k < profile.Count; k++)
-                {
-                    v.Add(new Vector3(Mathf.Cos(a) * profile[k].x, profile[k].y, Mathf.Sin(a) * profile[k].x));
-                    uv.Add(new Vector2((float)s / segments, (float)k / (profile.Count - 1)));
-                }
-            }
-            int ring = profile.Count;
-            for (int s = 0; s < segments; s++)
-            {
-                for (int k = 0; k + 1 < ring; k++)
-                {
-                    int p = s * ring + k;
-                    int q = p + ring;
-                    t.AddRange(new[] { p, p + 1, q, q, p + 1, q + 1 });
-                }
-            }
-            return Assemble(v, uv, t);
-        }
-
         static Mesh Assemble(List<Vector3> v, List<Vector2> uv, List<int> t)
         {
             Mesh mesh = new Mesh();
@@ -1735,7 +1633,7 @@ namespace UnityEngine
     {
         static Material s_defaultMaterial;
 
-        /// <summary>A named object with the primitive's shared mesh, a default material and a fitting collider.</summary>
+        /// <summary>A named object with the primitive's shared mesh, a default material and a box collider.</summary>
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             GameObject go = new GameObject(type.ToString());
@@ -1748,22 +1646,7 @@ namespace UnityEngine
                 s_defaultMaterial.name = "Default-Material";
             }
             renderer.sharedMaterial = s_defaultMaterial;
-            switch (type)
-            {
-                case PrimitiveType.Cube:
-                    go.AddComponent<BoxCollider>();
-                    break;
-                case PrimitiveType.Sphere:
-                    go.AddComponent<SphereCollider>();
-                    break;
-                case PrimitiveType.Capsule:
-                case PrimitiveType.Cylinder:
-                    go.AddComponent<CapsuleCollider>();
-                    break;
-                default:
-                    go.AddComponent<MeshCollider>().sharedMesh = filter.sharedMesh;
-                    break;
-            }
+            go.AddComponent<BoxCollider>();
             return go;
         }
     }
