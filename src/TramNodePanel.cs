@@ -166,8 +166,7 @@ public static class TramNodePanel
             ZDOID other = Target.EdgeTarget(i);
             TramNode node = TramNode.Find(other);
             float metres = (Target.EdgePosition(i) - Target.Anchor).magnitude;
-            GUI.Label(new Rect(20, y, 480, 22), (node != null ? node.DisplayName : "Tower") + "   " + metres.ToString("0") + " m", RowStyle);
-            if (DrawButton(new Rect(Width - 120, y - 2, 100, 26), "Unlink"))
+            if (ListRow(y, (node != null ? node.DisplayName : "Tower") + "   " + metres.ToString("0") + " m", RowStyle, "Unlink"))
             {
                 TramRpc.RequestUnlink(Target.Id, other);
                 ShowNote("Cable to " + (node != null ? node.DisplayName : "the tower") + " taken down.");
@@ -186,9 +185,7 @@ public static class TramNodePanel
         for (int i = 0; i < candidates.Count && y < area.yMax - Row; i++)
         {
             TramNetwork.Candidate c = candidates[i];
-            GUI.Label(new Rect(20, y, 480, 22), c.Name + "   " + c.Distance.ToString("0") + " m"
-                + (c.Clear ? string.Empty : "   <color=#ff8060>blocked</color>"), RowStyle);
-            if (DrawButton(new Rect(Width - 120, y - 2, 100, 26), "Link"))
+            if (ListRow(y, InReach(c), RowStyle, "Link"))
             {
                 TramRpc.RequestLink(Target.Id, c.Node.Id);
                 ShowNote("Cable to " + c.Name + " requested.");
@@ -200,9 +197,7 @@ public static class TramNodePanel
     private static void DrawMachines(Rect area)
     {
         float y = area.y;
-        TramPower.Meter meter = TramPower.Measure(Target.Zdo);
-        GUI.Label(new Rect(14, y, Width - 28, 22), "<b>POWER</b>   " + meter.Stored.ToString("0") + "/" + meter.Cap.ToString("0")
-            + "   +" + meter.Gen.ToString("0.0") + "/min   -" + meter.Use.ToString("0.0") + "/min", OkStyle);
+        GUI.Label(new Rect(14, y, Width - 28, 22), "<b>" + TramPower.Hover(Target.Zdo) + "</b>", OkStyle);
         y += 24;
         string flow = TramPower.Flow(Target.Zdo);
         if (!string.IsNullOrEmpty(flow))
@@ -225,8 +220,7 @@ public static class TramNodePanel
         for (int i = 0; i < s_wired.Count; i++)
         {
             TramNetwork.Candidate c = s_wired[i];
-            GUI.Label(new Rect(20, y, 480, 22), c.Name + "   " + c.Distance.ToString("0") + " m", RowStyle);
-            if (DrawButton(new Rect(Width - 120, y - 2, 100, 26), "Unwire"))
+            if (ListRow(y, c.Name + "   " + c.Distance.ToString("0") + " m", RowStyle, "Unwire"))
             {
                 TramRpc.RequestUnwire(Target.Id, c.Plant);
                 ShowNote(c.Name + " unwired.");
@@ -244,9 +238,7 @@ public static class TramNodePanel
         for (int i = 0; i < s_machines.Count && y < area.yMax - Row; i++)
         {
             TramNetwork.Candidate c = s_machines[i];
-            GUI.Label(new Rect(20, y, 480, 22), c.Name + "   " + c.Distance.ToString("0") + " m"
-                + (c.Clear ? string.Empty : "   <color=#ff8060>blocked</color>"), RowStyle);
-            if (DrawButton(new Rect(Width - 120, y - 2, 100, 26), "Wire"))
+            if (ListRow(y, InReach(c), RowStyle, "Wire"))
             {
                 TramRpc.RequestWire(Target.Id, c.Plant);
                 ShowNote(c.Name + " wired to " + Target.DisplayName + ".");
@@ -326,10 +318,9 @@ public static class TramNodePanel
         for (int i = 0; i < s_trips.Count; i++)
         {
             TramGraph.Trip trip = s_trips[i];
-            GUI.Label(new Rect(20, y, 480, 22), trip.Name + "   " + trip.Metres.ToString("0") + " m   "
-                + trip.Cores + " core(s)", trip.Affordable ? RowStyle : DimStyle);
             GUI.enabled = ship != null;
-            if (DrawButton(new Rect(Width - 120, y - 2, 100, 26), "Send"))
+            if (ListRow(y, trip.Name + "   " + trip.Metres.ToString("0") + " m   " + trip.Cores + " core(s)",
+                trip.Affordable ? RowStyle : DimStyle, "Send"))
             {
                 TramRpc.RequestDispatch(Target.Id, trip.Dest);
                 ShowNote(TramRpc.LastDispatchResult ?? "Sending the airship to " + trip.Name + ".");
@@ -387,8 +378,7 @@ public static class TramNodePanel
         for (int i = 0; i < s_stored.Count && y < area.yMax - Row; i++)
         {
             TramYard.KeptShip kept = s_stored[i];
-            GUI.Label(new Rect(20, y, 480, 22), kept.Name, RowStyle);
-            if (DrawButton(new Rect(Width - 120, y - 2, 100, 26), "Place here"))
+            if (ListRow(y, kept.Name, RowStyle, "Place here"))
             {
                 TramRpc.RequestPlace(Target.Id, kept.Id);
                 ShowNote(TramRpc.LastPlaceResult ?? "Placing " + kept.Name + ".");
@@ -448,6 +438,19 @@ public static class TramNodePanel
             ShowNote(TramRpc.LastUpgradeResult);
         }
         GUI.enabled = true;
+    }
+
+    // One row of a list: its text on the left, its button on the right; true when clicked.
+    private static bool ListRow(float y, string text, GUIStyle style, string button)
+    {
+        GUI.Label(new Rect(20, y, 480, 22), text, style);
+        return DrawButton(new Rect(Width - 120, y - 2, 100, 26), button);
+    }
+
+    private static string InReach(TramNetwork.Candidate c)
+    {
+        return c.Name + "   " + c.Distance.ToString("0") + " m"
+            + (c.Clear ? string.Empty : "   <color=#ff8060>blocked</color>");
     }
 
     public static void DrawBox(Rect rect, Color color)
