@@ -91,11 +91,15 @@ namespace DvergrSkyTram
             // charged. Every later failure releases it again.
             int berth = TramNode.ClaimBerth(destinationZdo, ship.m_uid);
             if (berth < 0) return "Every berth at " + goal.Name + " is full.";
+            // Bake reads the new berth; a refusal below puts the old one back, so the ship stays
+            // on its own pad.
+            int homeBerth = ship.GetInt("tram_berth", 0);
             ship.Set("tram_berth", berth);
 
             if (!Bake(ship, path, goal))
             {
                 TramNode.ReleaseBerth(destinationZdo, ship.m_uid);
+                ship.Set("tram_berth", homeBerth);
                 return "That route has nowhere for the airship to fly.";
             }
 
@@ -108,6 +112,7 @@ namespace DvergrSkyTram
                 // the ship.
                 ship.Set("tram_path", string.Empty);
                 TramNode.ReleaseBerth(destinationZdo, ship.m_uid);
+                ship.Set("tram_berth", homeBerth);
                 return clearance;
             }
 
@@ -123,6 +128,7 @@ namespace DvergrSkyTram
             {
                 ship.Set("tram_path", string.Empty);
                 TramNode.ReleaseBerth(destinationZdo, ship.m_uid);
+                ship.Set("tram_berth", homeBerth);
                 return payError;
             }
 
@@ -482,11 +488,13 @@ namespace DvergrSkyTram
             ZDO destinationZdo = zdoMan.GetZDO(here.Id);
             int berth = destinationZdo != null ? TramNode.ClaimBerth(destinationZdo, chosen.m_uid) : -1;
             if (berth < 0) return "Every berth here is full.";
+            int homeBerth = chosen.GetInt("tram_berth", 0);
             chosen.Set("tram_berth", berth);
 
             if (!Bake(chosen, chosenPath, chosenGoal))
             {
                 if (destinationZdo != null) TramNode.ReleaseBerth(destinationZdo, chosen.m_uid);
+                chosen.Set("tram_berth", homeBerth);
                 return "That route has nowhere for the airship to fly.";
             }
 
@@ -495,6 +503,7 @@ namespace DvergrSkyTram
             {
                 chosen.Set("tram_path", string.Empty);
                 if (destinationZdo != null) TramNode.ReleaseBerth(destinationZdo, chosen.m_uid);
+                chosen.Set("tram_berth", homeBerth);
                 return clearance;
             }
 
@@ -507,6 +516,7 @@ namespace DvergrSkyTram
             {
                 chosen.Set("tram_path", string.Empty);
                 if (destinationZdo != null) TramNode.ReleaseBerth(destinationZdo, chosen.m_uid);
+                chosen.Set("tram_berth", homeBerth);
                 return payError;
             }
 

@@ -169,6 +169,34 @@ namespace DvergrSkyTram.Tests
         }
 
         [Fact]
+        public void ARefusedSendLeavesTheAirshipOnItsOwnBerth()
+        {
+            Vector3 spot = Game.Spot();
+            try
+            {
+                TramNode home = Terminal.Node(TramPiece.Dock4Prefab, spot);
+                TramNode other = Terminal.Node(TramPiece.Dock4Prefab, spot + new Vector3(60f, 0f, 0f));
+                Hands.Link(home, other);
+                ZDO zdo = Terminal.BuildShip(home).Zdo;
+                Terminal.BuildShip(home);
+                Terminal.BuildShip(other);
+                TramShip beside = TramShip.Find(home.DockedAt(1));
+                Terminal.Empty("SurtlingCore");
+                Terminal.Use(home);
+                Terminal.Pick("Ship");
+                Terminal.Click("Send");
+                Assert.True(Terminal.Shows("Need 1 Surtling core for that trip."), GUI.Dump());
+                Frames.Step(2);
+                Assert.Equal(0, zdo.GetInt(TramShip.KeyBerth, -1));
+                Assert.True(Vector3.Distance(TramShip.Find(zdo.m_uid).transform.position, beside.transform.position) > 3f);
+            }
+            finally
+            {
+                Terminal.Leave();
+            }
+        }
+
+        [Fact]
         public void UpgradesBoughtAtTheDepotGrowTheHoldSpeedUpTheShipMountAGunAndGrowTheDockStore()
         {
             Vector3 spot = Game.Spot();
