@@ -550,7 +550,9 @@ namespace DvergrSkyTram
 
         private static Inventory ReadInventory(ZDO zdo)
         {
-            Inventory inv = new Inventory("store", null, 8, 6);
+            // An unloaded depot's store is the size of its dock-store tier, as on a live one.
+            Vector2i size = TramUpgrades.DockSize(TramUpgrades.DockTier(zdo));
+            Inventory inv = new Inventory("store", null, size.x, size.y);
             if (zdo == null) return inv;
             byte[] data = zdo.GetByteArray("items", null);
             if (data == null || data.Length == 0) return inv;

@@ -622,6 +622,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     private ZNetView m_nview;
     // The bytes last read from or written to the ZDO, to notice writes made past this container.
     private byte[] m_seenData;
+    private bool m_loading;
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Awake()
@@ -632,7 +633,18 @@ public class Container : MonoBehaviour, Hoverable, Interactable
             m_nview = GetComponentInParent<ZNetView>();
         }
         m_inventory = new Inventory(m_name, null, m_width, m_height);
+        // As the game's container does, every change to the contents is written to the ZDO, so
+        // the saved state holds it once this container unloads.
+        m_inventory.m_onChanged = OnContainerChanged;
         Load();
+    }
+
+    private void OnContainerChanged()
+    {
+        if (!m_loading)
+        {
+            Save();
+        }
     }
 
     private void Update()
@@ -726,12 +738,16 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         }
         byte[] data = m_nview.GetZDO().GetByteArray("items");
         m_seenData = data;
+        m_loading = true;
         if (data == null || data.Length == 0)
         {
             m_inventory.RemoveAll();
-            return;
         }
-        m_inventory.Load(new ZPackage(data));
+        else
+        {
+            m_inventory.Load(new ZPackage(data));
+        }
+        m_loading = false;
     }
 
     private static bool SameBytes(byte[] a, byte[] b)

@@ -1,5 +1,6 @@
 using StandIn;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using Xunit;
 
 namespace DvergrSkyTram.Tests
@@ -95,6 +96,43 @@ namespace DvergrSkyTram.Tests
                 Frames.Step(40);
                 Assert.Equal(6, from.CountItems("$item_iron"));
                 Assert.Null(GUI.FindText("ETA"));
+            }
+            finally
+            {
+                Frames.FrameSeconds = frame;
+                TramNodePanel.Close();
+            }
+        }
+
+        [Fact]
+        public void ARouteIntoAnUnloadedStoreFillsItsOwnSlotsAndQueuesTheRest()
+        {
+            Vector3 spot = Game.Spot();
+            float frame = Frames.FrameSeconds;
+            try
+            {
+                TramNode origin = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(0f, 0f, 5f));
+                TramNode dest = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(60f, 0f, 5f));
+                Hands.Link(origin, dest);
+                // Six stacks put in by hand, then the destination unloads: its 4 by 2 store has two
+                // slots left for the seven stacks on their way.
+                dest.GetComponent<Container>().GetInventory().AddItem("Stone", 300);
+                ZDO destZdo = dest.Zdo;
+                Object.Destroy(dest.gameObject);
+                origin.GetComponent<Container>().GetInventory().AddItem("Wood", 350);
+                Hands.Open(origin, "Routes");
+                Choose("Mode: Manual", "Mode: Auto (30s)", "Mode: Manual");
+                Choose("All Cargo", s_filters);
+                Hands.Click("+ Establish Route");
+                Hands.Click("Send Now");
+                Frames.FrameSeconds = 0.25f;
+                Frames.Step(40);
+                Assert.NotNull(GUI.FindText("ETA"));
+
+                Inventory to = ZNetScene.instance.CreateObject(destZdo).GetComponent<Container>().GetInventory();
+                Assert.Equal(300, to.CountItems("$item_stone"));
+                Assert.Equal(100, to.CountItems("$item_wood"));
+                Assert.Equal(8, to.GetAllItems().Count);
             }
             finally
             {
