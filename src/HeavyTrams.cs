@@ -306,6 +306,16 @@ namespace DvergrSkyTram
             TramShip body = TramShip.Find(ship.m_uid);
             if (body == null) return;
             float radius = ship.GetPrefab() == "ELVOTIA_SkyTramBase".GetStableHashCode() ? ScarSeconds : DeckRadius;
+            // The pieces this rig carried last time are its own to claim again; those of another
+            // rig stay marked.
+            string[] last = ship.GetString(KeyFollow, string.Empty).Split(';');
+            for (int i = 0; i < last.Length; i++)
+            {
+                long user; long id; float lx; float ly; float lz; float qx; float qy; float qz; float qw;
+                if (!ParseFollow(last[i], out user, out id, out lx, out ly, out lz, out qx, out qy, out qz, out qw)) continue;
+                ZDO piece = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(new ZDOID(user, (uint)id)) : null;
+                if (piece != null) piece.Set(KeyDeck, 0);
+            }
             // Gather by collider around the live body.
             Collider[] hits = Physics.OverlapSphere(body.transform.position, radius, ~0, QueryTriggerInteraction.Ignore);
             System.Collections.Generic.List<ZNetView> found = new System.Collections.Generic.List<ZNetView>(hits != null ? hits.Length : 0);
@@ -403,9 +413,9 @@ namespace DvergrSkyTram
         internal static void Release(ZDO ship)
         {
             if (ship == null) return;
-            // Clearing the roster stops Carry at once, and the retreat flag is reset together with
-            // it.
-            ship.Set(KeyFollow, string.Empty);
+            // The roster and its marks stay: Carry runs only in flight, a docked rig's deck stays
+            // out of the support update and out of another rig's reach, and the next ClaimDeck
+            // takes the same pieces again.
             ship.Set(KeyRetreat, 0);
         }
 

@@ -15,23 +15,26 @@ namespace DvergrSkyTram.Tests
         // ---- heavy rigs ---------------------------------------------------------------
 
         [Fact]
-        public void AHeavyRigFromTheDepotFliesItsDeckPiecesToTheNextDepotForAWoodFare()
+        public void AHeavyRigFliesItsDeckPiecesToTheNextQuayAndBackForAWoodFare()
         {
             Vector3 spot = Game.Spot();
-            TramNode home = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(0f, 0f, 5f));
-            TramNode next = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(60f, 0f, 5f));
+            TramNode home = Hands.BuildNode(TramPiece.Dock4Prefab, spot + new Vector3(0f, 0f, 5f));
+            TramNode next = Hands.BuildNode(TramPiece.Dock4Prefab, spot + new Vector3(60f, 0f, 5f));
             Hands.Link(home, next);
             float frame = Frames.FrameSeconds;
             try
             {
                 TramShip rig = BuildRig(home, "Sylvan Skiff");
+                // A second rig waits in the next quay's first berth, where the first rig docks beside it.
+                World.LocalPlayer.transform.position = next.transform.position;
+                TramShip other = BuildRig(next, "Sylvan Skiff");
+                World.LocalPlayer.transform.position = spot;
                 Assert.Equal("Sylvan Skiff", rig.DisplayName);
                 Assert.Equal(0, Terminal.Pockets("Wood"));
 
                 // A chest built beside the rig rides with it.
                 World.Give("Wood", 10);
                 Vector3 beside = rig.transform.position + new Vector3(3f, 0f, 0f);
-                beside.y = 0f;
                 GameObject chest = World.Place("piece_chest_wood", beside, Quaternion.identity);
                 Assert.True(chest != null, World.LastPlaceProblem);
                 World.LocalPlayer.ExitPlaceMode();
@@ -40,7 +43,7 @@ namespace DvergrSkyTram.Tests
                 World.Give("Wood", 1);
                 Hands.Open(home, "Ship");
                 Hands.Click("Send");
-                Assert.NotNull(GUI.FindText("away to Tram Depot"));
+                Assert.True(GUI.FindText("away to Sky-Tram Quay") != null, GUI.Dump());
                 Assert.Equal(0, Terminal.Pockets("Wood"));
                 Hands.Click("Close");
                 Assert.Equal(1, chest.GetComponent<ZNetView>().GetZDO().GetInt(TramHeavy.KeyDeck));
@@ -65,6 +68,14 @@ namespace DvergrSkyTram.Tests
                 Assert.True(highest > 2f, "the chest never left the ground: " + highest);
                 Assert.Equal(next.Id, rig.Zdo.GetZDOID(TramShip.KeyHome));
                 Assert.True(chest.transform.position.x > spot.x + 50f, "the chest stayed behind at " + chest.transform.position);
+
+                // The rig beside it leaves without the chest; the chest's own rig takes it home.
+                Vector3 kept = chest.transform.position;
+                SendFrom(next, other);
+                Assert.True(Vector3.Distance(kept, chest.transform.position) < 0.01f, "the other rig took the chest");
+                SendFrom(next, rig);
+                Assert.Equal(home.Id, rig.Zdo.GetZDOID(TramShip.KeyHome));
+                Assert.True(chest.transform.position.x < spot.x + 10f, "the chest stayed behind at " + chest.transform.position);
             }
             finally
             {
@@ -358,6 +369,18 @@ namespace DvergrSkyTram.Tests
         }
 
         // Pays for the hull at the depot's terminal and builds it there, as the player does.
+        // Sends the first docked ship from the quay for its wood fare and runs until it docks.
+        private static void SendFrom(TramNode quay, TramShip ship)
+        {
+            World.Give("Wood", 1);
+            Terminal.Use(quay);
+            Terminal.Pick("Ship");
+            Terminal.Click("Send");
+            Assert.Equal(TramShip.EnRoute, ship.Zdo.GetInt("tram_state"));
+            Terminal.Leave();
+            Terminal.RunUntil(() => ship.Zdo.GetInt("tram_state") == TramShip.Docked);
+        }
+
         private static TramShip BuildRig(TramNode depot, string hull)
         {
             Terminal.GiveAll(Terminal.ShipCost);
