@@ -70,6 +70,16 @@ namespace DvergrSkyTram
             s_foreign.Add(entry);
         }
 
+        // The registration of another plug-in's prefab, read by a loaded node of it so that it
+        // has the depot flag and label the ZDO scan gives it unloaded.
+        internal static bool TryForeign(string prefab, out bool depot, out string label)
+        {
+            int i = s_foreign.FindIndex(f => f.Prefab == prefab);
+            depot = i >= 0 && s_foreign[i].Depot;
+            label = i >= 0 ? s_foreign[i].Label : null;
+            return i >= 0;
+        }
+
         internal struct Trip
         {
             public ZDOID Dest;

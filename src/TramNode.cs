@@ -168,6 +168,13 @@ namespace DvergrSkyTram
                 {
                     return Kind.Depot;
                 }
+                // Another plug-in's prefab is what it was registered as.
+                bool depot;
+                string label;
+                if (TramGraph.TryForeign(m_prefabName, out depot, out label))
+                {
+                    return depot ? Kind.Depot : Kind.Pylon;
+                }
                 // Every other prefab name, the relay included, is a pylon.
                 return Kind.Pylon;
             }
@@ -436,6 +443,12 @@ namespace DvergrSkyTram
                 if (m_prefabName == "DFG_SkyTramRelay")
                 {
                     return "Relay";
+                }
+                bool depot;
+                string label;
+                if (TramGraph.TryForeign(m_prefabName, out depot, out label))
+                {
+                    return label;
                 }
                 return IsDepot ? "Tram Depot" : "Tram Pylon";
             }

@@ -181,10 +181,14 @@ namespace DvergrSkyTram.Tests
             mastPrefab.AddComponent<TramNode>();
             PrefabManager.Instance.RegisterToZNetScene(mastPrefab);
             PrefabManager.Instance.RegisterToZNetScene(PrefabManager.Instance.CreateEmptyPrefab("OtherMod_Pump"));
+            TramPower.RegisterNode("OtherMod_Port", true, "Other Port", 0f, 2.5f);
+            GameObject portPrefab = PrefabManager.Instance.CreateEmptyPrefab("OtherMod_Port");
+            portPrefab.AddComponent<TramNode>();
+            PrefabManager.Instance.RegisterToZNetScene(portPrefab);
 
             TramNode depot = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(3f, 0f, 0f));
-            // A second depot beyond the mast, out of the first one's reach.
-            TramNode beyond = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(197f, 0f, 0f));
+            // The other plug-in's port beyond the mast, out of the depot's reach.
+            TramNode beyond = World.Spawn("OtherMod_Port", spot + new Vector3(197f, 0f, 0f), Quaternion.identity).GetComponent<TramNode>();
             GameObject mast = World.Spawn("OtherMod_Mast", spot + new Vector3(100f, 0f, 0f), Quaternion.identity);
             ZDO pump = Zdo(World.Spawn("OtherMod_Pump", spot + new Vector3(6f, 0f, 4f), Quaternion.identity));
             ZDO node = depot.Zdo;
@@ -193,7 +197,7 @@ namespace DvergrSkyTram.Tests
 
             depot.Interact(player, false, false);
             Frames.Step(1);
-            Hands.ClickRow("Tram Pylon", "Link");
+            Hands.ClickRow("Other Mast", "Link");
             Frames.Step(2);
             GUI.ClickText("Machines");
             Frames.Step(1);
@@ -212,20 +216,22 @@ namespace DvergrSkyTram.Tests
             Assert.Contains("Other Mast|+30.0/min", mastZdo.GetString(TramPower.KeyFlow));
             Assert.Contains("Other Lamp|-0.6/min", mastZdo.GetString(TramPower.KeyFlow));
 
-            // Routes: the depot beyond the mast, cabled to it, is a trip away through the mast even
-            // while the mast is unloaded.
+            // Routes: the port beyond the mast, cabled to it, is a trip away through the mast even
+            // while the mast is unloaded, and an airship sent there arrives.
             TramRpc.RequestLink(beyond.Id, mast.GetComponent<TramNode>().Id);
             Object.Destroy(mast);
             Frames.Step(1);
             Assert.NotNull(ZDOMan.instance.GetZDO(mastZdo.m_uid));
-            depot.Interact(player, false, false);
+            ZDO ship = Terminal.BuildShip(depot).Zdo;
+            Terminal.GiveAll("SurtlingCore:1");
+            Terminal.Use(depot);
+            Terminal.Pick("Ship");
+            Hands.ClickRow("Other Port   ", "Send");
             Frames.Step(1);
-            GUI.ClickText("Ship");
-            Frames.Step(1);
-            Assert.True(GUI.FindText("No other depot on this cable network.") == null, GUI.Dump());
-            Assert.NotNull(GUI.FindText("Send"));
-            GUI.ClickText("Close");
-            Frames.Step(1);
+            Assert.Equal(TramShip.EnRoute, ship.GetInt(TramShip.KeyState, 0));
+            Terminal.Leave();
+            Terminal.RunUntil(() => ship.GetInt(TramShip.KeyState, 0) == TramShip.Docked);
+            Assert.Equal(beyond.Id, ship.GetZDOID(TramShip.KeyHome));
         }
 
         private static ZDO Zdo(GameObject go)
