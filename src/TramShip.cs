@@ -241,6 +241,7 @@ namespace DvergrSkyTram
                 player.Message(MessageHud.MessageType.Center, "This airship is not at a depot.");
                 return;
             }
+            RememberHome(depot);
             // The 12 metre reach is measured from the player to the home depot, not to the hull,
             // so a hull away from home cannot be used to open its depot's panel.
             if (Vector3.Distance(player.transform.position, depot.transform.position) > 12f)

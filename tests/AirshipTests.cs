@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using BepInEx.Logging;
 using MyMods;
 using StandIn;
 using UnityEngine;
@@ -189,6 +190,38 @@ namespace DvergrSkyTram.Tests
                 Frames.Step(2);
                 Assert.Equal(0, zdo.GetInt(TramShip.KeyBerth, -1));
                 Assert.True(Vector3.Distance(TramShip.Find(zdo.m_uid).transform.position, beside.transform.position) > 3f);
+            }
+            finally
+            {
+                Terminal.Leave();
+            }
+        }
+
+        [Fact]
+        public void AnAirshipWhoseDepotIsTakenDownIsBoundToTheDepotBuiltInItsPlace()
+        {
+            Vector3 spot = Game.Spot();
+            try
+            {
+                TramNode pylon;
+                TramNode far;
+                TramNode depot = Terminal.Line(spot, out pylon, out far);
+                TramShip ship = Terminal.BuildShip(depot);
+                depot.GetComponent<WearNTear>().Remove();
+                Frames.Step(1);
+                TramNode rebuilt = Terminal.Node(TramPiece.DepotPrefab, spot);
+                Hands.Link(rebuilt, pylon);
+                int lines = ManualLogSource.Lines.Count;
+                Assert.True(ship.Interact(World.LocalPlayer, false, false));
+                Frames.Step(1);
+                Assert.Contains(ManualLogSource.Lines.Skip(lines), l => l.Contains("airship home was missing, bound it to Tram Depot."));
+                Terminal.Pick("Ship");
+                Assert.True(Terminal.Shows(ship.DisplayName + " is docked."), GUI.Dump());
+
+                Terminal.GiveAll("SurtlingCore:1");
+                Terminal.Click("Send");
+                Terminal.RunUntil(() => ship.Zdo.GetInt(TramShip.KeyState, 0) == TramShip.Docked);
+                Assert.Equal(far.Id, ship.Zdo.GetZDOID(TramShip.KeyHome));
             }
             finally
             {
