@@ -95,11 +95,11 @@ namespace DvergrSkyTram.Tests
                 // One cable per node: the first pylon is full, and a new pylon placed beside it asks
                 // for a cable to it.
                 DvergrSkyTramPlugin.MaxLinksPerNode.Value = 1;
-                int said = player.m_messages.Count;
                 TramNode late = Hands.BuildNode(TramPiece.PylonPrefab, spot + new Vector3(-40f, 0f, 0f));
-                Assert.False(late.HasEdgeTo(first.Id), "a half cable was kept to the full pylon");
-                Assert.False(first.HasEdgeTo(late.Id));
-                Assert.True(player.m_messages.Count > said, "the player was not told the pylon is full");
+                Assert.Equal("That pole already holds all the cables it can take.", player.LastMessage());
+                // No half cable on either pole, counted past the cap.
+                Assert.Equal(0, late.Zdo.GetInt(TramNode.KeyEdges));
+                Assert.Equal(1, first.Zdo.GetInt(TramNode.KeyEdges));
             }
             finally
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -77,11 +78,14 @@ namespace DvergrSkyTram.Tests
     }
 
     /// <summary>
-    /// The player's hands, shared by the test classes: building a piece from the pockets, using
-    /// a node's panel and clicking its buttons by their text.
+    /// The player's hands, shared by the test classes: building pieces from the pockets, using a
+    /// node's panel and clicking its buttons by their text, and the items they carry.
     /// </summary>
     public static class Hands
     {
+        /// <summary>What the depot charges for an airship, by default.</summary>
+        public const string ShipCost = "FineWood:30,Iron:20,TrollHide:10,SurtlingCore:5";
+
         /// <summary>
         /// Places a piece as the player does, paying what the Hammer asks for it, then puts the
         /// Hammer away, so its placement ghost does not stand in a cable's way.
@@ -106,11 +110,19 @@ namespace DvergrSkyTram.Tests
             return Build(prefab, at).GetComponent<TramNode>();
         }
 
+        /// <summary>Walks up to a node and uses it, which opens its panel.</summary>
+        public static void Use(TramNode node)
+        {
+            World.LocalPlayer.transform.position = node.transform.position + new Vector3(0f, 0f, -3f);
+            Assert.True(node.Interact(World.LocalPlayer, false, false));
+            Frames.Step(1);
+            Assert.True(TramNodePanel.IsOpen);
+        }
+
         /// <summary>Uses the node, which opens its panel, and clicks a tab or button on it.</summary>
         public static void Open(TramNode node, string click)
         {
-            node.Interact(World.LocalPlayer, false, false);
-            Frames.Step(1);
+            Use(node);
             Click(click);
         }
 
@@ -131,6 +143,109 @@ namespace DvergrSkyTram.Tests
             GUI.QueueClick(hit.Visible.center);
         }
 
+        /// <summary>
+        /// A tab, or with `onPage` a choice on the page below the tabs (a hull), by its exact
+        /// label; the chosen one is drawn in brackets.
+        /// </summary>
+        public static void Pick(string label, bool onPage = false)
+        {
+            if (Button("[" + label + "]", onPage) != null)
+            {
+                return;
+            }
+            GUI.Entry button = Button(label, onPage);
+            Assert.True(button != null, "no '" + label + "' on the panel:\n" + GUI.Dump());
+            GUI.QueueClick(button.Visible.center);
+            Frames.Step(1);
+        }
+
+        /// <summary>The first (or last) button drawn with exactly this text: the tabs come before the page.</summary>
+        private static GUI.Entry Button(string text, bool last = false)
+        {
+            Func<GUI.Entry, bool> match = e => e.Kind == "Button" && e.Text == text;
+            return last ? GUI.Drawn.LastOrDefault(match) : GUI.Drawn.FirstOrDefault(match);
+        }
+
+        /// <summary>Types into the panel's name field.</summary>
+        public static void Type(string text)
+        {
+            GUI.Entry field = GUI.Drawn.First(e => e.Kind == "TextField");
+            GUI.QueueClick(field.Visible.center);
+            GUI.QueueText(text);
+            Frames.Step(1);
+        }
+
+        /// <summary>The "Place here" button on the storage row of this ship.</summary>
+        public static void ClickPlace(ZDOID ship)
+        {
+            List<TramYard.KeptShip> stored = new List<TramYard.KeptShip>();
+            TramYard.FillStored(stored);
+            int row = stored.FindIndex(k => k.Id == ship);
+            GUI.Entry[] buttons = GUI.Drawn.Where(e => e.Kind == "Button" && e.Text == "Place here").ToArray();
+            Assert.True(row >= 0 && row < buttons.Length, "the ship is not on the storage list:\n" + GUI.Dump());
+            GUI.QueueClick(buttons[row].Visible.center);
+            Frames.Step(1);
+        }
+
+        public static bool Shows(string text)
+        {
+            return GUI.FindText(text) != null;
+        }
+
+        /// <summary>Puts "Prefab:amount,..." in the pockets.</summary>
+        public static void GiveAll(string cost)
+        {
+            foreach (string pair in cost.Split(','))
+            {
+                string[] kv = pair.Split(':');
+                Assert.True(World.Give(kv[0], int.Parse(kv[1])), "the pockets are full");
+            }
+        }
+
+        public static int Pockets(string prefab)
+        {
+            return World.LocalPlayer.GetInventory().CountItems(NameOf(prefab));
+        }
+
+        /// <summary>Drops every one of these the player carries.</summary>
+        public static void Empty(string prefab)
+        {
+            Inventory pockets = World.LocalPlayer.GetInventory();
+            pockets.RemoveItem(NameOf(prefab), pockets.CountItems(NameOf(prefab)));
+        }
+
+        /// <summary>Moves items from the pockets into an opened chest or hold.</summary>
+        public static void Stow(Container box, string prefab, int amount)
+        {
+            Assert.True(Pockets(prefab) >= amount);
+            World.LocalPlayer.GetInventory().RemoveItem(NameOf(prefab), amount);
+            Assert.True(box.GetInventory().AddItem(prefab, amount));
+        }
+
+        public static int Count(Container box, string prefab)
+        {
+            return box.GetInventory().CountItems(NameOf(prefab));
+        }
+
+        public static string NameOf(string prefab)
+        {
+            return ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+        }
+
+        /// <summary>Builds a small airship from the depot's panel and closes the panel.</summary>
+        public static TramShip BuildShip(TramNode depot)
+        {
+            GiveAll(ShipCost);
+            Use(depot);
+            Pick("Ship");
+            Pick("Small airship", true);
+            Click("Build");
+            TramShip ship = TramShip.Find(depot.ParkedId());
+            Assert.True(ship != null, "no airship was built:\n" + GUI.Dump());
+            Click("Close");
+            return ship;
+        }
+
         // Strings the cable from the first depot's panel when the placement did not already.
         public static void Link(TramNode from, TramNode to)
         {
@@ -146,6 +261,59 @@ namespace DvergrSkyTram.Tests
                 }
             }
             Assert.True(from.HasEdgeTo(to.Id) && to.HasEdgeTo(from.Id), "no cable between the depots");
+        }
+
+        /// <summary>
+        /// Two depots 200 m apart with a pylon halfway, cabled as the panels' Link buttons ask
+        /// (whatever the Hammer strung as they went up).
+        /// </summary>
+        public static TramNode Line(Vector3 spot, out TramNode pylon, out TramNode far)
+        {
+            TramNode depot = BuildNode(TramPiece.DepotPrefab, spot);
+            pylon = BuildNode(TramPiece.PylonPrefab, spot + new Vector3(100f, 0f, 0f));
+            far = BuildNode(TramPiece.DepotPrefab, spot + new Vector3(200f, 0f, 0f));
+            TramRpc.RequestLink(depot.Id, pylon.Id);
+            TramRpc.RequestLink(pylon.Id, far.Id);
+            Assert.True(pylon.HasEdgeTo(depot.Id) && pylon.HasEdgeTo(far.Id), World.LocalPlayer.m_messages.LastOrDefault());
+            return depot;
+        }
+
+        /// <summary>
+        /// Runs half-second frames until `done` holds, so a flight of a few hundred metres takes
+        /// a few dozen frames; the frame length is put back afterwards.
+        /// </summary>
+        public static void RunUntil(Func<bool> done, Action each = null)
+        {
+            float was = Frames.FrameSeconds;
+            Frames.FrameSeconds = 0.5f;
+            try
+            {
+                for (int i = 0; i < 200 && !done(); i++)
+                {
+                    Frames.Step(1);
+                    if (each != null)
+                    {
+                        each();
+                    }
+                }
+            }
+            finally
+            {
+                Frames.FrameSeconds = was;
+            }
+            Assert.True(done(), "still waiting after 100 s of game time");
+        }
+
+        /// <summary>Puts the player back on their feet with no screen open, for the next test.</summary>
+        public static void Leave()
+        {
+            TramNodePanel.Close();
+            if (InventoryGui.instance != null)
+            {
+                InventoryGui.instance.Hide();
+            }
+            World.LocalPlayer.AttachStop();
+            Frames.Step(1);
         }
     }
 

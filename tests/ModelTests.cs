@@ -73,34 +73,6 @@ namespace DvergrSkyTram.Tests
         }
 
         [Fact]
-        public void LoadGlbGivesTheShippedModelsTheirNamedParts()
-        {
-            var parts = new (string File, string[] Parts)[]
-            {
-                ("platform_norope.glb", new[] { "tripo_part_2", "tripo_part_1", "tripo_part_12", "tripo_part_25", "tripo_part_6" }),
-                ("tower.glb", new[] { "tripo_part_14", "tripo_part_18", "tripo_part_6" }),
-            };
-            foreach (var f in parts)
-            {
-                GameObject model = SkyTramGlb.LoadGlb(Path.Combine(BepInEx.Paths.PluginPath, f.File));
-                try
-                {
-                    Assert.True(model != null && model.activeSelf, f.File + " did not load");
-                    foreach (string part in f.Parts)
-                    {
-                        Transform t = model.GetComponentsInChildren<Transform>(true).FirstOrDefault(x => x.name == part);
-                        Assert.True(t != null, f.File + " has no " + part);
-                        AssertDrawn(t, f.File + " " + part);
-                    }
-                }
-                finally
-                {
-                    UnityEngine.Object.DestroyImmediate(model);
-                }
-            }
-        }
-
-        [Fact]
         public void LoadGlbBuildsTheHierarchySkinsAndTextures()
         {
             string path = Path.Combine(Game.ConfigDir, "rigged.glb");

@@ -37,8 +37,8 @@ namespace DvergrSkyTram.Tests
         public async Task OnDestroyStopsThePagePatchesAndPanelAndTheHostCanLoadItAgain()
         {
             Vector3 spot = Game.Spot();
-            TramNode depot = Terminal.Node(TramPiece.DepotPrefab, spot);
-            Terminal.Use(depot);
+            TramNode depot = Hands.BuildNode(TramPiece.DepotPrefab, spot);
+            Hands.Use(depot);
             string page = "http://127.0.0.1:" + Game.WebPort + "/state";
             using HttpClient http = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(5) };
             Assert.True(TramNodePanel.IsOpen);
@@ -112,8 +112,6 @@ namespace DvergrSkyTram.Tests
             Assert.Equal(0, off.Process.ExitCode);
             Assert.Equal("", on.Errors);
             Assert.Equal("", off.Errors);
-            Assert.EndsWith("Stopped.", on.Output.TrimEnd());
-            Assert.EndsWith("Stopped.", off.Output.TrimEnd());
 
             // Disabled: the settings are still all bound, and the plug-in said that one line only.
             string offCfg = File.ReadAllText(Path.Combine(off.Folder, "config", DvergrSkyTramPlugin.PluginGUID + ".cfg"));

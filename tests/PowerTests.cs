@@ -147,7 +147,7 @@ namespace DvergrSkyTram.Tests
             Frames.Step(61);
             ZDO vent = Zdo(Hands.Build(TramPlant.GeothermalPrefab, spot + new Vector3(64f, 0f, 0f)));
             TramRpc.RequestWire(pylon.Id, vent.m_uid);
-            Terminal.GiveAll(Terminal.ShipCost);
+            Hands.GiveAll(Hands.ShipCost);
             depot.Interact(player, false, false);
             Frames.Step(1);
             GUI.ClickText("Ship");
@@ -222,15 +222,15 @@ namespace DvergrSkyTram.Tests
             Object.Destroy(mast);
             Frames.Step(1);
             Assert.NotNull(ZDOMan.instance.GetZDO(mastZdo.m_uid));
-            ZDO ship = Terminal.BuildShip(depot).Zdo;
-            Terminal.GiveAll("SurtlingCore:1");
-            Terminal.Use(depot);
-            Terminal.Pick("Ship");
+            ZDO ship = Hands.BuildShip(depot).Zdo;
+            Hands.GiveAll("SurtlingCore:1");
+            Hands.Use(depot);
+            Hands.Pick("Ship");
             Hands.ClickRow("Other Port   ", "Send");
             Frames.Step(1);
             Assert.Equal(TramShip.EnRoute, ship.GetInt(TramShip.KeyState, 0));
-            Terminal.Leave();
-            Terminal.RunUntil(() => ship.GetInt(TramShip.KeyState, 0) == TramShip.Docked);
+            Hands.Leave();
+            Hands.RunUntil(() => ship.GetInt(TramShip.KeyState, 0) == TramShip.Docked);
             Assert.Equal(beyond.Id, ship.GetZDOID(TramShip.KeyHome));
         }
 

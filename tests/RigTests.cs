@@ -26,11 +26,9 @@ namespace DvergrSkyTram.Tests
             {
                 TramShip rig = BuildRig(home, "Sylvan Skiff");
                 // A second rig waits in the next quay's first berth, where the first rig docks beside it.
-                World.LocalPlayer.transform.position = next.transform.position;
                 TramShip other = BuildRig(next, "Sylvan Skiff");
-                World.LocalPlayer.transform.position = spot;
                 Assert.Equal("Sylvan Skiff", rig.DisplayName);
-                Assert.Equal(0, Terminal.Pockets("Wood"));
+                Assert.Equal(0, Hands.Pockets("Wood"));
 
                 // A chest built beside the rig rides with it.
                 World.Give("Wood", 10);
@@ -44,7 +42,7 @@ namespace DvergrSkyTram.Tests
                 Hands.Open(home, "Ship");
                 Hands.Click("Send");
                 Assert.True(GUI.FindText("away to Sky-Tram Quay") != null, GUI.Dump());
-                Assert.Equal(0, Terminal.Pockets("Wood"));
+                Assert.Equal(0, Hands.Pockets("Wood"));
                 Hands.Click("Close");
                 Assert.Equal(1, chest.GetComponent<ZNetView>().GetZDO().GetInt(TramHeavy.KeyDeck));
 
@@ -117,7 +115,7 @@ namespace DvergrSkyTram.Tests
                 Hands.Click("Send");
                 Assert.NotNull(GUI.FindText("the line crosses the Black Forest. Defeat Eikthyr first."));
                 Assert.Equal(TramShip.Docked, rig.Zdo.GetInt("tram_state"));
-                Assert.Equal(1, Terminal.Pockets("Wood"));
+                Assert.Equal(1, Hands.Pockets("Wood"));
                 Assert.True(next.HasRoom);
 
                 zones.SetGlobalKey("defeated_eikthyr");
@@ -130,7 +128,7 @@ namespace DvergrSkyTram.Tests
                 Hands.Click("Send");
                 Assert.NotNull(GUI.FindText("away to Tram Depot"));
                 Assert.Equal(TramShip.EnRoute, rig.Zdo.GetInt("tram_state"));
-                Assert.Equal(0, Terminal.Pockets("Wood"));
+                Assert.Equal(0, Hands.Pockets("Wood"));
             }
             finally
             {
@@ -293,7 +291,7 @@ namespace DvergrSkyTram.Tests
             Vector3 spot = Game.Spot();
             Transform mast = PlaceCell(spot + new Vector3(0f, 0f, 3f));
             Vector3 before = mast.localPosition;
-            string saved = Mast();
+            string saved = WebTests.Ask("GET", "/mast").body;
             float frame = Frames.FrameSeconds;
             try
             {
@@ -322,38 +320,8 @@ namespace DvergrSkyTram.Tests
             {
                 Input.SetKey(KeyCode.LeftAlt, false);
                 Frames.FrameSeconds = frame;
-                Mast(saved);
-            }
-        }
-
-        [Fact]
-        public void TheMastPageSetsEveryAntennaWithinItsBounds()
-        {
-            Vector3 spot = Game.Spot();
-            Transform mast = PlaceCell(spot + new Vector3(0f, 0f, 3f));
-            string saved = Mast();
-            Vector3 was = MastOffset(saved, "Capacitor Bank");
-            Vector3 roof = mast.localPosition - was;
-            try
-            {
-                string rows = string.Join(",", Enumerable.Range(0, 9).Select(i => i == 5 ? "[20,-9,0.5,400]" : "[0,1,0,0]"));
-                Assert.Equal(400, Post("{\"scale\":2}"));
-                Assert.Equal(200, Post("{\"scale\":9,\"masts\":[" + rows + "]}"));
+                WebTests.Ask("POST", "/mast", WebTests.PlanOf(saved));
                 Frames.Step(2);
-
-                Assert.Equal(roof + new Vector3(8f, -4f, 0.5f), mast.localPosition);
-                Assert.Equal(180f, mast.localRotation.eulerAngles.y, 1);
-                Assert.Equal(Vector3.one * 4f, mast.localScale);
-                string json = Mast();
-                Assert.Contains("\"scale\":4.00", json);
-                Assert.Contains("{\"name\":\"Capacitor Bank\",\"v\":[8.00,-4.00,0.50,180]}", json);
-                Assert.Contains("{\"name\":\"Hearth Boiler\",\"v\":[0.00,1.00,0.00,0]}", json);
-                Assert.Contains("MastCellX = 8", Config());
-                Assert.Contains("MastHearthY = 1", Config());
-            }
-            finally
-            {
-                Mast(saved);
             }
         }
 
@@ -368,22 +336,22 @@ namespace DvergrSkyTram.Tests
             return mast;
         }
 
-        // Pays for the hull at the depot's terminal and builds it there, as the player does.
         // Sends the first docked ship from the quay for its wood fare and runs until it docks.
         private static void SendFrom(TramNode quay, TramShip ship)
         {
             World.Give("Wood", 1);
-            Terminal.Use(quay);
-            Terminal.Pick("Ship");
-            Terminal.Click("Send");
+            Hands.Use(quay);
+            Hands.Pick("Ship");
+            Hands.Click("Send");
             Assert.Equal(TramShip.EnRoute, ship.Zdo.GetInt("tram_state"));
-            Terminal.Leave();
-            Terminal.RunUntil(() => ship.Zdo.GetInt("tram_state") == TramShip.Docked);
+            Hands.Leave();
+            Hands.RunUntil(() => ship.Zdo.GetInt("tram_state") == TramShip.Docked);
         }
 
+        // Pays for the hull at the depot's terminal and builds it there, as the player does.
         private static TramShip BuildRig(TramNode depot, string hull)
         {
-            Terminal.GiveAll(Terminal.ShipCost);
+            Hands.GiveAll(Hands.ShipCost);
             if (hull == "Sylvan Skiff")
             {
                 World.Give("Wood", 40);
@@ -425,44 +393,6 @@ namespace DvergrSkyTram.Tests
         private static float CarTop(Transform car)
         {
             return car.position.y + car.lossyScale.y * 0.5f;
-        }
-
-        private static string MastUrl
-        {
-            get { return "http://127.0.0.1:" + Game.WebPort + "/mast"; }
-        }
-
-        // What the mast page reports.
-        private static string Mast()
-        {
-            using HttpClient http = new HttpClient(new HttpClientHandler { UseProxy = false });
-            return http.GetStringAsync(MastUrl).Result;
-        }
-
-        // Puts back what Mast() reported, through the page, as the page itself does.
-        private static void Mast(string reported)
-        {
-            string rows = string.Join(",", Regex.Matches(reported, "\"v\":(\\[[^\\]]*\\])").Select(m => m.Groups[1].Value));
-            string scale = Regex.Match(reported, "\"scale\":([0-9.]+)").Groups[1].Value;
-            Assert.Equal(200, Post("{\"scale\":" + scale + ",\"masts\":[" + rows + "]}"));
-            Frames.Step(2);
-        }
-
-        private static Vector3 MastOffset(string reported, string name)
-        {
-            Match m = Regex.Match(reported, "\"name\":\"" + name + "\",\"v\":\\[([^,]+),([^,]+),([^,]+),");
-            return new Vector3(Number(m.Groups[1].Value), Number(m.Groups[2].Value), Number(m.Groups[3].Value));
-        }
-
-        private static float Number(string text)
-        {
-            return float.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
-        }
-
-        private static int Post(string body)
-        {
-            using HttpClient http = new HttpClient(new HttpClientHandler { UseProxy = false });
-            return (int)http.PostAsync(MastUrl, new StringContent(body)).Result.StatusCode;
         }
 
         private static string Config()
