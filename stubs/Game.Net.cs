@@ -15,6 +15,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -386,27 +387,28 @@ public class ZDOMan
     }
 
     /// <summary>
-    /// Adds to `zdos` the next batch of ZDOs of `prefab`, from `index` on, and moves `index` past
-    /// them. Returns true on the call that finishes the scan (the batch that reached the end, or
-    /// at once when there is nothing left), so callers loop until it says true. A call made after
-    /// the scan was reported finished hands back nothing and returns false.
+    /// Adds to `zdos` the next batch of ZDOs of `prefab` in the order they were made, and moves
+    /// `index` past them: it holds the id to go on from, so a ZDO destroyed between two calls
+    /// shifts nothing that is still to come, as the game's walk over its world areas does.
+    /// Returns true on the call that finishes the scan (the batch that reached the end, or at once
+    /// when there is nothing left), and true again when asked after that.
     /// </summary>
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
     {
-        // True once the scan is finished, every time it is asked again from there too.
         List<ZDO> list;
         if (string.IsNullOrEmpty(prefab) || !m_objectsByPrefab.TryGetValue(prefab.GetStableHashCode(), out list))
         {
             return true;
         }
-        int start = Math.Max(0, index);
-        int end = Math.Min(list.Count, start + BatchSize);
-        for (int i = start; i < end; i++)
+        uint from = (uint)Math.Max(0, index);
+        List<ZDO> left = list.Where(z => z.m_uid.ID >= from).OrderBy(z => z.m_uid.ID).ToList();
+        int take = Math.Min(left.Count, BatchSize);
+        zdos.AddRange(left.Take(take));
+        if (take > 0)
         {
-            zdos.Add(list[i]);
+            index = (int)left[take - 1].m_uid.ID + 1;
         }
-        index = end;
-        return end >= list.Count;
+        return take == left.Count;
     }
 
     internal void MovePrefab(ZDO zdo, int oldPrefab)

@@ -218,8 +218,8 @@ namespace DvergrSkyTram.Tests
             Vector3 spot = Game.Spot();
             TramNode placed = PlaceFree(TramPiece.DepotPrefab, spot).GetComponent<TramNode>();
             int depotHash = TramPiece.DepotPrefab.GetStableHashCode();
-            // A depot ZDO nothing in the world stands for, and a loaded depot nobody built.
-            ZDO stray = ZDOMan.instance.CreateNewZDO(spot + new Vector3(10f, 0f, 0f), depotHash);
+            // Forty depot ZDOs nothing in the world stands for, and a loaded depot nobody built.
+            ZDO[] strays = Enumerable.Range(0, 40).Select(i => ZDOMan.instance.CreateNewZDO(spot + new Vector3(10f, 0f, i), depotHash)).ToArray();
             GameObject preview = World.Spawn(TramPiece.DepotPrefab, spot + new Vector3(0f, 0f, 15f), Quaternion.identity);
             ZDOID previewId = preview.GetComponent<ZNetView>().GetZDO().m_uid;
             float range = DvergrSkyTramPlugin.OrphanCleanupRange.Value;
@@ -238,8 +238,8 @@ namespace DvergrSkyTram.Tests
             }
             Frames.Step(1);
 
-            Assert.Null(ZDOMan.instance.GetZDO(stray.m_uid));
-            Assert.Contains(ManualLogSource.Lines, l => l.Contains("removing orphaned " + TramPiece.DepotPrefab + " ZDO " + stray.m_uid));
+            Assert.All(strays, stray => Assert.Null(ZDOMan.instance.GetZDO(stray.m_uid)));
+            Assert.Contains(ManualLogSource.Lines, l => l.Contains("removing orphaned " + TramPiece.DepotPrefab + " ZDO " + strays[0].m_uid));
             Assert.True(preview == null);
             Assert.Null(ZDOMan.instance.GetZDO(previewId));
             Assert.True(placed != null && placed.IsLive);
