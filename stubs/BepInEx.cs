@@ -159,15 +159,6 @@ namespace BepInEx.Logging
             }
         }
 
-        /// <summary>Stand-in only: forgets the kept lines (tests call it between scenarios).</summary>
-        public static void ClearLines()
-        {
-            lock (s_lock)
-            {
-                s_lines.Clear();
-            }
-        }
-
         public void Log(LogLevel level, object data)
         {
             string line = "[" + level.ToString().PadRight(7) + ":" + SourceName.PadLeft(10) + "] " + (data ?? "null");
@@ -182,11 +173,6 @@ namespace BepInEx.Logging
             }
         }
 
-        public void LogFatal(object data)
-        {
-            Log(LogLevel.Fatal, data);
-        }
-
         public void LogError(object data)
         {
             Log(LogLevel.Error, data);
@@ -197,19 +183,9 @@ namespace BepInEx.Logging
             Log(LogLevel.Warning, data);
         }
 
-        public void LogMessage(object data)
-        {
-            Log(LogLevel.Message, data);
-        }
-
         public void LogInfo(object data)
         {
             Log(LogLevel.Info, data);
-        }
-
-        public void LogDebug(object data)
-        {
-            Log(LogLevel.Debug, data);
         }
     }
 }
@@ -390,10 +366,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, string> m_orphans = new Dictionary<ConfigDefinition, string>();
         // The web page thread may set values while the main thread binds, so the file is locked.
         private readonly object m_lock = new object();
-
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {

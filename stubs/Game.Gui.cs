@@ -74,19 +74,6 @@ public class MessageHud : MonoBehaviour
         m_shown.Add(new Shown { Type = type, Text = shown, Amount = amount, Icon = icon, Time = UnityEngine.Time.time });
     }
 
-    /// <summary>Stand-in only: the last message shown in a place, or null when there was none.</summary>
-    public string LastMessage(MessageType type)
-    {
-        for (int i = m_shown.Count - 1; i >= 0; i--)
-        {
-            if (m_shown[i].Type == type)
-            {
-                return m_shown[i].Text;
-            }
-        }
-        return null;
-    }
-
     // The centre line shows the newest recent message; the top-left column lists the recent ones.
     private void OnGUI()
     {
@@ -217,12 +204,6 @@ public class Chat : MonoBehaviour
         return m_focus;
     }
 
-    /// <summary>Stand-in only: gives the chat box the keyboard, or takes it away.</summary>
-    public void SetFocus(bool focus)
-    {
-        m_focus = focus;
-    }
-
     public void AddString(string text)
     {
         m_lines.Add(Localization.instance.Localize(text ?? string.Empty));
@@ -301,11 +282,6 @@ public static class ZCursor
     {
         get { return Cursor.lockState; }
         set { Cursor.lockState = value; }
-    }
-
-    public static bool Visible
-    {
-        get { return Cursor.visible; }
     }
 
     public static void Show()

@@ -55,14 +55,9 @@ public class ItemDrop : MonoBehaviour
         public class SharedData
         {
             public string m_name = string.Empty;
-            public string m_description = string.Empty;
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
             public float m_weight = 1f;
-            public int m_value;
-            public bool m_teleportable = true;
-            public Sprite[] m_icons = new Sprite[0];
             // The build tool's menu; null for everything but tools like the Hammer.
             public PieceTable m_buildPieces;
         }
@@ -84,12 +79,6 @@ public class ItemDrop : MonoBehaviour
         public bool CanRemoveFromStack()
         {
             return m_stack > 0 && !m_equipped;
-        }
-
-        public Sprite GetIcon()
-        {
-            Sprite[] icons = m_shared != null ? m_shared.m_icons : null;
-            return icons != null && icons.Length > 0 ? icons[0] : null;
         }
     }
 }
@@ -116,16 +105,6 @@ public class Inventory
         m_bkg = bkg;
         m_width = Math.Max(0, w);
         m_height = Math.Max(0, h);
-    }
-
-    public string GetName()
-    {
-        return m_name;
-    }
-
-    public Sprite GetBkg()
-    {
-        return m_bkg;
     }
 
     public int GetWidth()
@@ -167,18 +146,6 @@ public class Inventory
         return count;
     }
 
-    public ItemDrop.ItemData GetItem(string name, int quality = -1)
-    {
-        for (int i = 0; i < m_inventory.Count; i++)
-        {
-            if (Matches(m_inventory[i], name, quality))
-            {
-                return m_inventory[i];
-            }
-        }
-        return null;
-    }
-
     public ItemDrop.ItemData GetItemAt(int x, int y)
     {
         for (int i = 0; i < m_inventory.Count; i++)
@@ -204,11 +171,6 @@ public class Inventory
         return Math.Max(0, m_width * m_height - used);
     }
 
-    public bool HaveEmptySlot()
-    {
-        return GetEmptySlots() > 0;
-    }
-
     /// <summary>Whether the whole stack (or `stack` of it) fits, topping up stacks before new slots.</summary>
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
@@ -218,17 +180,6 @@ public class Inventory
         }
         int want = stack < 0 ? item.m_stack : stack;
         return want <= Room(item.m_shared, item.m_quality);
-    }
-
-    public bool CanAddItem(GameObject prefab, int stack = -1)
-    {
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null || drop.m_itemData == null)
-        {
-            return false;
-        }
-        int want = stack < 0 ? drop.m_itemData.m_stack : stack;
-        return want <= Room(drop.m_itemData.m_shared, drop.m_itemData.m_quality);
     }
 
     /// <summary>
@@ -348,22 +299,6 @@ public class Inventory
         if (item == null || !m_inventory.Remove(item))
         {
             return false;
-        }
-        Changed();
-        return true;
-    }
-
-    /// <summary>Takes `amount` from this very stack, removing the stack when it empties.</summary>
-    public bool RemoveItem(ItemDrop.ItemData item, int amount)
-    {
-        if (item == null || amount <= 0 || !m_inventory.Contains(item))
-        {
-            return false;
-        }
-        item.m_stack -= Math.Min(amount, item.m_stack);
-        if (item.m_stack <= 0)
-        {
-            m_inventory.Remove(item);
         }
         Changed();
         return true;

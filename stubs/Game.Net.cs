@@ -3,8 +3,8 @@
 // StringExtensionMethods) and the stand-in-only host start-up `StandIn.Net`.
 //
 // The process is always one listening host: every ZDO lives in this process, routed calls to the
-// host are delivered synchronously, and calls addressed to remote peers (added by a test with
-// StandIn.Net.AddPeer) are only recorded in StandIn.Net.Outbox.
+// host are delivered synchronously; there are no remote peers, so a call addressed to another
+// peer goes nowhere.
 //
 // Objects are NOT created automatically for ZDOs near the player. The plug-in handles ZDOs
 // without a live object itself (it moves unloaded ships by their ZDO, reads unloaded nodes from
@@ -123,7 +123,6 @@ public class ZDO
     private Dictionary<int, float> m_floats;
     private Dictionary<int, string> m_strings;
     private Dictionary<int, Vector3> m_vec3s;
-    private Dictionary<int, Quaternion> m_quats;
     private Dictionary<int, ZDOID> m_zdoids;
     private Dictionary<int, byte[]> m_bytes;
 
@@ -196,11 +195,6 @@ public class ZDO
         m_owner = uid;
     }
 
-    public bool HasOwner()
-    {
-        return m_owner != 0L;
-    }
-
     public bool IsOwner()
     {
         return m_owner != 0L && m_man != null && m_owner == m_man.GetMyID();
@@ -211,10 +205,8 @@ public class ZDO
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
 
@@ -222,12 +214,8 @@ public class ZDO
     public void Set(int hash, long value) => Put(ref m_longs, hash, value);
     public void Set(int hash, float value) => Put(ref m_floats, hash, value);
 
-    // A flag is kept as an int, 1 or 0.
-    public void Set(int hash, bool value) => Put(ref m_ints, hash, value ? 1 : 0);
-
     public void Set(int hash, string value) => Put(ref m_strings, hash, value ?? string.Empty);
     public void Set(int hash, Vector3 value) => Put(ref m_vec3s, hash, value);
-    public void Set(int hash, Quaternion value) => Put(ref m_quats, hash, value);
     public void Set(int hash, ZDOID value) => Put(ref m_zdoids, hash, value);
 
     public void Set(int hash, byte[] value)
@@ -243,22 +231,17 @@ public class ZDO
     }
 
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
     public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
 
     public int GetInt(int hash, int defaultValue = 0) => Read(m_ints, hash, defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Read(m_longs, hash, defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Read(m_floats, hash, defaultValue);
-    public bool GetBool(int hash, bool defaultValue = false) => Read(m_ints, hash, defaultValue ? 1 : 0) != 0;
     public string GetString(int hash, string defaultValue = "") => Read(m_strings, hash, defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Read(m_vec3s, hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Read(m_quats, hash, defaultValue);
     public ZDOID GetZDOID(int hash) => Read(m_zdoids, hash, ZDOID.None);
 
     public byte[] GetByteArray(int hash, byte[] defaultValue = null)
@@ -267,9 +250,6 @@ public class ZDO
         return data != null ? (byte[])data.Clone() : defaultValue;
     }
 
-    public void RemoveInt(string name) => Drop(m_ints, name.GetStableHashCode());
-    public void RemoveLong(string name) => Drop(m_longs, name.GetStableHashCode());
-    public void RemoveFloat(string name) => Drop(m_floats, name.GetStableHashCode());
     public void RemoveVec3(string name) => Drop(m_vec3s, name.GetStableHashCode());
     public void RemoveZDOID(string name) => Drop(m_zdoids, name.GetStableHashCode());
 
@@ -332,12 +312,6 @@ public class ZDOMan
     public long GetMyID()
     {
         return m_sessionID;
-    }
-
-    /// <summary>Stand-in only: how many ZDOs the world holds.</summary>
-    public int Count
-    {
-        get { return m_objectsByID.Count; }
     }
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
@@ -440,11 +414,6 @@ public class ZNetPeer
 
     // The player character's ID, which differs from the peer uid.
     public long m_playerID;
-
-    public string m_playerName = string.Empty;
-
-    // Where the peer's player is; the game loads the world around it.
-    public Vector3 m_refPos;
 }
 
 /// <summary>The session: whether this process is the server, its uid, peers and clock.</summary>
@@ -493,31 +462,11 @@ public class ZNet : MonoBehaviour
         return null;
     }
 
-    public List<ZNetPeer> GetPeers()
-    {
-        return m_peers;
-    }
-
-    public List<ZNetPeer> GetConnectedPeers()
-    {
-        return new List<ZNetPeer>(m_peers);
-    }
-
     internal void Begin(long uid)
     {
         instance = this;
         s_uid = uid;
         m_isServer = true;
-    }
-
-    internal void AddPeer(ZNetPeer peer)
-    {
-        m_peers.Add(peer);
-    }
-
-    internal bool RemovePeer(long uid)
-    {
-        return m_peers.RemoveAll(p => p.m_uid == uid) > 0;
     }
 
     private void OnDestroy()
@@ -804,8 +753,8 @@ public class ZSyncTransform : MonoBehaviour
 
 /// <summary>
 /// Calls by name between peers. On this host a call for the host or for everybody is delivered at
-/// once to the handler registered here, with the host's uid as the sender; a call for a remote
-/// peer is recorded in StandIn.Net.Outbox. Arguments travel through a ZPackage, as on the wire,
+/// once to the handler registered here, with the host's uid as the sender; a call for another
+/// peer goes nowhere. Arguments travel through a ZPackage, as on the wire,
 /// and must have exactly the types the handler was registered with.
 /// </summary>
 public class ZRoutedRpc
@@ -822,11 +771,6 @@ public class ZRoutedRpc
     }
 
     private readonly Dictionary<string, Handler> m_functions = new Dictionary<string, Handler>();
-
-    public void Register(string name, Action<long> f)
-    {
-        Add(name, new Type[0], (s, p) => f(s));
-    }
 
     public void Register<T>(string name, Action<long, T> f)
     {
@@ -851,18 +795,6 @@ public class ZRoutedRpc
             U u = ZPackage.Read<U>(p);
             V v = ZPackage.Read<V>(p);
             f(s, t, u, v);
-        });
-    }
-
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f)
-    {
-        Add(name, new[] { typeof(T), typeof(U), typeof(V), typeof(B) }, (s, p) =>
-        {
-            T t = ZPackage.Read<T>(p);
-            U u = ZPackage.Read<U>(p);
-            V v = ZPackage.Read<V>(p);
-            B b = ZPackage.Read<B>(p);
-            f(s, t, u, v, b);
         });
     }
 
@@ -892,12 +824,6 @@ public class ZRoutedRpc
             parameters = new object[0];
         }
         long self = ZNet.GetUID();
-        ZNet net = ZNet.instance;
-        bool remote = net != null && (target == Everybody ? net.GetPeers().Count > 0 : net.GetPeer(target) != null);
-        if (remote)
-        {
-            StandIn.Net.Outbox.Add(new StandIn.Net.RoutedCall(target, method, (object[])parameters.Clone()));
-        }
         // A call for a uid that is neither this process nor everybody never runs here.
         if (target != Everybody && target != self)
         {
@@ -1097,17 +1023,6 @@ public class ZPackage
         return m_stream.ToArray();
     }
 
-    public int Size()
-    {
-        m_writer.Flush();
-        return (int)m_stream.Length;
-    }
-
-    public int GetPos()
-    {
-        return (int)m_stream.Position;
-    }
-
     public void SetPos(int pos)
     {
         m_writer.Flush();
@@ -1177,38 +1092,14 @@ public class ZPackage
 namespace StandIn
 {
     /// <summary>
-    /// Stand-in only: starts and stops the game's network side as one listening host, and lets a
-    /// test add remote peers and see what was sent to them.
+    /// Stand-in only: starts and stops the game's network side as one listening host.
     /// </summary>
     public static class Net
     {
         /// <summary>The host's peer uid when StartHost is given none.</summary>
         public const long DefaultHostUid = 100000001L;
 
-        /// <summary>A routed call addressed to a remote peer (or to everybody while peers exist).</summary>
-        public sealed class RoutedCall
-        {
-            public readonly long Target;
-            public readonly string Method;
-            public readonly object[] Args;
-
-            public RoutedCall(long target, string method, object[] args)
-            {
-                Target = target;
-                Method = method;
-                Args = args;
-            }
-        }
-
-        /// <summary>Routed calls that left this process, oldest first.</summary>
-        public static readonly List<RoutedCall> Outbox = new List<RoutedCall>();
-
         private static GameObject s_root;
-
-        public static bool Running
-        {
-            get { return s_root != null && ZNet.instance != null; }
-        }
 
         /// <summary>
         /// Creates ZNet (server, with the given uid), ZDOMan, ZRoutedRpc, ZNetScene (no prefabs
@@ -1245,36 +1136,6 @@ namespace StandIn
             WorldGenerator.instance = null;
             ZNetView.m_useInitZDO = false;
             ZNetView.m_initZDO = null;
-            Outbox.Clear();
-        }
-
-        /// <summary>Adds a remote peer whose player has the given ID, standing at `refPos`.</summary>
-        public static ZNetPeer AddPeer(long uid, long playerID, Vector3 refPos, string playerName = "")
-        {
-            ZNet net = ZNet.instance;
-            if (net == null)
-            {
-                throw new InvalidOperationException("Start the host before adding peers.");
-            }
-            if (uid == 0L || uid == ZNet.GetUID() || net.GetPeer(uid) != null)
-            {
-                throw new ArgumentException("Peer uid " + uid + " is 0, the host's, or taken.", nameof(uid));
-            }
-            ZNetPeer peer = new ZNetPeer
-            {
-                m_uid = uid,
-                m_playerID = playerID,
-                m_refPos = refPos,
-                m_playerName = playerName ?? string.Empty,
-            };
-            net.AddPeer(peer);
-            return peer;
-        }
-
-        public static bool RemovePeer(long uid)
-        {
-            ZNet net = ZNet.instance;
-            return net != null && net.RemovePeer(uid);
         }
     }
 }

@@ -38,7 +38,6 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
         public bool m_recover = true;
     }
 
@@ -76,26 +75,6 @@ public class Piece : MonoBehaviour
         }
     }
 
-    public long GetCreator()
-    {
-        if (m_nview == null)
-        {
-            m_nview = GetComponent<ZNetView>();
-        }
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L) : 0L;
-    }
-
-    public bool IsPlacedByPlayer()
-    {
-        return GetCreator() != 0L;
-    }
-
-    public bool IsCreator()
-    {
-        Player local = Player.m_localPlayer;
-        return local != null && GetCreator() == local.GetPlayerID();
-    }
-
     /// <summary>
     /// Marks a placement ghost as standing where it may not go. It is only the warning look: the
     /// player refreshes it every frame, and placing is decided elsewhere.
@@ -116,7 +95,6 @@ public class Piece : MonoBehaviour
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_canRemovePieces = true;
 
     /// <summary>The table's entry made from this prefab name, or null.</summary>
     public Piece GetPiece(string prefabName)
@@ -135,8 +113,6 @@ public class PieceTable : MonoBehaviour
 /// <summary>A workbench or forge a piece may need nearby. The stand-in world has none built.</summary>
 public class CraftingStation : MonoBehaviour
 {
-    public string m_name = string.Empty;
-    public float m_rangeBuild = 20f;
 }
 
 /// <summary>One hit: how much of each damage type, where, and what dealt it.</summary>
@@ -250,9 +226,7 @@ public class HitData
 
     public DamageTypes m_damage;
     public Vector3 m_point;
-    public Vector3 m_dir;
     public HitType m_hitType = HitType.Undefined;
-    public ZDOID m_attacker = ZDOID.None;
 }
 
 /// <summary>
@@ -322,17 +296,6 @@ public class WearNTear : MonoBehaviour
     public float GetHealth()
     {
         return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : m_health;
-    }
-
-    public float GetHealthPercentage()
-    {
-        return m_health > 0f ? Mathf.Clamp01(GetHealth() / m_health) : 0f;
-    }
-
-    /// <summary>The support worked out last: the most this piece gets from the ground or a piece under it.</summary>
-    public float GetSupport()
-    {
-        return m_support;
     }
 
     /// <summary>Takes a hit through the damage modifiers; the piece breaks at zero health.</summary>
@@ -519,7 +482,6 @@ public class WearNTear : MonoBehaviour
 public class Chair : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Chair";
-    public float m_useDistance = 2f;
     public Transform m_attachPoint;
     public Vector3 m_detachOffset = new Vector3(0f, 0.5f, 0f);
     public string m_attachAnimation = "attach_chair";
@@ -559,18 +521,12 @@ public class Chair : MonoBehaviour, Hoverable, Interactable
 /// <summary>A bed: using it makes it the player's, kept in its ZDO.</summary>
 public class Bed : MonoBehaviour, Hoverable, Interactable
 {
-    public Transform m_spawnPoint;
 
     private ZNetView m_nview;
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-    }
-
-    public long GetOwner()
-    {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong("owner", 0L) : 0L;
     }
 
     public bool Interact(Humanoid human, bool hold, bool alt)

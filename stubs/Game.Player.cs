@@ -45,11 +45,6 @@ public class Character : MonoBehaviour
         s_characters.Remove(this);
     }
 
-    public static List<Character> GetAllCharacters()
-    {
-        return s_characters;
-    }
-
     // The owner moves the character; everyone else would follow its ZDO.
     private void FixedUpdate()
     {
@@ -96,21 +91,6 @@ public class Character : MonoBehaviour
         m_moveDir = dir;
     }
 
-    public Vector3 GetMoveDir()
-    {
-        return m_moveDir;
-    }
-
-    public void SetRun(bool run)
-    {
-        m_run = run;
-    }
-
-    public Vector3 GetVelocity()
-    {
-        return m_currentVel;
-    }
-
     /// <summary>Stops all motion now: no walking wish and no leftover velocity.</summary>
     public void StopMovement()
     {
@@ -118,34 +98,9 @@ public class Character : MonoBehaviour
         m_currentVel = Vector3.zero;
     }
 
-    public void AddVelocity(Vector3 v)
-    {
-        m_currentVel += v;
-    }
-
-    public float GetHealth()
-    {
-        return m_hp;
-    }
-
-    public float GetMaxHealth()
-    {
-        return m_health;
-    }
-
-    public void SetHealth(float health)
-    {
-        m_hp = Mathf.Min(health, m_health);
-    }
-
     public bool IsDead()
     {
         return m_hp <= 0f;
-    }
-
-    public Vector3 GetCenterPoint()
-    {
-        return transform.position + Vector3.up * 1f;
     }
 
     public Vector3 GetEyePoint()
@@ -256,19 +211,6 @@ public class Player : Humanoid
         return s_players;
     }
 
-    /// <summary>The player with this player ID (not a peer uid), or null.</summary>
-    public static Player GetPlayer(long playerID)
-    {
-        for (int i = 0; i < s_players.Count; i++)
-        {
-            if (s_players[i] != null && s_players[i].GetPlayerID() == playerID)
-            {
-                return s_players[i];
-            }
-        }
-        return null;
-    }
-
     /// <summary>The nearest player within maxRange of point, or null.</summary>
     public static Player GetClosestPlayer(Vector3 point, float maxRange)
     {
@@ -363,16 +305,6 @@ public class Player : Humanoid
     public Transform GetAttachPoint()
     {
         return m_attachPoint;
-    }
-
-    public string GetAttachAnimation()
-    {
-        return m_attachAnimation;
-    }
-
-    public bool IsAttachedToShip()
-    {
-        return m_attached && m_attachedToShip;
     }
 
     /// <summary>
@@ -487,11 +419,6 @@ public class Player : Humanoid
         m_hovering = go;
     }
 
-    public GameObject GetHoverObject()
-    {
-        return m_hovering;
-    }
-
     /// <summary>Uses the Interactable on go (or its parents) when it is within reach.</summary>
     public bool Interact(GameObject go, bool hold, bool alt)
     {
@@ -524,16 +451,6 @@ public class Player : Humanoid
     public Piece GetSelectedPiece()
     {
         return InPlaceMode() ? m_selectedPiece : null;
-    }
-
-    public List<Piece> GetBuildPieces()
-    {
-        return m_availablePieces;
-    }
-
-    public bool IsKnown(string pieceName)
-    {
-        return m_knownRecipes.Contains(pieceName);
     }
 
     /// <summary>Learns a piece (by its name), so it shows in the build menu after the next refresh.</summary>

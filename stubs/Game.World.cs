@@ -79,11 +79,6 @@ namespace StandIn
         private static GameObject s_player;
         private static Mesh s_cube;
 
-        public static bool Running
-        {
-            get { return s_game != null; }
-        }
-
         /// <summary>
         /// Starts the host (StandIn.Net.StartHost), then makes ObjectDB and ZNetScene's content, the
         /// HUD, the camera and the local player at the origin holding a Hammer. A world already

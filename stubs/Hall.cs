@@ -81,13 +81,6 @@ namespace MyMods
                 HallMonitor.Post(board.Tab, board.Title, text ?? string.Empty);
             }
         }
-
-        /// <summary>Stand-in only: unbinds every board and clears the monitor, for tests.</summary>
-        public static void Reset()
-        {
-            s_boards.Clear();
-            HallMonitor.Clear();
-        }
     }
 
     /// <summary>
@@ -108,18 +101,6 @@ namespace MyMods
         private static readonly List<string> s_order = new List<string>();
         private static readonly Dictionary<string, Shown> s_tabs = new Dictionary<string, Shown>();
 
-        /// <summary>The filed tabs, in filing order.</summary>
-        public static List<string> Tabs
-        {
-            get
-            {
-                lock (s_lock)
-                {
-                    return new List<string>(s_order);
-                }
-            }
-        }
-
         /// <summary>The latest board text of a tab; null when the tab is unknown or not drawn yet.</summary>
         public static string Board(string tab)
         {
@@ -137,16 +118,6 @@ namespace MyMods
             {
                 Shown shown;
                 return tab != null && s_tabs.TryGetValue(tab, out shown) ? shown.Title : null;
-            }
-        }
-
-        /// <summary>Game time the tab's board was last posted; NaN when never.</summary>
-        public static float PostedAt(string tab)
-        {
-            lock (s_lock)
-            {
-                Shown shown;
-                return tab != null && s_tabs.TryGetValue(tab, out shown) ? shown.PostedAt : float.NaN;
             }
         }
 
@@ -173,15 +144,6 @@ namespace MyMods
                 Shown shown = s_tabs[tab];
                 shown.Board = board;
                 shown.PostedAt = UnityEngine.Time.time;
-            }
-        }
-
-        internal static void Clear()
-        {
-            lock (s_lock)
-            {
-                s_order.Clear();
-                s_tabs.Clear();
             }
         }
     }

@@ -22,11 +22,6 @@ namespace Jotunn
     {
         private static readonly ManualLogSource s_source = new ManualLogSource("Jotunn");
 
-        public static void LogInfo(object data)
-        {
-            s_source.LogInfo(data);
-        }
-
         public static void LogWarning(object data)
         {
             s_source.LogWarning(data);
@@ -35,11 +30,6 @@ namespace Jotunn
         public static void LogError(object data)
         {
             s_source.LogError(data);
-        }
-
-        public static void LogDebug(object data)
-        {
-            s_source.LogDebug(data);
         }
     }
 }
@@ -193,20 +183,6 @@ namespace Jotunn.Managers
                 }
             }
             PieceManager.Instance.RegisterAllInPieceTables();
-        }
-
-        /// <summary>
-        /// Stand-in only: forgets made prefabs and listeners and destroys the holder, for tests
-        /// that start over.
-        /// </summary>
-        public static void Reset()
-        {
-            OnVanillaPrefabsAvailable = null;
-            if (s_instance != null && s_instance.m_holder != null)
-            {
-                UnityEngine.Object.DestroyImmediate(s_instance.m_holder);
-            }
-            s_instance = null;
         }
 
         /// <summary>A made prefab first, then a ZNetScene prefab, then an ObjectDB item; null when none.</summary>
@@ -381,12 +357,6 @@ namespace Jotunn.Managers
                 }
                 return s_instance;
             }
-        }
-
-        /// <summary>Stand-in only: forgets custom pieces and categories, for tests that start over.</summary>
-        public static void Reset()
-        {
-            s_instance = null;
         }
 
         /// <summary>

@@ -1,29 +1,28 @@
 // Stand-in for the Unity engine (UnityEngine): immediate-mode GUI (GUI, GUIStyle, GUISkin,
-// GUIContent, Event), Screen, Cursor and Input. Nothing is rasterised; every control drawn is
-// recorded instead, so a test can see what was on screen and press it.
+// Event), Screen, Cursor and Input. Nothing is rasterised; every control drawn is recorded
+// instead, so a test can see what was on screen and press it.
 //
 // Recording and input, in short:
 // - StandIn.Frames calls GUI.BeginFrame() before the OnGUI pass and GUI.EndFrame() after it.
-//   BeginFrame moves the previous pass's record to GUI.LastFrame, clears GUI.Drawn, and takes ONE
-//   queued input for this pass (a click first, else a key press, else a scroll).
-// - Each control appends a GUI.Entry to GUI.Drawn: Kind ("Label", "Box", "Button", "Toggle",
-//   "TextField", "TextArea", "Texture", "ScrollView", "Group"), Rect in screen pixels (y down
-//   from the top, group / scroll view / GUI.matrix offsets applied), Visible (Rect clipped by the
-//   enclosing groups and scroll views), Text, Color (GUI.color then) and Enabled.
+//   BeginFrame keeps the previous pass's record, clears GUI.Drawn, and takes ONE queued input
+//   for this pass (a click first, else a key press).
+// - Each control appends a GUI.Entry to GUI.Drawn: Kind ("Label", "Button", "TextField",
+//   "Texture", "ScrollView", "Group"), Rect in screen pixels (y down from the top, group /
+//   scroll view / GUI.matrix offsets applied), Visible (Rect clipped by the enclosing groups and
+//   scroll views), Text, Color (GUI.color then) and Enabled.
 // - GUI.QueueClick(point) / GUI.ClickText(text): on the next pass the FIRST enabled control
-//   (Button, Toggle, TextField, TextArea) whose visible rect holds the point takes the click:
-//   a button returns true once, a toggle flips, a text field takes the keyboard focus.
-//   ClickText looks in the last finished pass (GUI.Drawn between frames, else GUI.LastFrame) for the
-//   last-drawn visible clickable control whose text (with or without rich-text tags) contains the
-//   string, else any visible entry with it, and queues a click at the centre of its visible rect.
-// - GUI.QueueText(text): on the next pass the focused TextField/TextArea (the one last clicked,
-//   counted by draw order like IMGUI's control ids; else the first one drawn) returns text in
-//   place of its value.
-// - GUI.QueueScroll(point, delta): the innermost scroll view under the point scrolls by delta.
-// - Input.SetKey / SetMouseButton change state from the next Input.BeginFrame (called by the frame
-//   loop); GetKeyDown / GetKeyUp are true during that one frame. A key going down also queues a
-//   KeyDown Event for the next OnGUI pass.
-// - GUI.Reset() and Input.Reset() forget all of this between tests (StandIn.Frames.Reset does not).
+//   (Button, TextField) whose visible rect holds the point takes the click: a button returns
+//   true once, a text field takes the keyboard focus.
+//   ClickText looks in the last finished pass (GUI.Drawn between frames, else the pass before)
+//   for the last-drawn visible clickable control whose text (with or without rich-text tags)
+//   contains the string, else any visible entry with it, and queues a click at the centre of its
+//   visible rect.
+// - GUI.QueueText(text): on the next pass the focused TextField (the one last clicked, counted
+//   by draw order like IMGUI's control ids; else the first one drawn) returns text in place of
+//   its value.
+// - Input.SetKey changes state from the next Input.BeginFrame (called by the frame loop);
+//   GetKeyDown is true during that one frame. A key going down also queues a KeyDown Event for
+//   the next OnGUI pass.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -56,13 +55,6 @@ namespace UnityEngine
     {
         Overflow,
         Clip
-    }
-
-    public enum ScaleMode
-    {
-        StretchToFill,
-        ScaleAndCrop,
-        ScaleToFit
     }
 
     public enum CursorLockMode
@@ -202,8 +194,6 @@ namespace UnityEngine
         // Settable here so tests can try other resolutions.
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi { get; set; } = 96f;
-        public static bool fullScreen { get; set; } = true;
     }
 
     public static class Cursor
@@ -221,39 +211,11 @@ namespace UnityEngine
         static readonly Dictionary<KeyCode, bool> s_pending = new Dictionary<KeyCode, bool>();
 
         public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
-
-        public static bool anyKey
-        {
-            get { return s_held.Count > 0; }
-        }
-
-        public static bool anyKeyDown
-        {
-            get { return s_down.Count > 0; }
-        }
 
         /// <summary>Stand-in: presses or releases a key from the next frame on.</summary>
         public static void SetKey(KeyCode key, bool held)
         {
             s_pending[key] = held;
-        }
-
-        /// <summary>Stand-in: mouse button 0, 1 or 2 (KeyCode.Mouse0 + button).</summary>
-        public static void SetMouseButton(int button, bool held)
-        {
-            SetKey(KeyCode.Mouse0 + button, held);
-        }
-
-        /// <summary>Stand-in: releases every key at once (no GetKeyUp), for a fresh test.</summary>
-        public static void Reset()
-        {
-            s_held.Clear();
-            s_down.Clear();
-            s_up.Clear();
-            s_pending.Clear();
-            mousePosition = Vector3.zero;
-            mouseScrollDelta = Vector2.zero;
         }
 
         /// <summary>Called by the frame loop at the start of each frame.</summary>
@@ -278,10 +240,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) { return s_held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return s_down.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return s_up.Contains(key); }
-        public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonUp(int button) { return GetKeyUp(KeyCode.Mouse0 + button); }
     }
 
     public sealed class Event
@@ -291,70 +249,14 @@ namespace UnityEngine
         public EventType type { get; set; } = EventType.Repaint;
         public EventType rawType { get; set; } = EventType.Repaint;
         public KeyCode keyCode { get; set; }
-        public char character { get; set; }
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
         public int button { get; set; }
         public int clickCount { get; set; }
-        public bool shift { get; set; }
-        public bool control { get; set; }
-        public bool alt { get; set; }
-
-        public bool isMouse
-        {
-            get { return rawType == EventType.MouseDown || rawType == EventType.MouseUp || rawType == EventType.MouseDrag || rawType == EventType.MouseMove; }
-        }
-
-        public bool isKey
-        {
-            get { return rawType == EventType.KeyDown || rawType == EventType.KeyUp; }
-        }
 
         public void Use()
         {
             type = EventType.Used;
-        }
-    }
-
-    public class GUIContent
-    {
-        public static readonly GUIContent none = new GUIContent("");
-
-        public string text { get; set; }
-        public Texture image { get; set; }
-        public string tooltip { get; set; }
-
-        public GUIContent()
-        {
-            text = "";
-            tooltip = "";
-        }
-
-        public GUIContent(string text) : this(text, null, "")
-        {
-        }
-
-        public GUIContent(string text, string tooltip) : this(text, null, tooltip)
-        {
-        }
-
-        public GUIContent(Texture image) : this("", image, "")
-        {
-        }
-
-        public GUIContent(string text, Texture image) : this(text, image, "")
-        {
-        }
-
-        public GUIContent(string text, Texture image, string tooltip)
-        {
-            this.text = text ?? "";
-            this.image = image;
-            this.tooltip = tooltip ?? "";
-        }
-
-        public GUIContent(GUIContent src) : this(src.text, src.image, src.tooltip)
-        {
         }
     }
 
@@ -375,26 +277,6 @@ namespace UnityEngine
             this.right = right;
             this.top = top;
             this.bottom = bottom;
-        }
-
-        public int horizontal
-        {
-            get { return left + right; }
-        }
-
-        public int vertical
-        {
-            get { return top + bottom; }
-        }
-
-        public Rect Add(Rect rect)
-        {
-            return new Rect(rect.x - left, rect.y - top, rect.width + horizontal, rect.height + vertical);
-        }
-
-        public Rect Remove(Rect rect)
-        {
-            return new Rect(rect.x + left, rect.y + top, rect.width - horizontal, rect.height - vertical);
         }
 
         internal RectOffset Copy()
@@ -421,11 +303,6 @@ namespace UnityEngine
 
     public class GUIStyle
     {
-        // Default font size used when fontSize is 0, and the average glyph width as a share of it,
-        // for the size estimates of CalcSize / CalcHeight.
-        const int DefaultFontSize = 13;
-        const float GlyphWidth = 0.55f;
-        static readonly Regex s_tags = new Regex("<[^<>]*>");
 
         public string name { get; set; } = "";
         public int fontSize { get; set; }
@@ -488,83 +365,6 @@ namespace UnityEngine
             overflow = other.overflow.Copy();
         }
 
-        public static GUIStyle none
-        {
-            get { return new GUIStyle(); }
-        }
-
-        public static implicit operator GUIStyle(string name)
-        {
-            GUIStyle found = GUI.skin.FindStyle(name);
-            return found ?? new GUIStyle { name = name };
-        }
-
-        public float lineHeight
-        {
-            get { return Mathf.Round(EffectiveFontSize * 1.2f); }
-        }
-
-        int EffectiveFontSize
-        {
-            get { return fontSize > 0 ? fontSize : DefaultFontSize; }
-        }
-
-        string Visible(string text)
-        {
-            if (text == null)
-            {
-                return "";
-            }
-            return richText ? s_tags.Replace(text, "") : text;
-        }
-
-        float TextWidth(string line)
-        {
-            float w = line.Length * EffectiveFontSize * GlyphWidth;
-            if (fontStyle == FontStyle.Bold || fontStyle == FontStyle.BoldAndItalic)
-            {
-                w *= 1.1f;
-            }
-            return w;
-        }
-
-        /// <summary>Estimated size of the content on one line per text line (no wrapping).</summary>
-        public Vector2 CalcSize(GUIContent content)
-        {
-            string[] lines = Visible(content != null ? content.text : "").Split('\n');
-            float w = 0f;
-            foreach (string line in lines)
-            {
-                w = Math.Max(w, TextWidth(line));
-            }
-            float h = lines.Length * lineHeight;
-            if (content != null && content.image != null)
-            {
-                w += content.image.width;
-                h = Math.Max(h, content.image.height);
-            }
-            w = fixedWidth > 0f ? fixedWidth : Mathf.Ceil(w) + padding.horizontal;
-            h = fixedHeight > 0f ? fixedHeight : Mathf.Ceil(h) + padding.vertical;
-            return new Vector2(w, h);
-        }
-
-        /// <summary>Estimated height of the content laid out in the given width (wrapping when wordWrap).</summary>
-        public float CalcHeight(GUIContent content, float width)
-        {
-            if (fixedHeight > 0f)
-            {
-                return fixedHeight;
-            }
-            string[] lines = Visible(content != null ? content.text : "").Split('\n');
-            float inner = Math.Max(1f, width - padding.horizontal);
-            int count = 0;
-            foreach (string line in lines)
-            {
-                count += wordWrap ? Math.Max(1, (int)Math.Ceiling(TextWidth(line) / inner)) : 1;
-            }
-            return count * lineHeight + padding.vertical;
-        }
-
         public override string ToString()
         {
             return "GUIStyle '" + name + "'";
@@ -573,13 +373,7 @@ namespace UnityEngine
 
     public sealed class GUISkin : Object
     {
-        public GUIStyle box { get; set; } = Make("box", TextAnchor.UpperCenter, 4);
         public GUIStyle label { get; set; } = Make("label", TextAnchor.UpperLeft, 2);
-        public GUIStyle button { get; set; } = Make("button", TextAnchor.MiddleCenter, 4);
-        public GUIStyle toggle { get; set; } = Make("toggle", TextAnchor.UpperLeft, 2);
-        public GUIStyle textField { get; set; } = Make("textfield", TextAnchor.UpperLeft, 3);
-        public GUIStyle textArea { get; set; } = Make("textarea", TextAnchor.UpperLeft, 3);
-        public GUIStyle scrollView { get; set; } = Make("scrollview", TextAnchor.UpperLeft, 0);
 
         static GUIStyle Make(string name, TextAnchor alignment, int pad)
         {
@@ -589,23 +383,6 @@ namespace UnityEngine
             s.padding = new RectOffset(pad, pad, pad, pad);
             s.wordWrap = name == "label" || name == "textarea";
             return s;
-        }
-
-        public GUIStyle FindStyle(string styleName)
-        {
-            foreach (GUIStyle s in new[] { box, label, button, toggle, textField, textArea, scrollView })
-            {
-                if (string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase))
-                {
-                    return s;
-                }
-            }
-            return null;
-        }
-
-        public GUIStyle GetStyle(string styleName)
-        {
-            return FindStyle(styleName) ?? new GUIStyle { name = styleName };
         }
     }
 
@@ -620,8 +397,6 @@ namespace UnityEngine
             public string Text;
             public Color Color;
             public bool Enabled;
-            /// <summary>Toggle state after the call, for toggles.</summary>
-            public bool On;
 
             public override string ToString()
             {
@@ -663,8 +438,6 @@ namespace UnityEngine
         public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static bool changed { get; set; }
-        public static int depth { get; set; }
-        public static string tooltip { get; set; } = "";
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
         public static GUISkin skin
@@ -685,12 +458,6 @@ namespace UnityEngine
         public static List<Entry> Drawn
         {
             get { return s_drawn; }
-        }
-
-        /// <summary>Stand-in: the controls of the pass before.</summary>
-        public static List<Entry> LastFrame
-        {
-            get { return s_lastFrame; }
         }
 
         /// <summary>Stand-in: called by the frame loop before the OnGUI pass.</summary>
@@ -759,19 +526,6 @@ namespace UnityEngine
             Event.current = new Event();
         }
 
-        /// <summary>Stand-in: forgets every record, queued input and focus, for a fresh test.</summary>
-        public static void Reset()
-        {
-            s_drawn = new List<Entry>();
-            s_lastFrame = new List<Entry>();
-            s_clickQueue.Clear();
-            s_keyQueue.Clear();
-            s_scrollQueue.Clear();
-            s_pendingText = null;
-            s_focusedField = -1;
-            EndFrame();
-        }
-
         /// <summary>Stand-in: a click at a screen point (pixels, y down) for the next pass.</summary>
         public static void QueueClick(Vector2 screenPos)
         {
@@ -782,12 +536,6 @@ namespace UnityEngine
         public static void QueueText(string text)
         {
             s_pendingText = text ?? "";
-        }
-
-        /// <summary>Stand-in: a mouse wheel turn over a scroll view on the next pass.</summary>
-        public static void QueueScroll(Vector2 screenPos, Vector2 delta)
-        {
-            s_scrollQueue.Enqueue(new KeyValuePair<Vector2, Vector2>(screenPos, delta));
         }
 
         internal static void QueueKey(KeyCode key)
@@ -859,7 +607,7 @@ namespace UnityEngine
 
         static bool IsClickable(string kind)
         {
-            return kind == "Button" || kind == "Toggle" || kind == "TextField" || kind == "TextArea";
+            return kind == "Button" || kind == "TextField";
         }
 
         // ---- recording ---------------------------------------------------------------
@@ -933,56 +681,13 @@ namespace UnityEngine
             return true;
         }
 
-        static string TextOf(GUIContent content)
-        {
-            return content != null ? content.text : "";
-        }
-
         // ---- controls ----------------------------------------------------------------
 
         public static void Label(Rect position, string text) { Record("Label", position, text); }
         public static void Label(Rect position, string text, GUIStyle style) { Record("Label", position, text); }
-        public static void Label(Rect position, GUIContent content) { Record("Label", position, TextOf(content)); }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { Record("Label", position, TextOf(content)); }
-        public static void Label(Rect position, Texture image) { Record("Label", position, ""); }
-
-        public static void Box(Rect position, string text) { Record("Box", position, text); }
-        public static void Box(Rect position, string text, GUIStyle style) { Record("Box", position, text); }
-        public static void Box(Rect position, GUIContent content) { Record("Box", position, TextOf(content)); }
-        public static void Box(Rect position, GUIContent content, GUIStyle style) { Record("Box", position, TextOf(content)); }
-        public static void Box(Rect position, Texture image) { Record("Box", position, ""); }
 
         public static bool Button(Rect position, string text) { return TakeClick(Record("Button", position, text)); }
-        public static bool Button(Rect position, string text, GUIStyle style) { return TakeClick(Record("Button", position, text)); }
-        public static bool Button(Rect position, GUIContent content) { return TakeClick(Record("Button", position, TextOf(content))); }
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) { return TakeClick(Record("Button", position, TextOf(content))); }
-        public static bool Button(Rect position, Texture image) { return TakeClick(Record("Button", position, "")); }
-        public static bool Button(Rect position, Texture image, GUIStyle style) { return TakeClick(Record("Button", position, "")); }
-
-        public static bool Toggle(Rect position, bool value, string text) { return DoToggle(position, value, text); }
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) { return DoToggle(position, value, text); }
-        public static bool Toggle(Rect position, bool value, GUIContent content) { return DoToggle(position, value, TextOf(content)); }
-        public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) { return DoToggle(position, value, TextOf(content)); }
-
-        static bool DoToggle(Rect position, bool value, string text)
-        {
-            Entry e = Record("Toggle", position, text);
-            if (TakeClick(e))
-            {
-                value = !value;
-                changed = true;
-            }
-            e.On = value;
-            return value;
-        }
-
-        public static string TextField(Rect position, string text) { return DoField("TextField", position, text, -1); }
         public static string TextField(Rect position, string text, int maxLength) { return DoField("TextField", position, text, maxLength); }
-        public static string TextField(Rect position, string text, GUIStyle style) { return DoField("TextField", position, text, -1); }
-        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) { return DoField("TextField", position, text, maxLength); }
-        public static string TextArea(Rect position, string text) { return DoField("TextArea", position, text, -1); }
-        public static string TextArea(Rect position, string text, GUIStyle style) { return DoField("TextArea", position, text, -1); }
-        public static string TextArea(Rect position, string text, int maxLength) { return DoField("TextArea", position, text, maxLength); }
 
         // Fields are numbered in draw order each pass, which stands for IMGUI's control ids.
         static string DoField(string kind, Rect position, string text, int maxLength)
@@ -1010,13 +715,10 @@ namespace UnityEngine
         }
 
         public static void DrawTexture(Rect position, Texture image) { Record("Texture", position, image != null ? image.name : ""); }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { DrawTexture(position, image); }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { DrawTexture(position, image); }
 
         // ---- groups, scroll views and windows ----------------------------------------
 
         public static void BeginGroup(Rect position) { BeginGroup(position, ""); }
-        public static void BeginGroup(Rect position, GUIStyle style) { BeginGroup(position, ""); }
 
         public static void BeginGroup(Rect position, string text)
         {
@@ -1053,18 +755,7 @@ namespace UnityEngine
             return scrollPosition;
         }
 
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect,
-            GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar)
-        {
-            return BeginScrollView(position, scrollPosition, viewRect, false, false);
-        }
-
         public static void EndScrollView()
-        {
-            Pop(true);
-        }
-
-        public static void EndScrollView(bool handleScrollWheel)
         {
             Pop(true);
         }

@@ -59,11 +59,6 @@ namespace UnityEngine
 
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID()
-        {
-            return m_id;
-        }
-
         public override string ToString()
         {
             return name + " (" + GetType().Name + ")";
@@ -97,19 +92,9 @@ namespace UnityEngine
             return !(a == b);
         }
 
-        public static implicit operator bool(Object o)
-        {
-            return o != null;
-        }
-
         public static T Instantiate<T>(T original) where T : Object
         {
             return (T)Clone(original, null, false, default, default);
-        }
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return (T)Clone(original, parent, false, default, default);
         }
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
@@ -120,12 +105,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             return (T)Clone(original, null, true, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent)
-            where T : Object
-        {
-            return (T)Clone(original, parent, true, position, rotation);
         }
 
         public static void Destroy(Object obj)
@@ -189,12 +168,6 @@ namespace UnityEngine
                 }
             }
             return found.ToArray();
-        }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
         }
 
         internal virtual void DestroyNow()
@@ -430,11 +403,6 @@ namespace UnityEngine
             get { return m_transform; }
         }
 
-        public GameObject gameObject
-        {
-            get { return this; }
-        }
-
         public int layer { get; set; }
 
         public string tag { get; set; } = "Untagged";
@@ -477,11 +445,6 @@ namespace UnityEngine
             }
         }
 
-        public bool CompareTag(string t)
-        {
-            return tag == t;
-        }
-
         public T AddComponent<T>() where T : Component
         {
             return (T)AddComponent(typeof(T));
@@ -515,24 +478,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in m_components)
-            {
-                if (type.IsInstanceOfType(c) && !c.m_destroyed)
-                {
-                    return c;
-                }
-            }
-            return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null && !(component is Object o && o == null);
-        }
-
         public T[] GetComponents<T>()
         {
             List<T> found = new List<T>();
@@ -546,20 +491,10 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public T GetComponentInChildren<T>()
-        {
-            return GetComponentInChildren<T>(false);
-        }
-
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             T[] all = GetComponentsInChildren<T>(includeInactive);
             return all.Length > 0 ? all[0] : default;
-        }
-
-        public T[] GetComponentsInChildren<T>()
-        {
-            return GetComponentsInChildren<T>(false);
         }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -595,11 +530,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T GetComponentInParent<T>(bool includeInactive)
-        {
-            return GetComponentInParent<T>();
-        }
-
         public T[] GetComponentsInParent<T>()
         {
             List<T> found = new List<T>();
@@ -608,18 +538,6 @@ namespace UnityEngine
                 found.AddRange(t.gameObject.GetComponents<T>());
             }
             return found.ToArray();
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in s_all)
-            {
-                if (go.name == name && go.activeInHierarchy)
-                {
-                    return go;
-                }
-            }
-            return null;
         }
 
         // Runs Awake and OnEnable of every behaviour that has just become active, children
@@ -711,35 +629,9 @@ namespace UnityEngine
             }
         }
 
-        public string tag
-        {
-            get { return m_gameObject.tag; }
-            set { m_gameObject.tag = value; }
-        }
-
-        public bool CompareTag(string t)
-        {
-            return m_gameObject.CompareTag(t);
-        }
-
         public T GetComponent<T>()
         {
             return m_gameObject.GetComponent<T>();
-        }
-
-        public Component GetComponent(Type type)
-        {
-            return m_gameObject.GetComponent(type);
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            return m_gameObject.TryGetComponent(out component);
-        }
-
-        public T[] GetComponents<T>()
-        {
-            return m_gameObject.GetComponents<T>();
         }
 
         public T GetComponentInChildren<T>()
@@ -765,16 +657,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>()
         {
             return m_gameObject.GetComponentInParent<T>();
-        }
-
-        public T GetComponentInParent<T>(bool includeInactive)
-        {
-            return m_gameObject.GetComponentInParent<T>();
-        }
-
-        public T[] GetComponentsInParent<T>()
-        {
-            return m_gameObject.GetComponentsInParent<T>();
         }
 
         internal override void DestroyNow()
@@ -869,31 +751,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal readonly List<KeyValuePair<float, string>> m_invokes = new List<KeyValuePair<float, string>>();
-
-        public void Invoke(string methodName, float time)
-        {
-            m_invokes.Add(new KeyValuePair<float, string>(Time.time + time, methodName));
-        }
-
-        public void CancelInvoke()
-        {
-            m_invokes.Clear();
-        }
-
-        public void CancelInvoke(string methodName)
-        {
-            m_invokes.RemoveAll(i => i.Value == methodName);
-        }
-
-        public bool IsInvoking(string methodName)
-        {
-            return m_invokes.Exists(i => i.Value == methodName);
-        }
-
-        public static void print(object message)
-        {
-            System.Console.WriteLine(message);
-        }
     }
 
     public class Transform : Component, IEnumerable
@@ -931,36 +788,6 @@ namespace UnityEngine
         public Transform GetChild(int index)
         {
             return m_children[index];
-        }
-
-        public int GetSiblingIndex()
-        {
-            return m_parent != null ? m_parent.m_children.IndexOf(this) : 0;
-        }
-
-        public void SetSiblingIndex(int index)
-        {
-            if (m_parent == null)
-            {
-                return;
-            }
-            m_parent.m_children.Remove(this);
-            m_parent.m_children.Insert(Math.Clamp(index, 0, m_parent.m_children.Count), this);
-        }
-
-        public void SetAsFirstSibling()
-        {
-            SetSiblingIndex(0);
-        }
-
-        public void SetAsLastSibling()
-        {
-            SetSiblingIndex(int.MaxValue);
-        }
-
-        public void SetParent(Transform p)
-        {
-            SetParent(p, true);
         }
 
         public void SetParent(Transform p, bool worldPositionStays)
@@ -1023,12 +850,6 @@ namespace UnityEngine
             set { m_localScale = value; }
         }
 
-        public Vector3 localEulerAngles
-        {
-            get { return m_localRotation.eulerAngles; }
-            set { m_localRotation = Quaternion.Euler(value); }
-        }
-
         public Vector3 position
         {
             get { return m_parent != null ? m_parent.TransformPoint(m_localPosition) : m_localPosition; }
@@ -1039,12 +860,6 @@ namespace UnityEngine
         {
             get { return m_parent != null ? m_parent.rotation * m_localRotation : m_localRotation; }
             set { m_localRotation = m_parent != null ? Quaternion.Inverse(m_parent.rotation) * value : value; }
-        }
-
-        public Vector3 eulerAngles
-        {
-            get { return rotation.eulerAngles; }
-            set { rotation = Quaternion.Euler(value); }
         }
 
         public Vector3 lossyScale
@@ -1071,11 +886,6 @@ namespace UnityEngine
             get { return rotation * Vector3.right; }
         }
 
-        public Vector3 up
-        {
-            get { return rotation * Vector3.up; }
-        }
-
         public Matrix4x4 localToWorldMatrix
         {
             get
@@ -1096,20 +906,9 @@ namespace UnityEngine
             position = pos;
         }
 
-        public void SetLocalPositionAndRotation(Vector3 pos, Quaternion rot)
-        {
-            m_localPosition = pos;
-            m_localRotation = rot;
-        }
-
         public Vector3 TransformPoint(Vector3 p)
         {
             return localToWorldMatrix.MultiplyPoint3x4(p);
-        }
-
-        public Vector3 TransformPoint(float x, float y, float z)
-        {
-            return TransformPoint(new Vector3(x, y, z));
         }
 
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -1117,43 +916,9 @@ namespace UnityEngine
             return worldToLocalMatrix.MultiplyPoint3x4(p);
         }
 
-        public Vector3 TransformDirection(Vector3 d)
-        {
-            return rotation * d;
-        }
-
         public Vector3 InverseTransformDirection(Vector3 d)
         {
             return Quaternion.Inverse(rotation) * d;
-        }
-
-        public Vector3 TransformVector(Vector3 v)
-        {
-            return localToWorldMatrix.MultiplyVector(v);
-        }
-
-        public Vector3 InverseTransformVector(Vector3 v)
-        {
-            return worldToLocalMatrix.MultiplyVector(v);
-        }
-
-        public void LookAt(Vector3 worldPosition)
-        {
-            Vector3 dir = worldPosition - position;
-            if (dir.sqrMagnitude > 0f)
-            {
-                rotation = Quaternion.LookRotation(dir);
-            }
-        }
-
-        public void LookAt(Transform target)
-        {
-            LookAt(target.position);
-        }
-
-        public void Rotate(Vector3 eulers)
-        {
-            m_localRotation = m_localRotation * Quaternion.Euler(eulers);
         }
 
         public void Rotate(Vector3 axis, float angle, Space relativeTo)
@@ -1167,16 +932,6 @@ namespace UnityEngine
             {
                 rotation = turn * rotation;
             }
-        }
-
-        public void Rotate(float x, float y, float z)
-        {
-            Rotate(new Vector3(x, y, z));
-        }
-
-        public void Translate(Vector3 translation)
-        {
-            position = position + rotation * translation;
         }
 
         // A path of child names separated by '/', as the engine's Find reads it.
@@ -1215,14 +970,6 @@ namespace UnityEngine
             return false;
         }
 
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_children.ToArray())
-            {
-                c.SetParent(null, true);
-            }
-        }
-
         public IEnumerator GetEnumerator()
         {
             return m_children.ToArray().GetEnumerator();
@@ -1237,25 +984,8 @@ namespace UnityEngine
         {
             get { return time; }
         }
-        public static float unscaledDeltaTime
-        {
-            get { return deltaTime; }
-        }
         public static float fixedDeltaTime { get; set; } = 1f / 60f;
-        public static float fixedTime
-        {
-            get { return time; }
-        }
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup
-        {
-            get { return time; }
-        }
-        public static double timeAsDouble
-        {
-            get { return time; }
-        }
     }
 
     public static class Resources
@@ -1326,24 +1056,6 @@ namespace StandIn
                 GUI.EndFrame();
                 FlushDestroyed();
             }
-        }
-
-        /// <summary>Destroys every object and asset and sets the clock back, between tests.</summary>
-        public static void Reset()
-        {
-            foreach (GameObject go in GameObject.s_all.ToArray())
-            {
-                if (go.transform.parent == null)
-                {
-                    go.DestroyNow();
-                }
-            }
-            GameObject.s_all.Clear();
-            s_doomed.Clear();
-            s_assets.Clear();
-            Errors.Clear();
-            Time.time = 0f;
-            Time.frameCount = 0;
         }
 
         /// <summary>An asset that Resources.FindObjectsOfTypeAll should find.</summary>

@@ -34,32 +34,10 @@ namespace UnityEngine
             get { return m_Collider; }
         }
 
-        public Vector3 point
-        {
-            get { return m_Point; }
-            set { m_Point = value; }
-        }
-
-        public Vector3 normal
-        {
-            get { return m_Normal; }
-            set { m_Normal = value; }
-        }
-
         public float distance
         {
             get { return m_Distance; }
             set { m_Distance = value; }
-        }
-
-        public Transform transform
-        {
-            get { return m_Collider != null ? m_Collider.transform : null; }
-        }
-
-        public Rigidbody rigidbody
-        {
-            get { return m_Collider != null ? m_Collider.attachedRigidbody : null; }
         }
     }
 
@@ -74,17 +52,6 @@ namespace UnityEngine
             "blocker", "pathblocker", "character_noenv", "Hidden", "skybox", "", "", ""
         };
 
-        int m_Mask;
-
-        public int value
-        {
-            get { return m_Mask; }
-            set { m_Mask = value; }
-        }
-
-        public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
-        public static implicit operator LayerMask(int intVal) { return new LayerMask { m_Mask = intVal }; }
-
         public static int NameToLayer(string layerName)
         {
             if (string.IsNullOrEmpty(layerName))
@@ -92,25 +59,6 @@ namespace UnityEngine
                 return -1;
             }
             return Array.IndexOf(s_names, layerName);
-        }
-
-        public static string LayerToName(int layer)
-        {
-            return layer >= 0 && layer < s_names.Length ? s_names[layer] : "";
-        }
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (string n in layerNames)
-            {
-                int layer = NameToLayer(n);
-                if (layer >= 0)
-                {
-                    mask |= 1 << layer;
-                }
-            }
-            return mask;
         }
     }
 
@@ -129,11 +77,6 @@ namespace UnityEngine
         {
             get { return m_isTrigger; }
             set { m_isTrigger = value; }
-        }
-
-        public Rigidbody attachedRigidbody
-        {
-            get { return GetComponentInParent<Rigidbody>(); }
         }
 
         /// <summary>Whether queries see this collider: enabled on an active object.</summary>
@@ -181,22 +124,6 @@ namespace UnityEngine
                 Mathf.Clamp(local.y, c.y - half.y, c.y + half.y),
                 Mathf.Clamp(local.z, c.z - half.z, c.z + half.z));
             return transform.TransformPoint(clamped);
-        }
-
-        public Vector3 ClosestPointOnBounds(Vector3 position)
-        {
-            return bounds.ClosestPoint(position);
-        }
-
-        /// <summary>Ray against this collider alone; a ray starting inside does not hit it.</summary>
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = new RaycastHit();
-            if (!Live)
-            {
-                return false;
-            }
-            return RayTest(ray, maxDistance, out hitInfo);
         }
 
         internal virtual bool RayTest(Ray ray, float maxDistance, out RaycastHit hit)
@@ -359,24 +286,6 @@ namespace UnityEngine
         float m_radius = 0.5f;
         float m_height = 2f;
 
-        public Vector3 center
-        {
-            get { return m_center; }
-            set { m_center = value; }
-        }
-
-        public float radius
-        {
-            get { return m_radius; }
-            set { m_radius = value; }
-        }
-
-        public float height
-        {
-            get { return m_height; }
-            set { m_height = value; }
-        }
-
         internal override bool LocalBox(out Vector3 c, out Vector3 s)
         {
             c = m_center;
@@ -393,9 +302,6 @@ namespace UnityEngine
     {
         bool m_isKinematic;
         bool m_useGravity = true;
-        Vector3 m_velocity;
-        Vector3 m_angularVelocity;
-        float m_mass = 1f;
         RigidbodyInterpolation m_interpolation = RigidbodyInterpolation.None;
 
         public bool isKinematic
@@ -408,24 +314,6 @@ namespace UnityEngine
         {
             get { return m_useGravity; }
             set { m_useGravity = value; }
-        }
-
-        public Vector3 velocity
-        {
-            get { return m_velocity; }
-            set { m_velocity = value; }
-        }
-
-        public Vector3 angularVelocity
-        {
-            get { return m_angularVelocity; }
-            set { m_angularVelocity = value; }
-        }
-
-        public float mass
-        {
-            get { return m_mass; }
-            set { m_mass = value; }
         }
 
         public RigidbodyInterpolation interpolation
@@ -444,16 +332,6 @@ namespace UnityEngine
         {
             get { return transform.rotation; }
             set { transform.rotation = value; }
-        }
-
-        public void MovePosition(Vector3 position)
-        {
-            transform.position = position;
-        }
-
-        public void MoveRotation(Quaternion rot)
-        {
-            transform.rotation = rot;
         }
     }
 

@@ -182,12 +182,6 @@ namespace UnityEngine
             set { m_normals = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
         }
 
-        public Vector4[] tangents
-        {
-            get { return (Vector4[])m_tangents.Clone(); }
-            set { m_tangents = value != null ? (Vector4[])value.Clone() : new Vector4[0]; }
-        }
-
         public Color[] colors
         {
             get { return (Color[])m_colors.Clone(); }
@@ -198,12 +192,6 @@ namespace UnityEngine
         {
             get { return GetUVChannel(0); }
             set { SetUVChannel(0, value); }
-        }
-
-        public Vector2[] uv2
-        {
-            get { return GetUVChannel(1); }
-            set { SetUVChannel(1, value); }
         }
 
         public BoneWeight[] boneWeights
@@ -233,25 +221,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Every submesh's triangles one after another; setting makes a single submesh.</summary>
-        public int[] triangles
-        {
-            get
-            {
-                List<int> all = new List<int>();
-                foreach (int[] s in m_submeshes)
-                {
-                    all.AddRange(s);
-                }
-                return all.ToArray();
-            }
-            set
-            {
-                m_submeshes = new[] { value != null ? (int[])value.Clone() : new int[0] };
-                RecalculateBounds();
-            }
-        }
-
         Vector2[] GetUVChannel(int channel)
         {
             Vector2[] uvs = m_uvs[channel];
@@ -266,24 +235,12 @@ namespace UnityEngine
         }
 
         public void SetVertices(List<Vector3> inVertices) { vertices = inVertices.ToArray(); }
-        public void SetVertices(Vector3[] inVertices) { vertices = inVertices; }
         public void SetNormals(List<Vector3> inNormals) { normals = inNormals.ToArray(); }
-        public void SetNormals(Vector3[] inNormals) { normals = inNormals; }
-        public void SetTangents(List<Vector4> inTangents) { tangents = inTangents.ToArray(); }
-        public void SetColors(List<Color> inColors) { colors = inColors.ToArray(); }
         public void SetColors(Color[] inColors) { colors = inColors; }
         public void SetUVs(int channel, List<Vector2> uvs) { SetUVChannel(channel, uvs.ToArray()); }
-        public void SetUVs(int channel, Vector2[] uvs) { SetUVChannel(channel, uvs); }
-
-        public int[] GetTriangles(int submesh)
-        {
-            CheckSubmesh(submesh);
-            return (int[])m_submeshes[submesh].Clone();
-        }
 
         public void SetTriangles(int[] triangles, int submesh) { SetTriangles(triangles, submesh, true); }
         public void SetTriangles(List<int> triangles, int submesh) { SetTriangles(triangles.ToArray(), submesh, true); }
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) { SetTriangles(triangles.ToArray(), submesh, calculateBounds); }
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
         {
@@ -315,23 +272,6 @@ namespace UnityEngine
                 throw new IndexOutOfRangeException("Mesh '" + name + "' has " + m_submeshes.Length
                     + " submesh(es); asked for " + submesh);
             }
-        }
-
-        public void Clear()
-        {
-            Clear(false);
-        }
-
-        public void Clear(bool keepVertexLayout)
-        {
-            m_vertices = new Vector3[0];
-            m_normals = new Vector3[0];
-            m_tangents = new Vector4[0];
-            m_colors = new Color[0];
-            m_uvs = new Vector2[8][];
-            m_boneWeights = new BoneWeight[0];
-            m_submeshes = new[] { new int[0] };
-            m_bounds = new Bounds();
         }
 
         public void RecalculateBounds()
@@ -419,21 +359,6 @@ namespace UnityEngine
             m_tangents = result;
         }
 
-        /// <summary>Drops the script-side copy when asked, after which the arrays can no longer be read.</summary>
-        public void UploadMeshData(bool markNoLongerReadable)
-        {
-            if (markNoLongerReadable)
-            {
-                m_readable = false;
-            }
-        }
-
-        /// <summary>Stand-in: sets whether the mesh counts as readable (as an import setting would).</summary>
-        public void SetReadable(bool readable)
-        {
-            m_readable = readable;
-        }
-
         // ---- built-in primitive meshes, shared as the engine shares its own ----
 
         static readonly Dictionary<PrimitiveType, Mesh> s_primitives = new Dictionary<PrimitiveType, Mesh>();
@@ -506,27 +431,6 @@ namespace UnityEngine
                 m_meshOwner = null;
             }
         }
-
-        /// <summary>This filter's own mesh: the shared one is copied on first use.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_mesh != null && m_meshOwner != this)
-                {
-                    Mesh copy = Instantiate(m_mesh);
-                    copy.name = m_mesh.name + " Instance";
-                    m_mesh = copy;
-                    m_meshOwner = this;
-                }
-                return m_mesh;
-            }
-            set
-            {
-                m_mesh = value;
-                m_meshOwner = this;
-            }
-        }
     }
 
     public class Renderer : Component
@@ -594,20 +498,6 @@ namespace UnityEngine
             set
             {
                 sharedMaterial = value;
-                m_materialsOwner = this;
-            }
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                OwnMaterials();
-                return (Material[])m_materials.Clone();
-            }
-            set
-            {
-                sharedMaterials = value;
                 m_materialsOwner = this;
             }
         }
@@ -812,13 +702,6 @@ namespace UnityEngine
             Array.Copy(positions, m_positions, n);
         }
 
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, m_positions.Length);
-            Array.Copy(m_positions, positions, n);
-            return n;
-        }
-
         public bool useWorldSpace
         {
             get { return m_useWorldSpace; }
@@ -841,12 +724,6 @@ namespace UnityEngine
         {
             get { return m_endWidth; }
             set { m_endWidth = value; }
-        }
-
-        public float widthMultiplier
-        {
-            get { return m_widthMultiplier; }
-            set { m_widthMultiplier = value; }
         }
 
         public Color startColor
@@ -968,19 +845,6 @@ namespace UnityEngine
                 StandIn.Frames.Track(shader);
             }
             return shader;
-        }
-
-        /// <summary>Stand-in: declares more properties on this shader; returns the shader.</summary>
-        public Shader AddProperties(params string[] names)
-        {
-            foreach (string n in names)
-            {
-                if (!m_properties.Contains(n))
-                {
-                    m_properties.Add(n);
-                }
-            }
-            return this;
         }
 
         internal bool Declares(string property)
@@ -1129,22 +993,9 @@ namespace UnityEngine
 
         public Texture GetTexture(string name) { return Get(name).Texture; }
 
-        public void EnableKeyword(string keyword)
-        {
-            if (!m_keywords.Contains(keyword))
-            {
-                m_keywords.Add(keyword);
-            }
-        }
-
         public void DisableKeyword(string keyword)
         {
             m_keywords.Remove(keyword);
-        }
-
-        public bool IsKeywordEnabled(string keyword)
-        {
-            return m_keywords.Contains(keyword);
         }
     }
 
@@ -1204,11 +1055,6 @@ namespace UnityEngine
             name = "";
         }
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
-            : this(width, height, textureFormat, mipChain)
-        {
-        }
-
         void Init(int w, int h, TextureFormat format, bool mipChain)
         {
             if (w < 0 || h < 0)
@@ -1235,22 +1081,6 @@ namespace UnityEngine
             set { throw new InvalidOperationException("Texture2D.height cannot be set"); }
         }
 
-        public TextureFormat format
-        {
-            get { return m_format; }
-        }
-
-        public bool isReadable
-        {
-            get { return m_readable; }
-        }
-
-        /// <summary>Stand-in: true after LoadImage, whose pixels are not decoded here.</summary>
-        public bool undecoded
-        {
-            get { return m_undecoded; }
-        }
-
         void CheckReadable()
         {
             if (!m_readable)
@@ -1269,53 +1099,9 @@ namespace UnityEngine
             m_pixels[y * m_width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            if (m_width == 0 || m_height == 0)
-            {
-                return Color.clear;
-            }
-            // Coordinates outside the texture repeat or clamp as the wrap mode says.
-            x = Wrap(x, m_width);
-            y = Wrap(y, m_height);
-            return m_pixels[y * m_width + x];
-        }
-
-        int Wrap(int v, int size)
-        {
-            if (wrapMode == TextureWrapMode.Repeat)
-            {
-                v %= size;
-                return v < 0 ? v + size : v;
-            }
-            return Math.Max(0, Math.Min(size - 1, v));
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            CheckReadable();
-            if (colors == null || colors.Length != m_pixels.Length)
-            {
-                throw new ArgumentException("SetPixels needs " + m_pixels.Length + " colours");
-            }
-            m_pixels = (Color[])colors.Clone();
-        }
-
-        public Color[] GetPixels()
-        {
-            CheckReadable();
-            return (Color[])m_pixels.Clone();
-        }
-
         public void Apply()
         {
             Apply(true, false);
-        }
-
-        public void Apply(bool updateMipmaps)
-        {
-            Apply(updateMipmaps, false);
         }
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
@@ -1445,27 +1231,6 @@ namespace UnityEngine
         {
         }
 
-        public Texture2D texture
-        {
-            get { return m_texture; }
-        }
-
-        public Rect rect
-        {
-            get { return m_rect; }
-        }
-
-        /// <summary>Pivot in pixels from the rect's corner, as the engine reports it.</summary>
-        public Vector2 pivot
-        {
-            get { return new Vector2(m_pivot.x * m_rect.width, m_pivot.y * m_rect.height); }
-        }
-
-        public float pixelsPerUnit
-        {
-            get { return m_pixelsPerUnit; }
-        }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
             return Create(texture, rect, pivot, 100f);
@@ -1534,13 +1299,6 @@ namespace UnityEngine
     /// <summary>Level-of-detail switching; nothing is drawn here, so it only holds its switch.</summary>
     public class LODGroup : Component
     {
-        bool m_enabled = true;
-
-        public bool enabled
-        {
-            get { return m_enabled; }
-            set { m_enabled = value; }
-        }
     }
 
     /// <summary>
@@ -1550,8 +1308,6 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         float m_fieldOfView = 60f;
-        float m_nearClipPlane = 0.3f;
-        float m_farClipPlane = 1000f;
 
         public static Camera main
         {
@@ -1568,25 +1324,6 @@ namespace UnityEngine
                 go.tag = "MainCamera";
                 return go.AddComponent<Camera>();
             }
-        }
-
-        /// <summary>Vertical field of view in degrees.</summary>
-        public float fieldOfView
-        {
-            get { return m_fieldOfView; }
-            set { m_fieldOfView = value; }
-        }
-
-        public float nearClipPlane
-        {
-            get { return m_nearClipPlane; }
-            set { m_nearClipPlane = value; }
-        }
-
-        public float farClipPlane
-        {
-            get { return m_farClipPlane; }
-            set { m_farClipPlane = value; }
         }
 
         public int pixelWidth
