@@ -294,8 +294,9 @@ namespace DvergrSkyTram
                 + "material cost. Ships, fuel and upgrades still charge. Read when "
                 + "the world loads, so change it and reload.");
             // The setting text says it is read once per session on the host, and only within
-            // OrphanCleanupRange. That range limit is what keeps a piece in an unloaded chunk from
-            // being removed, so keep it when changing the sweep.
+            // OrphanCleanupRange. That range limit, with the sweep's check that a piece's area is
+            // loaded, is what keeps a piece in an unloaded chunk from being removed, so keep both
+            // when changing the sweep.
             CleanupOrphanNodes = Config.Bind("1 - General", "CleanupOrphanNodes", true,
                 "Host only, once per session. Remove depot and pylon ZDOs that nothing in the "
                 + "world claims. ZNetView.Awake creates a ZDO, and one that is never claimed "

@@ -7,8 +7,8 @@ namespace DvergrSkyTram;
 /// Removes tram pieces that have no controller behind them.
 ///
 /// On the server, within a configurable range of the local player, every ZDO of a tram
-/// prefab is checked. One that no loaded `ZNetView` claims, or one that has no creator
-/// recorded, is logged and destroyed. The sweep runs once at once and then on a
+/// prefab is checked. One that no loaded `ZNetView` claims though its area is loaded, or one
+/// that has no creator recorded, is logged and destroyed. The sweep runs once at once and then on a
 /// configurable interval.
 /// </summary>
 public static class TramOrphans
@@ -142,6 +142,13 @@ public static class TramOrphans
                     // A placed ZDO belongs to the player who built it. One with no creator
                     // is treated as a placement preview that became a world object.
                     bool preview = stray.GetLong(ZDOVars.s_creator) == 0;
+
+                    // Where the zone is not loaded, or its objects are not spawned yet, a placed
+                    // piece has no view of its own right, so there only a preview is judged.
+                    if (!claimed && !preview && !ZNetScene.instance.IsAreaReady(pos))
+                    {
+                        continue;
+                    }
 
                     // Only a piece that is both claimed and has a creator survives; failing either
                     // test makes it a candidate.

@@ -631,6 +631,27 @@ public class ZNetScene : MonoBehaviour
         return man != null ? FindInstance(man.GetZDO(id)) : null;
     }
 
+    /// <summary>
+    /// Whether the zone of a point is loaded with its objects. The stand-in makes each object as
+    /// it is placed and streams nothing in or out, so an area is ready where the game keeps zones
+    /// loaded: the local player's 64 m zone and two more on every side.
+    /// </summary>
+    public bool IsAreaReady(Vector3 point)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null)
+        {
+            return false;
+        }
+        Vector3 here = player.transform.position;
+        return Math.Abs(Zone(point.x) - Zone(here.x)) <= 2 && Math.Abs(Zone(point.z) - Zone(here.z)) <= 2;
+    }
+
+    private static int Zone(float coordinate)
+    {
+        return (int)Math.Floor((coordinate + 32f) / 64f);
+    }
+
     /// <summary>Removes an object and its ZDO from the world.</summary>
     public void Destroy(GameObject go)
     {

@@ -222,12 +222,23 @@ namespace DvergrSkyTram.Tests
             ZDO[] strays = Enumerable.Range(0, 40).Select(i => ZDOMan.instance.CreateNewZDO(spot + new Vector3(10f, 0f, i), depotHash)).ToArray();
             GameObject preview = World.Spawn(TramPiece.DepotPrefab, spot + new Vector3(0f, 0f, 15f), Quaternion.identity);
             ZDOID previewId = preview.GetComponent<ZNetView>().GetZDO().m_uid;
+            // The sweep below reaches 500 m.
             float range = DvergrSkyTramPlugin.OrphanCleanupRange.Value;
-            ZDO far = ZDOMan.instance.CreateNewZDO(spot + new Vector3(range + 20f, 0f, 0f), depotHash);
+            ZDO far = ZDOMan.instance.CreateNewZDO(spot + new Vector3(520f, 0f, 0f), depotHash);
+            // Placed depots whose objects are gone: one beside the player, where its zone is
+            // loaded, and one in range but 300 m off, in a zone that is not.
+            GameObject lost = PlaceFree(TramPiece.DepotPrefab, spot + new Vector3(0f, 0f, 30f));
+            GameObject away = PlaceFree(TramPiece.DepotPrefab, spot + new Vector3(300f, 0f, 0f));
+            ZDOID lostId = lost.GetComponent<ZNetView>().GetZDO().m_uid;
+            ZDOID awayId = away.GetComponent<ZNetView>().GetZDO().m_uid;
+            Object.Destroy(lost);
+            Object.Destroy(away);
+            Frames.Step(1);
 
             // One frame longer than the sweep interval, so the next pass is due.
             float frame = Frames.FrameSeconds;
             Frames.FrameSeconds = Mathf.Max(10f, DvergrSkyTramPlugin.OrphanCleanupSeconds.Value) + 1f;
+            DvergrSkyTramPlugin.OrphanCleanupRange.Value = 500f;
             try
             {
                 Frames.Step(1);
@@ -235,6 +246,7 @@ namespace DvergrSkyTram.Tests
             finally
             {
                 Frames.FrameSeconds = frame;
+                DvergrSkyTramPlugin.OrphanCleanupRange.Value = range;
             }
             Frames.Step(1);
 
@@ -245,6 +257,8 @@ namespace DvergrSkyTram.Tests
             Assert.True(placed != null && placed.IsLive);
             Assert.NotNull(ZDOMan.instance.GetZDO(placed.Id));
             Assert.NotNull(ZDOMan.instance.GetZDO(far.m_uid));
+            Assert.Null(ZDOMan.instance.GetZDO(lostId));
+            Assert.NotNull(ZDOMan.instance.GetZDO(awayId));
         }
 
         // ---- helpers ----------------------------------------------------------
