@@ -446,20 +446,11 @@ namespace DvergrSkyTram
                 return -1;
             }
 
-            // Identity first, then the number alone.
+            // Identity only: stops that different players or sessions made share numbers under
+            // other user parts.
             for (int i = 0; i < s_stops.Count; i++)
             {
                 if (s_stops[i].Id == id)
-                {
-                    return i;
-                }
-            }
-
-            // A second pass matches on the numeric part alone, so an edge stored with a different
-            // user part of the same ID still resolves to the stop.
-            for (int i = 0; i < s_stops.Count; i++)
-            {
-                if (!s_stops[i].Id.IsNone() && s_stops[i].Id.ID == id.ID)
                 {
                     return i;
                 }

@@ -326,6 +326,19 @@ public class ZDOMan
         return zdo;
     }
 
+    /// <summary>
+    /// Makes a ZDO under the id it already has, as the game does for one that another peer made
+    /// or an earlier session saved: its user part is that peer's or session's, not this one's.
+    /// </summary>
+    public ZDO CreateNewZDO(ZDOID uid, Vector3 position, int prefabHash = 0)
+    {
+        ZDO zdo = new ZDO(this, uid, position);
+        m_objectsByID.Add(uid, zdo);
+        ListUnder(zdo, 0);
+        zdo.SetPrefab(prefabHash);
+        return zdo;
+    }
+
     public ZDO GetZDO(ZDOID id)
     {
         ZDO zdo;

@@ -198,6 +198,38 @@ namespace DvergrSkyTram.Tests
         }
 
         [Fact]
+        public void ADepotAnotherPlayerBuiltIsATripOfItsOwnThoughItsIdSharesANumber()
+        {
+            Vector3 spot = Game.Spot();
+            try
+            {
+                TramNode pylon;
+                TramNode far;
+                TramNode depot = Hands.Line(spot, out pylon, out far);
+                // Not loaded here, cabled to the pylon, under the far depot's number with another
+                // player's user part.
+                ZDO hill = ZDOMan.instance.CreateNewZDO(new ZDOID(far.Id.UserID + 1L, far.Id.ID),
+                    pylon.transform.position + new Vector3(0f, 0f, 150f), TramPiece.DepotPrefab.GetStableHashCode());
+                hill.Set(ZDOVars.s_creator, 7L);
+                hill.Set("tram_name", "Hill Depot");
+                hill.Set(TramNode.KeyEdges, 1);
+                hill.Set(TramNode.KeyEdge(0), pylon.Id);
+                int edges = pylon.Zdo.GetInt(TramNode.KeyEdges, 0);
+                pylon.Zdo.Set(TramNode.KeyEdge(edges), hill.m_uid);
+                pylon.Zdo.Set(TramNode.KeyEdges, edges + 1);
+
+                Hands.Use(depot);
+                Hands.Pick("Ship");
+                Assert.True(Hands.Shows("Tram Depot   201 m"), GUI.Dump());
+                Assert.True(Hands.Shows("Hill Depot   "), GUI.Dump());
+            }
+            finally
+            {
+                Hands.Leave();
+            }
+        }
+
+        [Fact]
         public void AnAirshipWhoseDepotIsTakenDownIsBoundToTheDepotBuiltInItsPlace()
         {
             Vector3 spot = Game.Spot();
