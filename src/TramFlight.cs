@@ -964,6 +964,9 @@ namespace DvergrSkyTram
                 }
             }
 
+            // Only a request of this process's own is the local player's; a remote sender whose
+            // player is not found here is nobody.
+            if (net != null && sender != ZNet.GetUID()) return null;
             Player local = Player.m_localPlayer;
             return local != null ? local : TramNode.LocalPlayer();
         }

@@ -622,9 +622,10 @@ namespace DvergrSkyTram
                 }
             }
 
-            // Otherwise fall back to the local player.
+            // A click of this process's own falls back to the local player; a remote click whose
+            // player is not found here has nobody to pay for it.
+            if (net != null && sender != ZNet.GetUID()) return null;
             Player local = Player.m_localPlayer;
-            // When the peer is unknown, the local player may pay for a remote click.
             return local != null ? local : TramNode.LocalPlayer();
         }
     }
