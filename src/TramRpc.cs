@@ -18,9 +18,11 @@ namespace DvergrSkyTram
         private const string Store = "DFG_Tram_Store";
         private const string Place = "DFG_Tram_Place";
         private const string Lift = "DFG_Tram_Lift";
+        private const string Answer = "DFG_Tram_Answer";
         private static bool s_registered;
 
-        // The last answer the server gave back. Each request clears its own variable before it is sent.
+        // The last answer the server gave back, sent on to a remote asker. Each request clears its
+        // own variable before it is sent.
         internal static string LastBuildResult;
         internal static string LastDispatchResult;
         internal static string LastCallResult;
@@ -53,6 +55,7 @@ namespace DvergrSkyTram
             rpc.Register<ZDOID>(Store, RPC_Store);
             rpc.Register<ZDOID, ZDOID>(Place, RPC_Place);
             rpc.Register<ZDOID, int>(Lift, RPC_Lift);
+            rpc.Register<string, string>(Answer, RPC_Answer);
             TramRoutes.Initialize();
             s_registered = true;
             DvergrSkyTramPlugin.Debug("cable RPCs registered on the routed transport.");
@@ -65,7 +68,8 @@ namespace DvergrSkyTram
 
         // ---- client side ---------------------------------------------------
 
-        // The ends this client owns save the cable right now; the server then checks it and commits it.
+        // The ends this client owns save a cable within span and sight right now; the server then
+        // checks it and commits it.
         public static void RequestLink(ZDOID from, ZDOID to)
         {
             // On the server the request below is handled here at once and commits both ends
@@ -95,6 +99,13 @@ namespace DvergrSkyTram
             TramNode a = TramNode.Find(from);
             TramNode b = TramNode.Find(to);
             if (a == null || b == null)
+            {
+                return false;
+            }
+            // A cable the server refuses as too long or blocked is not saved here either, as
+            // nothing takes it back after the refusal.
+            if ((b.Anchor - a.Anchor).magnitude > MaxSpan()
+                || (RequireLineOfSight() && !TramNode.HasClearPath(a.Anchor, b.Anchor, a.transform, b.transform)))
             {
                 return false;
             }
@@ -285,6 +296,7 @@ namespace DvergrSkyTram
             TramNode depot = Resolve(depotId);
             // The explanation stays behind so the panel can show it above its buttons instead of burying it in the chat log.
             LastBuildResult = TramYard.BuildOnServer(sender, depot, hull);
+            AnswerTo(sender, Build, LastBuildResult);
         }
 
         // Writes the yard's name onto the pole. Strips the angle brackets the label markup uses so a name cannot carry tags.
@@ -320,6 +332,7 @@ namespace DvergrSkyTram
             }
             TramNode depot = Resolve(depotId);
             LastDispatchResult = TramFlight.DispatchOnServer(sender, depot, destId);
+            AnswerTo(sender, Dispatch, LastDispatchResult);
         }
 
         private static void RPC_Call(long sender, ZDOID depotId)
@@ -330,6 +343,7 @@ namespace DvergrSkyTram
             }
             TramNode depot = Resolve(depotId);
             LastCallResult = TramFlight.CallOnServer(sender, depot);
+            AnswerTo(sender, Call, LastCallResult);
         }
 
         private static void RPC_Store(long sender, ZDOID shipId)
@@ -339,6 +353,7 @@ namespace DvergrSkyTram
                 return;
             }
             LastStoreResult = TramYard.StoreOnServer(shipId);
+            AnswerTo(sender, Store, LastStoreResult);
         }
         private static void RPC_Place(long sender, ZDOID depotId, ZDOID shipId)
         {
@@ -347,6 +362,7 @@ namespace DvergrSkyTram
                 return;
             }
             LastPlaceResult = TramYard.PlaceOnServer(Resolve(depotId), shipId);
+            AnswerTo(sender, Place, LastPlaceResult);
         }
 
         private static void RPC_Lift(long sender, ZDOID stationId, int floor)
@@ -367,6 +383,39 @@ namespace DvergrSkyTram
             ZDOMan zm = ZDOMan.instance;
             ZDO ship = zm != null ? zm.GetZDO(shipId) : null;
             LastUpgradeResult = TramUpgrades.Buy(sender, ship, track);
+            AnswerTo(sender, Upgrade, LastUpgradeResult);
+        }
+
+        // The answer to a remote asker goes back to its machine, where its panel reads it; the
+        // host's own requests read theirs here.
+        private static void AnswerTo(long sender, string method, string answer)
+        {
+            ZRoutedRpc rpc = ZRoutedRpc.instance;
+            if (rpc == null || sender == ZNet.GetUID())
+            {
+                return;
+            }
+            rpc.InvokeRoutedRPC(sender, Answer, method, answer ?? string.Empty);
+        }
+
+        private static void RPC_Answer(long sender, string method, string answer)
+        {
+            if (!SentByServer(sender))
+            {
+                return;
+            }
+            switch (method)
+            {
+                case Build: LastBuildResult = answer; break;
+                case Dispatch: LastDispatchResult = answer; break;
+                case Call: LastCallResult = answer; break;
+                case Upgrade: LastUpgradeResult = answer; break;
+                case Store: LastStoreResult = answer; break;
+                case Place: LastPlaceResult = answer; break;
+                default: return;
+            }
+            // The panel showed its own line while the request was on its way; the answer replaces it.
+            TramNodePanel.ShowNote(answer);
         }
 
         private static void RPC_Link(long sender, ZDOID a, ZDOID b)
