@@ -112,6 +112,9 @@ internal static class TramDockWeb
         catch (System.Exception e)
         {
             s_running = false;
+            // The listener that could not start is closed, so a retry does not leak its handles.
+            try { if (s_listener != null) s_listener.Close(); } catch { }
+            s_listener = null;
             DvergrSkyTramPlugin.Log.LogWarning("Sky-Tram: landing page failed to bind port " + port + ": " + e.Message);
         }
     }

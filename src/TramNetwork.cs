@@ -238,7 +238,7 @@ namespace DvergrSkyTram
             long ua = a.UserID, ub = b.UserID;
             // Sorting both user ids and both ids makes the key the same for either order of the
             // two ends.
-            ulong ux = (ulong)Mathf.Min((float)ua, (float)ub), uy = (ulong)Mathf.Max((float)ua, (float)ub);
+            ulong ux = (ulong)System.Math.Min(ua, ub), uy = (ulong)System.Math.Max(ua, ub);
             uint ia = a.ID, ib = b.ID;
             uint ix = ia < ib ? ia : ib, iy = ia < ib ? ib : ia;
             // Multiplying the larger user id spreads it over the key, so swapped pairs of user ids
