@@ -401,9 +401,9 @@ namespace DvergrSkyTram
                 ZDO destDepot = man.GetZDO(s.DestId);
                 if (destDepot == null)
                 {
-                    // Destination was destroyed - return to origin
-                    ReturnShipmentToOrigin(originDepot, s);
-                    shipments.RemoveAt(i);
+                    // Destination was destroyed - return to origin; what the origin store has no
+                    // room for stays on the way and is tried again.
+                    if (ReturnShipmentToOrigin(originDepot, s, now)) shipments.RemoveAt(i);
                     changed = true;
                     continue;
                 }
@@ -478,19 +478,28 @@ namespace DvergrSkyTram
             }
         }
 
-        private static void ReturnShipmentToOrigin(ZDO originDepot, Shipment s)
+        // False when some stacks did not fit: they stay in the shipment, tried again in 15 s.
+        private static bool ReturnShipmentToOrigin(ZDO originDepot, Shipment s, double now)
         {
             Container container = FindContainer(originDepot);
             Inventory inv = container != null ? container.GetInventory() : ReadInventory(originDepot);
 
             List<ItemDrop.ItemData> items = DeserializeItems(s.ItemData);
+            List<ItemDrop.ItemData> remaining = new List<ItemDrop.ItemData>();
             for (int j = 0; j < items.Count; j++)
             {
-                inv.AddItem(items[j].Clone());
+                if (!inv.AddItem(items[j].Clone())) remaining.Add(items[j]);
             }
             CommitInventory(originDepot, container, inv);
+            if (remaining.Count > 0)
+            {
+                s.ItemData = SerializeItems(remaining);
+                s.ArrivalTime = now + 15.0;
+                return false;
+            }
 
             DvergrSkyTramPlugin.Log.LogWarning("Sky-Tram Route: Destination " + s.DestName + " missing. Returned cargo to " + s.OriginName + ".");
+            return true;
         }
 
         // ===== Helpers =====

@@ -90,10 +90,15 @@ namespace DvergrSkyTram.Tests
                 Assert.Equal(10, from.CountItems("$item_wood"));
                 Assert.Equal(3, from.CountItems("$item_surtlingcore"));
 
-                // The destination is torn down while the iron is on its way: it comes home.
+                // The destination is torn down while the iron is on its way: it comes home once
+                // the store, filled up meanwhile, has room.
+                from.AddItem("Stone", 300);
                 dest.GetComponent<WearNTear>().Remove();
                 Frames.FrameSeconds = 0.25f;
                 Frames.Step(40);
+                Assert.Equal(0, from.CountItems("$item_iron"));
+                from.RemoveItem("$item_stone", 300);
+                Frames.Step(80);
                 Assert.Equal(6, from.CountItems("$item_iron"));
                 Assert.Null(GUI.FindText("ETA"));
             }
