@@ -231,6 +231,8 @@ namespace DvergrSkyTram
             }
 
             if (matches.Count == 0) return "No cargo matching filter in dock store.";
+            // SaveShipments keeps 32 shipments, so a full queue takes nothing from the store.
+            if (LoadShipments(originDepot).Count >= 32) return "32 shipments are already on their way from this dock.";
 
             // Compute dynamic distance and transit time
             float distance = 100f;

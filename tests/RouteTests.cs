@@ -146,6 +146,44 @@ namespace DvergrSkyTram.Tests
             }
         }
 
+        [Fact]
+        public void AFullQueueOfShipmentsTakesNothingMoreFromTheStore()
+        {
+            Vector3 spot = Game.Spot();
+            float frame = Frames.FrameSeconds;
+            try
+            {
+                TramNode origin = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(0f, 0f, 5f));
+                TramNode dest = Hands.BuildNode(TramPiece.DepotPrefab, spot + new Vector3(60f, 0f, 5f));
+                Hands.Link(origin, dest);
+                Inventory from = origin.GetComponent<Container>().GetInventory();
+                Inventory to = dest.GetComponent<Container>().GetInventory();
+                // The destination is full of stone, so each wood sent on auto waits on the way.
+                to.AddItem("Stone", 400);
+                Hands.Open(origin, "Routes");
+                Choose("Mode: Auto (30s)", "Mode: Auto (30s)", "Mode: Manual");
+                Choose("All Cargo", s_filters);
+                Hands.Click("+ Establish Route");
+                TramNodePanel.Close();
+                Frames.FrameSeconds = 5f;
+                for (int i = 0; i < 33; i++)
+                {
+                    from.AddItem("Wood", 1);
+                    Frames.Step(7);
+                }
+                // The 33rd wood finds 32 shipments waiting and stays; with room, all of it arrives.
+                Assert.Equal(1, from.CountItems("$item_wood"));
+                to.RemoveItem("$item_stone", 400);
+                Frames.Step(10);
+                Assert.Equal(33, to.CountItems("$item_wood"));
+            }
+            finally
+            {
+                Frames.FrameSeconds = frame;
+                TramNodePanel.Close();
+            }
+        }
+
         private static readonly string[] s_filters =
             { "All Cargo", "Ore & Metals", "Wood & Stone", "Food & Crops", "Valuables (Coins/Gems)" };
 
