@@ -670,10 +670,9 @@ namespace DvergrSkyTram
         {
             if (manager == null || string.IsNullOrEmpty(prefab)) return;
             int index = 0;
-            // The iterative scan returns true when it is done. The guard stops after 64 passes, so
-            // a very large world can yield a partial list.
-            for (int guard = 0; guard < 64; guard++)
-                if (manager.GetAllZDOsWithPrefabIterative(prefab, s_ships, ref index)) break;
+            // The iterative scan returns true when it is done; it runs until then, as ships
+            // outside the sectors come only with the last call.
+            while (!manager.GetAllZDOsWithPrefabIterative(prefab, s_ships, ref index)) { }
         }
 
         private static string Esc(string value)

@@ -939,12 +939,9 @@ namespace DvergrSkyTram
             if (zdoMan == null || string.IsNullOrEmpty(prefab)) return;
 
             int index = 0;
-            // The iterative lookup returns true when finished; the 64-pass cap bounds the work per
-            // call if it never reports done.
-            for (int guard = 0; guard < 64; guard++)
-            {
-                if (zdoMan.GetAllZDOsWithPrefabIterative(prefab, into, ref index)) break;
-            }
+            // The iterative lookup returns true when finished; it runs until then, as ships
+            // outside the sectors come only with the last call.
+            while (!zdoMan.GetAllZDOsWithPrefabIterative(prefab, into, ref index)) { }
         }
 
         internal static Player PlayerOf(long sender)

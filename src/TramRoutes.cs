@@ -380,10 +380,8 @@ namespace DvergrSkyTram
         private static void Pull(ZDOMan manager, string prefab)
         {
             int cursor = 0;
-            for (int i = 0; i < 64; i++)
-            {
-                if (manager.GetAllZDOsWithPrefabIterative(prefab, s_depots, ref cursor)) break;
-            }
+            // The scan returns true on its last call, which brings the depots outside the sectors.
+            while (!manager.GetAllZDOsWithPrefabIterative(prefab, s_depots, ref cursor)) { }
         }
 
         private static void ProcessShipments(ZDO originDepot, double now)

@@ -798,14 +798,12 @@ namespace DvergrSkyTram
         {
             int index = 0;
             // The iterative call returns true when it is finished, and index carries the progress
-            // between calls. The limit of 64 rounds stops the loop even if it never finishes, and
-            // the results pile up in s_found.
-            for (int round = 0; round < 64; round++)
+            // between calls. Ships outside the sectors come only with the last call, so the loop
+            // runs until then, and the results pile up in s_found.
+            bool done = false;
+            while (!done)
             {
-                if (manager.GetAllZDOsWithPrefabIterative(prefab, s_found, ref index))
-                {
-                    break;
-                }
+                done = manager.GetAllZDOsWithPrefabIterative(prefab, s_found, ref index);
             }
         }
     }
