@@ -13,7 +13,7 @@ namespace DvergrSkyTram
         public const string KeyFollow = "tram_follow";
         /// <summary>Marks a built piece that rides with the rig.</summary>
         public const string KeyDeck = "tram_deck";
-        /// <summary>Game time of the last storm scar, so a rig is not chipped every frame.</summary>
+        /// <summary>World time at which the next storm scar may come, so a rig is not chipped every frame.</summary>
         public const string KeyScar = "tram_scar";
         /// <summary>Most pieces that travel with one rig.</summary>
         public const int MaxFollow = 24;
@@ -452,7 +452,9 @@ namespace DvergrSkyTram
             if (ship == null) return;
             // A negative Health setting turns scarring off.
             if (DvergrSkyTramPlugin.Health == null || DvergrSkyTramPlugin.Health.Value < 0f) return;
-            float now = Time.time;
+            // World time, which goes on across reloads and is the same on every peer; the stamp
+            // stays on the ZDO, so a session clock would restart below it.
+            float now = ZNet.instance != null ? (float)ZNet.instance.GetTimeSeconds() : Time.time;
             // The next allowed time is kept on the ZDO, so the 12 s limit is per rig. It is
             // stamped before the body check, so a missing body still uses up the window.
             if (now < ship.GetFloat(KeyScar, 0f)) return;
