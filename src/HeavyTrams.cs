@@ -18,6 +18,7 @@ namespace DvergrSkyTram
         /// <summary>Most pieces that travel with one rig.</summary>
         public const int MaxFollow = 24;
         private const float DeckRadius = 8f;
+        private const float BaseDeckRadius = 12f;   // the base prefab's larger deck
         private const float ScarSeconds = 12f;
         private const float ScarFraction = 0.04f;
 
@@ -184,6 +185,8 @@ namespace DvergrSkyTram
         internal static void TakeSurcharge(TramNode depot, Player player, int tier)
         {
             if (tier < 1 || tier > s_tiers.Length) return;
+            // The no-cost cheat waives the surcharge, as SurchargeShort lets it through.
+            if (player != null && player.NoCostCheat()) return;
             Tier def = s_tiers[tier - 1];
             // An unknown prefab is skipped here too, matching SurchargeShort, so a player is never
             // charged for an item that cannot be counted.
@@ -305,7 +308,7 @@ namespace DvergrSkyTram
             if (ship == null || TierOf(ship) < 1) return;
             TramShip body = TramShip.Find(ship.m_uid);
             if (body == null) return;
-            float radius = ship.GetPrefab() == "ELVOTIA_SkyTramBase".GetStableHashCode() ? ScarSeconds : DeckRadius;
+            float radius = ship.GetPrefab() == "ELVOTIA_SkyTramBase".GetStableHashCode() ? BaseDeckRadius : DeckRadius;
             // The pieces this rig carried last time are its own to claim again; those of another
             // rig stay marked.
             string[] last = ship.GetString(KeyFollow, string.Empty).Split(';');
