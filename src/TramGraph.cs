@@ -364,14 +364,10 @@ namespace DvergrSkyTram
 
             s_found.Clear();
             int skip = 0;
-            // The scan is paged through skip and capped at 64 rounds; if the directory is not
-            // exhausted by then, the stops found so far are kept.
-            for (int guard = 0; guard < 64; guard++)
+            // The scan is paged through skip and runs until the directory is exhausted, as stops
+            // outside the sectors come only with the last call.
+            while (!man.GetAllZDOsWithPrefabIterative(prefab, s_found, ref skip))
             {
-                if (man.GetAllZDOsWithPrefabIterative(prefab, s_found, ref skip))
-                {
-                    break;
-                }
             }
 
             for (int i = 0; i < s_found.Count; i++)

@@ -3663,14 +3663,10 @@ namespace DvergrSkyTram
             }
             List<ZDO> saved = new List<ZDO>();
             int cursor = 0;
-            // The iterative search goes through the ZDOs a slice at a time. It is capped at 64
-            // calls, so a huge world brings back only part of its ships per attempt.
-            for (int tries = 0; tries < 64; tries++)
+            // The iterative search goes through the ZDOs a slice at a time, until it reports the
+            // last slice, which brings the ships outside the sectors.
+            while (!zdoMan.GetAllZDOsWithPrefabIterative(prefabName, saved, ref cursor))
             {
-                if (zdoMan.GetAllZDOsWithPrefabIterative(prefabName, saved, ref cursor))
-                {
-                    break;
-                }
             }
             int brought = 0;
             for (int i = 0; i < saved.Count; i++)

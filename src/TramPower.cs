@@ -706,12 +706,8 @@ namespace DvergrSkyTram
         {
             if (manager == null || string.IsNullOrEmpty(prefab)) { return; }
             int next = 0;
-            // Reads at most 64 pages per prefab. The call returns true once every matching ZDO has
-            // been added.
-            for (int page = 0; page < 64; page++)
-            {
-                if (manager.GetAllZDOsWithPrefabIterative(prefab, into, ref next)) { break; }
-            }
+            // Reads page after page; the call returns true once every matching ZDO has been added.
+            while (!manager.GetAllZDOsWithPrefabIterative(prefab, into, ref next)) { }
         }
 
         private static string NameOf(ZDO zdo)

@@ -135,12 +135,9 @@ namespace DvergrSkyTram
         private static void Pull(ZDOMan zm, string prefab, List<ZDO> into)
         {
             int cursor = 0;
-            // The scan is capped at 64 iterative passes. In a very large world, vents past that
-            // point are left out.
-            for (int pass = 0; pass < 64; pass++)
-            {
-                if (zm.GetAllZDOsWithPrefabIterative(prefab, into, ref cursor)) break;
-            }
+            // The scan runs until it is finished, as vents outside the sectors come only with the
+            // last pass.
+            while (!zm.GetAllZDOsWithPrefabIterative(prefab, into, ref cursor)) { }
         }
 
         private static float Radius()
