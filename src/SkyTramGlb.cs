@@ -907,9 +907,12 @@ public static class SkyTramGlb
                         var pivotOffset = pivotOffsets[nodeDef.mesh];
                         if (pivotOffset.sqrMagnitude > 0f)
                         {
-                            // Move the node by the rotated pivot offset so the recentred mesh
-                            // stays where it was authored.
-                            go.transform.localPosition += go.transform.localRotation * pivotOffset;
+                            // Move the node by the scaled and rotated pivot offset so the
+                            // recentred mesh stays where it was authored, and move its children
+                            // back by the offset so they stay where they were too.
+                            go.transform.localPosition += go.transform.localRotation * Vector3.Scale(go.transform.localScale, pivotOffset);
+                            foreach (Transform child in go.transform)
+                                child.localPosition -= pivotOffset;
                         }
                         var mf = go.AddComponent<MeshFilter>();
                         mf.sharedMesh = mesh;

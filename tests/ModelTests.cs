@@ -105,6 +105,9 @@ namespace DvergrSkyTram.Tests
                 Transform plain = Named("plain_part");
                 Assert.Equal(new Vector3(0f, 0f, 0f), plain.GetComponent<MeshFilter>().sharedMesh.bounds.center);
                 Assert.Equal(new Vector3(7f, 1f, 0f), plain.localPosition);
+                // A scaled part is moved by its scaled offset, and its child stays where it was authored.
+                Assert.Equal(new Vector3(12f, 2f, 0f), Named("scaled_part").localPosition);
+                Assert.Equal(new Vector3(2f, 2f, 0f), Named("rig_root").InverseTransformPoint(Named("scaled_child").position));
 
                 // The material carries the file's image as its albedo.
                 Material mat = skin.sharedMaterial;
@@ -134,7 +137,8 @@ namespace DvergrSkyTram.Tests
                 what + " has a part without a game shader");
         }
 
-        // A small glTF binary: a two-bone rig with a skinned quad, a plain quad, and a textured material.
+        // A small glTF binary: a two-bone rig with a skinned quad, a plain quad, a scaled quad with a
+        // child, and a textured material.
         private static byte[] RiggedGlb(byte[] png)
         {
             MemoryStream bin = new MemoryStream();
@@ -159,11 +163,13 @@ namespace DvergrSkyTram.Tests
             while (bin.Length % 4 != 0) w.Write((byte)0);
 
             string json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[0]}],"
-                + "\"nodes\":[{\"name\":\"rig_root\",\"children\":[1,3,4]},"
+                + "\"nodes\":[{\"name\":\"rig_root\",\"children\":[1,3,4,5]},"
                 + "{\"name\":\"bone_a\",\"translation\":[0,1,0],\"children\":[2]},"
                 + "{\"name\":\"bone_b\",\"translation\":[0,1,0]},"
                 + "{\"name\":\"skinned_body\",\"mesh\":0,\"skin\":0},"
-                + "{\"name\":\"plain_part\",\"mesh\":1,\"translation\":[2,0,0]}],"
+                + "{\"name\":\"plain_part\",\"mesh\":1,\"translation\":[2,0,0]},"
+                + "{\"name\":\"scaled_part\",\"mesh\":1,\"translation\":[2,0,0],\"scale\":[2,2,2],\"children\":[6]},"
+                + "{\"name\":\"scaled_child\",\"translation\":[0,1,0]}],"
                 + "\"skins\":[{\"joints\":[1,2],\"inverseBindMatrices\":4}],"
                 + "\"meshes\":[{\"primitives\":[{\"attributes\":{\"POSITION\":0,\"TEXCOORD_0\":5,\"JOINTS_0\":2,\"WEIGHTS_0\":3},\"indices\":1,\"material\":0}]},"
                 + "{\"primitives\":[{\"attributes\":{\"POSITION\":0},\"indices\":1,\"material\":0}]}],"
