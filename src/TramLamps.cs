@@ -70,7 +70,8 @@ public static class TramLamps
 
     /// <summary>
     /// Builds a lantern only from the prefab's meshes and adds its own light. It stays inactive
-    /// until it is finished, so a half-built lantern is never drawn.
+    /// until it has its light, and is fitted once active, since an inactive renderer has empty
+    /// bounds; nothing is drawn before the frame ends, so a half-built lantern is never seen.
     /// </summary>
     private static bool Place( Transform root, GameObject prefab, Vector3 hangPoint )
     {
@@ -90,8 +91,6 @@ public static class TramLamps
             return false;
         }
 
-        Fit( holder.transform, lamp );
-
         Light lume = holder.AddComponent<Light>();
         lume.type = LightType.Point;
         lume.color = new Color( 1f, 0.72f, 0.4f, 1f );
@@ -100,6 +99,7 @@ public static class TramLamps
         lume.shadows = LightShadows.None;
 
         holder.SetActive( true );
+        Fit( holder.transform, lamp );
         return true;
     }
 

@@ -540,7 +540,8 @@ namespace UnityEngine
         {
             get
             {
-                if (transform == null)
+                // As in the engine, a renderer on an inactive object has an empty box.
+                if (transform == null || !gameObject.activeInHierarchy)
                 {
                     return new Bounds();
                 }
@@ -636,7 +637,7 @@ namespace UnityEngine
         {
             get
             {
-                if (transform == null)
+                if (transform == null || !gameObject.activeInHierarchy)
                 {
                     return new Bounds();
                 }

@@ -279,6 +279,12 @@ namespace DvergrSkyTram.Tests
             {
                 Assert.NotNull(lantern.GetComponent<Light>());
                 Assert.NotNull(lantern.GetComponentInChildren<MeshRenderer>());
+                // Each lantern is 0.7 m tall and hangs from its top centre.
+                Renderer[] parts = lantern.GetComponentsInChildren<Renderer>();
+                Bounds look = parts[0].bounds;
+                foreach (Renderer part in parts) look.Encapsulate(part.bounds);
+                Assert.Equal(0.7f, look.size.y, 2);
+                Assert.True(Vector3.Distance(lantern.position, new Vector3(look.center.x, look.max.y, look.center.z)) < 0.01f);
             }
             Assert.Single(ManualLogSource.Lines.Skip(lines), l => l.Contains("hung 4 lantern(s)"));
         }
