@@ -68,7 +68,8 @@ namespace DvergrSkyTram
 
         /// <summary>
         /// Runs after Update has moved the car. The player moves by the same distance only when
-        /// inside the car's footprint and within the standing height band.
+        /// inside the car's footprint and within the standing height band, which is in metres
+        /// above the car's top, not in the car's thin scaled space.
         /// </summary>
         private void LateUpdate()
         {
@@ -81,7 +82,7 @@ namespace DvergrSkyTram
             Vector3 local = m_car.InverseTransformPoint( feet );
             if ( Mathf.Abs( local.x ) > 0.62f ) return;
             if ( Mathf.Abs( local.z ) > 0.62f ) return;
-            float above = local.y - 0.5f;
+            float above = ( local.y - 0.5f ) * m_car.lossyScale.y;
             if ( above < -0.35f || above > 2.6f ) return;
 
             CharacterController cc = player.GetComponent<CharacterController>();

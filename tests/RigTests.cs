@@ -223,6 +223,20 @@ namespace DvergrSkyTram.Tests
             Frames.Step(270);
             Assert.Equal(low, CarTop(car), 2);
             Assert.Equal(low, player.transform.position.y, 1);
+
+            // At 30 frames a second the car still carries its rider up.
+            float frame = Frames.FrameSeconds;
+            try
+            {
+                Frames.FrameSeconds = 1f / 30f;
+                Use(power.transform.Find("PowerCallLowA").gameObject);
+                Frames.Step(150);
+                Assert.Equal(high, player.transform.position.y, 1);
+            }
+            finally
+            {
+                Frames.FrameSeconds = frame;
+            }
         }
 
         [Fact]
