@@ -2780,7 +2780,9 @@ namespace DvergrSkyTram
             int bestArea = 0;
             int bestC0 = 0, bestC1 = 0, bestR0 = 0, bestR1 = 0;
             int[] heights = new int[resolution];
-            int[] stack = new int[resolution + 1];
+            // Room for the sentinel, every column and the closing one: a row with no free cell
+            // pops nothing, so all of them are on the stack at once.
+            int[] stack = new int[resolution + 2];
             for (int row = 0; row < resolution; row++)
             {
                 for (int col = 0; col < resolution; col++)

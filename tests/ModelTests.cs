@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using BepInEx.Logging;
 using StandIn;
@@ -70,6 +71,36 @@ namespace DvergrSkyTram.Tests
             Transform mast = hearth.transform.Find("tram_antenna");
             Assert.True(mast != null, "the hearth has no mast");
             AssertDrawn(mast, "the mast");
+
+            // A quay whose long structure covers whole rows of its footprint still finds its walkway.
+            GameObject quay = new GameObject("quay");
+            quay.transform.position = spot + new Vector3(50f, 0f, 0f);
+            try
+            {
+                var parts = new (string Name, Vector3 At, Vector3 Size)[]
+                {
+                    ("tripo_part_37", new Vector3(0f, 1f, -9f), new Vector3(20f, 2f, 2f)),
+                    ("tripo_part_4", new Vector3(-8f, 1f, 8f), Vector3.one),
+                    ("tripo_part_77", new Vector3(8f, 1f, 8f), Vector3.one),
+                    ("tripo_part_122", new Vector3(0f, 1f, 8f), Vector3.one),
+                };
+                foreach (var p in parts)
+                {
+                    GameObject part = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                    part.name = p.Name;
+                    part.transform.SetParent(quay.transform, false);
+                    part.transform.localPosition = p.At;
+                    part.transform.localScale = p.Size;
+                }
+                object[] apron = { quay, quay.transform, new Bounds(Vector3.zero, new Vector3(20f, 2f, 20f)), 0f, 0f, 0f, 0f };
+                MethodInfo tryApron = typeof(TramPiece).GetMethod("TryApron", BindingFlags.NonPublic | BindingFlags.Static);
+                Assert.True((bool)tryApron.Invoke(null, apron));
+                Assert.True((float)apron[4] > -7.6f, "the walkway runs under the long structure");
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(quay);
+            }
         }
 
         [Fact]
