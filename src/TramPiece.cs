@@ -2252,6 +2252,8 @@ namespace DvergrSkyTram
             {
                 TramRig.ReportMissingPart("sky-tram", roleB + " (cable anchor)",
                     DvergrSkyTramPlugin.PartName(roleB) ?? "?");
+                // Without the second part the anchor is the first part's centre alone.
+                return centreA;
             }
             return (centreA + centreB) * 0.5f;
         }
