@@ -69,7 +69,8 @@ public static class TramRig
         {
             if (r.sharedMesh == null) { continue; }
             Bounds local = r.sharedMesh.bounds;
-            // This fallback uses world matrices and is still passed through the local chain below.
+            // The fallback is measured in the renderer's own space, like the mesh bounds it stands
+            // in for, so the local chain below places it.
             if (local.size.sqrMagnitude <= 0f) { local = BoundsOf(r.transform, true); }
             Encapsulate(ref result, ref any, modelM * LocalRelativeTo(r.transform, model), local);
         }
@@ -212,8 +213,8 @@ public static class TramRig
                 any |= EncapsulateChild(ref b, ref any, child);
             }
         }
-        // The empty fallback is a zero-sized box at the world position.
-        if (!any) { return new Bounds(t.position, Vector3.zero); }
+        // The empty fallback is a zero-sized box at t's own origin.
+        if (!any) { return new Bounds(Vector3.zero, Vector3.zero); }
         return b;
     }
 
@@ -223,7 +224,7 @@ public static class TramRig
         foreach (MeshFilter f in child.GetComponentsInChildren<MeshFilter>(true))
         {
             if (f.sharedMesh == null) { continue; }
-            Encapsulate(ref b, ref any, f.transform.localToWorldMatrix, f.sharedMesh.bounds);
+            Encapsulate(ref b, ref any, LocalRelativeTo(f.transform, child.parent), f.sharedMesh.bounds);
             found = true;
         }
         return found;
