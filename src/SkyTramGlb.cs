@@ -149,6 +149,7 @@ public static class SkyTramGlb
         public int bufferView;
         public int byteOffset;
         public int componentType;
+        public bool normalized;
         public int count;
         public string type;
     }
@@ -663,6 +664,7 @@ public static class SkyTramGlb
                 var indicesList = new List<int[]>();
                 var primMaterials = new List<Material>();
                 bool hasSkin = false;
+                bool paddedNormals = false;
 
                 for (int p = 0; p < meshDef.primitives.Length; p++)
                 {
@@ -692,6 +694,7 @@ public static class SkyTramGlb
                         else
                         {
                             for (int k = 0; k < posArr.Length; k++) normals.Add(Vector3.up);
+                            paddedNormals = true;
                         }
 
                         if (uvArr != null && uvArr.Length == posArr.Length)
@@ -720,6 +723,14 @@ public static class SkyTramGlb
                             // Both windings, so the faces render from either side.
                             indicesList.Add(BothSides(offsetIndices));
                         }
+                    }
+                    else if (posArr != null)
+                    {
+                        // A primitive without indices draws its vertices in order, three to a
+                        // triangle, and still takes its own submesh to match its material slot.
+                        var inOrder = new int[posArr.Length];
+                        for (int i = 0; i < inOrder.Length; i++) inOrder[i] = i + baseVert;
+                        indicesList.Add(BothSides(inOrder));
                     }
 
                     // Material: one per primitive, in primitive order.
@@ -791,9 +802,9 @@ public static class SkyTramGlb
                 for (int s = 0; s < indicesList.Count; s++)
                     mesh.SetTriangles(indicesList[s], s);
                 materialLists[m] = primMaterials.ToArray();
-                // normals is padded to the vertex count above, so this is false only for an empty
-                // mesh.
-                hasNormals = normals.Count == verts.Count && verts.Count > 0;
+                // normals is padded to the vertex count above, so this is false for an empty mesh
+                // or one whose normals were padded; those are computed from the faces.
+                hasNormals = !paddedNormals && normals.Count == verts.Count && verts.Count > 0;
 
                 if (!hasNormals) mesh.RecalculateNormals();
                 // Tangents need UVs, so they are only computed when every vertex has one.
@@ -1025,7 +1036,8 @@ public static class SkyTramGlb
 
         var arr = new Vector4[count];
         // Weights are usually floats; joints are usually unsigned bytes or shorts. Other component
-        // types leave every element zero.
+        // types leave every element zero. Normalized integers (weights stored as bytes or shorts)
+        // are scaled to 0..1.
         if (accessor.componentType == 5126) // Float
         {
             int stride = bv.byteStride > 0 ? bv.byteStride : 16;
@@ -1046,28 +1058,30 @@ public static class SkyTramGlb
         else if (accessor.componentType == 5121) // UByte
         {
             int stride = bv.byteStride > 0 ? bv.byteStride : 4;
+            float unit = accessor.normalized ? 255f : 1f;
             for (int i = 0; i < count; i++)
             {
                 int o = byteOffset + i * stride;
                 if (o + 4 <= binData.Length)
                 {
-                    arr[i] = new Vector4(binData[o], binData[o + 1], binData[o + 2], binData[o + 3]);
+                    arr[i] = new Vector4(binData[o] / unit, binData[o + 1] / unit, binData[o + 2] / unit, binData[o + 3] / unit);
                 }
             }
         }
         else if (accessor.componentType == 5123) // UShort
         {
             int stride = bv.byteStride > 0 ? bv.byteStride : 8;
+            float unit = accessor.normalized ? 65535f : 1f;
             for (int i = 0; i < count; i++)
             {
                 int o = byteOffset + i * stride;
                 if (o + 8 <= binData.Length)
                 {
                     arr[i] = new Vector4(
-                        BitConverter.ToUInt16(binData, o),
-                        BitConverter.ToUInt16(binData, o + 2),
-                        BitConverter.ToUInt16(binData, o + 4),
-                        BitConverter.ToUInt16(binData, o + 6)
+                        BitConverter.ToUInt16(binData, o) / unit,
+                        BitConverter.ToUInt16(binData, o + 2) / unit,
+                        BitConverter.ToUInt16(binData, o + 4) / unit,
+                        BitConverter.ToUInt16(binData, o + 6) / unit
                     );
                 }
             }
