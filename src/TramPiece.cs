@@ -77,6 +77,7 @@ namespace DvergrSkyTram
         private static bool s_pylonKnown;
         private static bool s_relayKnown;
         private static bool s_menuKnown;
+        private static Player s_menuPlayer;
         private static bool s_warnedNoBase;
         private static int s_buildAttempts;
         private static float s_timer;
@@ -182,7 +183,14 @@ namespace DvergrSkyTram
 
         private static void RevealMenu()
         {
-            // The reveal waits for a local player. Once every piece is known, it stops running.
+            // A character entering after a logout is taught the pieces afresh.
+            if (Player.m_localPlayer != null && Player.m_localPlayer != s_menuPlayer)
+            {
+                s_menuPlayer = Player.m_localPlayer;
+                s_menuKnown = s_depotKnown = s_dock4Known = s_powerKnown = s_pylonKnown = s_relayKnown = false;
+            }
+            // The reveal waits for a local player. Once every piece is known to this character, it
+            // stops running.
             if (s_menuKnown || Player.m_localPlayer == null || PrefabManager.Instance == null)
             {
                 return;

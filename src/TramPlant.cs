@@ -105,6 +105,7 @@ namespace DvergrSkyTram
         private int m_poseRev = -1;
         private Vector3 m_roofLocal;
         private static bool s_revealed;
+        private static Player s_revealedTo;
         private static bool s_mastWarned;
 
         internal int Kind => m_kind;
@@ -217,6 +218,13 @@ namespace DvergrSkyTram
 
         internal static bool Reveal()
         {
+            // A character entering after a logout is taught the pieces afresh.
+            if (Player.m_localPlayer != null && Player.m_localPlayer != s_revealedTo)
+            {
+                s_revealedTo = Player.m_localPlayer;
+                s_revealed = false;
+                System.Array.Clear(s_known, 0, s_known.Length);
+            }
             if (s_revealed)
             {
                 return true;
@@ -254,7 +262,7 @@ namespace DvergrSkyTram
             {
                 return false;
             }
-            // Once set, later calls return at once and do not check again.
+            // Once set, later calls for this character return at once and do not check again.
             s_revealed = true;
             DvergrSkyTramPlugin.Log.LogInfo("Sky-Tram: the power pieces are known to the Hammer.");
             return true;
