@@ -542,12 +542,12 @@ namespace DvergrSkyTram
                 string slabName = DvergrSkyTramPlugin.PartName("PowerElevator");
                 SolidParts(obj, model, slabName);
                 HideNamed(model.transform, slabName);
-                BoxCollider drill = obj.GetComponent<BoxCollider>();
-                if (drill != null)
+                BoxCollider chestBox = obj.GetComponent<BoxCollider>();
+                if (chestBox != null)
                 {
                     // The cloned chest's box would block the shaft, so it is switched off here.
                     // SolidParts had turned it on just before, so the order matters.
-                    drill.enabled = false;
+                    chestBox.enabled = false;
                 }
                 LogPrefabState("base power", obj, model);
             }
@@ -3816,12 +3816,12 @@ namespace DvergrSkyTram
             {
                 return;
             }
-            Container landing = obj.AddComponent<Container>();
-            landing.m_name = name;
-            landing.m_width = width;
-            landing.m_height = height;
-            landing.m_autoDestroyEmpty = false;
-            landing.m_checkGuardStone = guard;
+            Container store = obj.AddComponent<Container>();
+            store.m_name = name;
+            store.m_width = width;
+            store.m_height = height;
+            store.m_autoDestroyEmpty = false;
+            store.m_checkGuardStone = guard;
         }
 
         internal static void ActivateForPlacement(GameObject obj)
