@@ -1412,19 +1412,19 @@ namespace DvergrSkyTram
             // lift. For example, a line spanning 0.2 with a lift of 0.5 stretches by (0.2 + 0.5) /
             // 0.2 = 3.5, and its top moves from lowY + 0.2 to lowY + 0.7.
             float stretch = (span + lift) / span;
-            Vector3[] rest = new Vector3[verts.Length];
+            Vector3[] stretched = new Vector3[verts.Length];
             for (int i = 0; i < verts.Length; i++)
             {
                 Vector3 p = model.InverseTransformPoint(part.TransformPoint(verts[i]));
                 // The bottom vertex stays at lowY and every other vertex moves up in proportion,
                 // so the foot stays on the deck.
                 p.y = lowY + (p.y - lowY) * stretch;
-                rest[i] = part.InverseTransformPoint(model.TransformPoint(p));
+                stretched[i] = part.InverseTransformPoint(model.TransformPoint(p));
             }
             // The shared mesh itself is rewritten, so every filter that uses this mesh shows the
             // stretch. Bounds are recalculated so culling and later measurements see the new
             // height.
-            mesh.vertices = rest;
+            mesh.vertices = stretched;
             mesh.RecalculateBounds();
             return true;
         }
@@ -2929,11 +2929,11 @@ namespace DvergrSkyTram
         /// </summary>
         private static void MeasureFourPads(GameObject root, Transform model)
         {
-            Bounds walkway = TramRig.MeasureLocalBounds(root, model);
-            Vector3 centre = walkway.center;
+            Bounds whole = TramRig.MeasureLocalBounds(root, model);
+            Vector3 centre = whole.center;
 
             // Without a flat part, the pad height defaults to one fifth of the way up the model.
-            float deckTop = walkway.min.y + walkway.size.y * 0.2f;
+            float deckTop = whole.min.y + whole.size.y * 0.2f;
             float bestArea = 0f;
             foreach (Renderer part in model.GetComponentsInChildren<Renderer>(true))
             {
@@ -2962,10 +2962,10 @@ namespace DvergrSkyTram
             float z0;
             float x1;
             float z1;
-            if (!TryApron(root, model, walkway, out x0, out z0, out x1, out z1))
+            if (!TryApron(root, model, whole, out x0, out z0, out x1, out z1))
             {
-                float halfX = walkway.extents.x * 0.45f;
-                float halfZ = walkway.extents.z * 0.45f;
+                float halfX = whole.extents.x * 0.45f;
+                float halfZ = whole.extents.z * 0.45f;
                 x0 = centre.x - halfX;
                 x1 = centre.x + halfX;
                 z0 = centre.z - halfZ;
@@ -2989,7 +2989,7 @@ namespace DvergrSkyTram
 
             Dock4AnchorLocal = new Vector3(
                 centre.x,
-                walkway.max.y,
+                whole.max.y,
                 centre.z);
 
             s_dock4Measured = true;
@@ -3188,18 +3188,18 @@ namespace DvergrSkyTram
                 measured++;
             }
 
-            Vector3 spot, rot;
-            if (TryOrientedSlab(root.transform, liftRoot, out spot, out rot, out float eulerYaw))
+            Vector3 slabCentre, slabSize;
+            if (TryOrientedSlab(root.transform, liftRoot, out slabCentre, out slabSize, out float eulerYaw))
             {
-                PowerLiftX = spot.x;
-                PowerLiftZ = spot.z;
+                PowerLiftX = slabCentre.x;
+                PowerLiftZ = slabCentre.z;
                 // The slab is at least 0.8 m a side and between 0.18 and 1.5 m thick, whatever the
                 // model gives.
-                PowerLiftSizeX = Mathf.Max(0.8f, rot.x);
-                PowerLiftSizeZ = Mathf.Max(0.8f, rot.z);
-                PowerLiftThick = Mathf.Clamp(rot.y, 0.18f, 1.5f);
+                PowerLiftSizeX = Mathf.Max(0.8f, slabSize.x);
+                PowerLiftSizeZ = Mathf.Max(0.8f, slabSize.z);
+                PowerLiftThick = Mathf.Clamp(slabSize.y, 0.18f, 1.5f);
                 // The low stop is the top face of the slab: its centre plus half its thickness.
-                PowerLiftLow = spot.y + rot.y * 0.5f;
+                PowerLiftLow = slabCentre.y + slabSize.y * 0.5f;
                 PowerLiftYaw = eulerYaw;
                 PowerLiftHalf = Mathf.Max(PowerLiftSizeX, PowerLiftSizeZ) * 0.5f;
                 PowerDoorAX = PowerLiftX;
