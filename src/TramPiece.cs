@@ -2009,7 +2009,7 @@ namespace DvergrSkyTram
                 return vanilla;
             }
             DvergrSkyTramPlugin.Log.LogWarning(
-                "Sky-Tram: '" + prefabNameOf(drop) + "' has no vanilla requirement at quality "
+                "Sky-Tram: '" + SharedNameOf(drop) + "' has no vanilla requirement at quality "
                 + quality + ", so that cost is ordinary quality 1.");
             // With no vanilla requirement at that quality, the plain item is used, so the cost
             // charges quality 1.
@@ -2068,7 +2068,7 @@ namespace DvergrSkyTram
             return null;
         }
 
-        private static string prefabNameOf(ItemDrop drop)
+        private static string SharedNameOf(ItemDrop drop)
         {
             if (drop == null || drop.m_itemData == null || drop.m_itemData.m_shared == null)
             {
