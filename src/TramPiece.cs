@@ -3684,7 +3684,7 @@ namespace DvergrSkyTram
             for (int i = 0; i < saved.Count; i++)
             {
                 ZDO zdo = saved[i];
-                if (zdo == null || zdo.GetInt("tram_state", 0) == 3)
+                if (zdo == null || zdo.GetInt("tram_state", 0) == TramShip.Stored)
                 {
                     continue;
                 }
@@ -3742,7 +3742,7 @@ namespace DvergrSkyTram
                 return null;
             }
             // A ship parked at a station is not spawned back.
-            if (zdo.GetInt("tram_state", 0) == 3)
+            if (zdo.GetInt("tram_state", 0) == TramShip.Stored)
             {
                 return null;
             }
