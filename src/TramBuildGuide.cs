@@ -156,7 +156,7 @@ public static class TramBuildGuide
         // 64 towers, and a setting of 0 links to 1.
         int cap = DvergrSkyTramPlugin.MaxLinksPerNode != null
             ? Mathf.Clamp(DvergrSkyTramPlugin.MaxLinksPerNode.Value, 1, 64)
-            : CableSegments;
+            : 16;
         // Takes the nearest min(count, cap) ids. For example, 5 ranked towers with a cap of 3 arm
         // the 3 nearest.
         int wanted = s_rank.Count < cap ? s_rank.Count : cap;
