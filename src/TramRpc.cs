@@ -432,10 +432,10 @@ namespace DvergrSkyTram
             if (first == null)
             {
                 DvergrSkyTramPlugin.Log.LogWarning("Sky-Tram: cable refused, the new end is not on the server yet.");
-                Player say = TramFlight.PlayerOf(sender);
-                if (say != null)
+                Player asker = TramFlight.PlayerOf(sender);
+                if (asker != null)
                 {
-                    say.Message(MessageHud.MessageType.Center, "That pole is not on the server yet. Stay next to it and try again.");
+                    asker.Message(MessageHud.MessageType.Center, "That pole is not on the server yet. Stay next to it and try again.");
                 }
                 return;
             }
@@ -699,10 +699,10 @@ namespace DvergrSkyTram
             {
                 return;
             }
-            Player peer = TramFlight.PlayerOf(sender);
-            if (peer != null)
+            Player asker = TramFlight.PlayerOf(sender);
+            if (asker != null)
             {
-                peer.Message(MessageHud.MessageType.Center, message);
+                asker.Message(MessageHud.MessageType.Center, message);
             }
         }
     }
