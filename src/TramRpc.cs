@@ -511,8 +511,8 @@ namespace DvergrSkyTram
                 return;
             }
             ZDO zdo = node.Zdo;
-            ZNet zm = ZNet.instance;
-            long uid = zm != null ? ZNet.GetUID() : 0L;
+            ZNet net = ZNet.instance;
+            long uid = net != null ? ZNet.GetUID() : 0L;
             long owner = zdo != null ? zdo.GetOwner() : 0L;
             bool serverOwns = owner == 0L || owner == uid;
             if (serverOwns)
@@ -525,7 +525,7 @@ namespace DvergrSkyTram
             {
                 return;
             }
-            if (zm == null || zm.GetPeer(holder) == null)
+            if (net == null || net.GetPeer(holder) == null)
             {
                 // No peer for that owner: write it here so the cable is not lost.
                 if (!serverOwns)
@@ -544,16 +544,16 @@ namespace DvergrSkyTram
 
         private static bool SentByServer(long sender)
         {
-            ZNet zm = ZNet.instance;
-            if (zm == null)
+            ZNet net = ZNet.instance;
+            if (net == null)
             {
                 return false;
             }
-            if (zm.IsServer())
+            if (net.IsServer())
             {
                 return sender == ZNet.GetUID();
             }
-            ZNetPeer server = zm.GetServerPeer();
+            ZNetPeer server = net.GetServerPeer();
             return server != null && sender == server.m_uid;
         }
 
@@ -675,8 +675,8 @@ namespace DvergrSkyTram
 
         private static bool OnServer()
         {
-            ZNet zm = ZNet.instance;
-            return zm == null || zm.IsServer();
+            ZNet net = ZNet.instance;
+            return net == null || net.IsServer();
         }
 
         private static float MaxSpan()
