@@ -491,9 +491,9 @@ namespace DvergrSkyTram
                 return;
             }
             // Write only when this client owns the node ZDO or is the host.
-            ZDO zdoOwned = node.Zdo;
+            ZDO zdo = node.Zdo;
             bool listenHost = ZNet.instance != null && ZNet.instance.IsServer();
-            if (zdoOwned != null && !zdoOwned.IsOwner() && !listenHost)
+            if (zdo != null && !zdo.IsOwner() && !listenHost)
             {
                 return;
             }
