@@ -258,16 +258,16 @@ namespace DvergrSkyTram
             // Span is held to 20..300 m, 120 when the setting is absent.
             float maxTower = DvergrSkyTramPlugin.MaxCableSpanDistance != null
                 ? Mathf.Clamp(DvergrSkyTramPlugin.MaxCableSpanDistance.Value, 20f, 300f) : 120f;
-            Vector3 from2 = from.Anchor;
+            Vector3 origin = from.Anchor;
 
             for (int i = 0; i < TramNode.All.Count; i++)
             {
                 TramNode other = TramNode.All[i];
                 if (other == null || !other.IsLive || other == from || from.HasEdgeTo(other.Id)) continue;
-                float distance = (other.Anchor - from2).magnitude;
+                float distance = (other.Anchor - origin).magnitude;
                 if (distance > maxTower) continue;
                 // With line of sight not required, every candidate counts as clear.
-                bool clear = !RequireLineOfSight() || TramNode.HasClearPath(from2, other.Anchor, from.transform, other.transform);
+                bool clear = !RequireLineOfSight() || TramNode.HasClearPath(origin, other.Anchor, from.transform, other.transform);
                 found.Add(new Candidate { Node = other, Distance = distance, Clear = clear });
             }
 
