@@ -195,13 +195,13 @@ namespace DvergrSkyTram
                 // Aims at a point 1.5 m above the piece's origin, roughly its body rather than its
                 // base.
                 Vector3 to = (plant.transform.position + Vector3.up * 1.5f) - origin;
-                float distance = to.sqrMagnitude;
+                float sqrDistance = to.sqrMagnitude;
                 // Under 0.04, that is within 0.2 m, the direction would be unreliable, so those
                 // are skipped.
-                if (distance > bestScore || distance < 0.04f) continue;
+                if (sqrDistance > bestScore || sqrDistance < 0.04f) continue;
                 // Dot of 0.82 is a cone of about 35 degrees around the view direction.
                 if (Vector3.Dot(aim, to.normalized) < 0.82f) continue;
-                bestScore = distance;
+                bestScore = sqrDistance;
                 best = plant;
             }
             return best;
