@@ -54,13 +54,13 @@ namespace DvergrSkyTram
             // Tracks are 0 to 2; any other index, or a missing ZDO, reads as tier 0. The stored
             // value is clamped to the hull's cap, so a small hull that holds 3 in "tram_guns"
             // still reports tier 1.
-            if (zdo == null || track < 0 || track >= 3) return 0;
+            if (zdo == null || track < 0 || track >= Count) return 0;
             return Mathf.Clamp(zdo.GetInt(Keys[track], 0), 0, Cap(track, zdo));
         }
 
         internal static int Cap(int track)
         {
-            if (track < 0 || track >= 3) return 0;
+            if (track < 0 || track >= Count) return 0;
             return Caps[track];
         }
 
@@ -73,7 +73,7 @@ namespace DvergrSkyTram
 
         internal static string Title(int track)
         {
-            if (track < 0 || track >= 3) return "?";
+            if (track < 0 || track >= Count) return "?";
             return Titles[track];
         }
 
@@ -112,7 +112,7 @@ namespace DvergrSkyTram
             // below.
             if (track == DockStore) return BuyDock(sender, ship);
             if (ship == null) return "That airship is not in the world.";
-            if (track < 0 || track >= 3) return "That is not an upgrade.";
+            if (track < 0 || track >= Count) return "That is not an upgrade.";
 
             int current = Tier(ship, track);
             if (current >= Cap(track, ship)) return Title(track) + " is already at its last tier.";
