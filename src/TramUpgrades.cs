@@ -382,8 +382,8 @@ namespace DvergrSkyTram
             // On a small hull the guns mount under the bench, otherwise on the
             // ship itself.
             Transform bench = Bench(ship);
-            bool cuddy = TramShip.IsSmallHull(ship.Zdo);
-            Transform anchor = cuddy && bench != null ? bench : ship.transform;
+            bool smallHull = TramShip.IsSmallHull(ship.Zdo);
+            Transform anchor = smallHull && bench != null ? bench : ship.transform;
             Transform model = ModelOf(ship);
 
             for (int n = 0; n < want; n++)
@@ -417,7 +417,7 @@ namespace DvergrSkyTram
                 // scale becomes 0.1.
                 clone.transform.localScale = Vector3.one * (0.2f / under);
 
-                if (cuddy)
+                if (smallHull)
                 {
                     clone.transform.localPosition = new Vector3(0.08f, 0.02f, 0f);
                     clone.transform.localRotation = Quaternion.LookRotation(Vector3.left, Vector3.up);
