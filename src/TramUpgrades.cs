@@ -412,10 +412,10 @@ namespace DvergrSkyTram
 
                 clone.transform.SetParent(anchor, false);
                 // Compensate for the anchor's own scale.
-                float under = Mathf.Max(0.01f, anchor.lossyScale.y);
+                float anchorScale = Mathf.Max(0.01f, anchor.lossyScale.y);
                 // This aims for a world scale of about 0.2. Under an anchor scaled 2, the local
                 // scale becomes 0.1.
-                clone.transform.localScale = Vector3.one * (0.2f / under);
+                clone.transform.localScale = Vector3.one * (0.2f / anchorScale);
 
                 if (smallHull)
                 {
