@@ -448,8 +448,8 @@ namespace DvergrSkyTram
             float spread = Mathf.Max(1.2f, b.size.z * 0.55f);
             // A single gun sits at the centre. Otherwise index 0 is at one end and the last gun at
             // the other, which also avoids dividing by count minus 1 when that is zero.
-            float stern = count <= 1 ? b.center.z : b.center.z + Mathf.Lerp(-spread * 0.5f, spread * 0.5f, (float)index / (count - 1));
-            return new Vector3(b.center.x, b.max.y + 0.15f, stern);
+            float z = count <= 1 ? b.center.z : b.center.z + Mathf.Lerp(-spread * 0.5f, spread * 0.5f, (float)index / (count - 1));
+            return new Vector3(b.center.x, b.max.y + 0.15f, z);
         }
 
         private static Transform Bench(TramShip ship)
