@@ -243,11 +243,7 @@ internal static class TramDockWeb
                     Serve(context, System.Text.Encoding.UTF8.GetBytes("{\"status\":\"bad\"}"), "application/json");
                     return;
                 }
-                // Copies into fresh locals so the queued lambda captures exactly the values that
-                // were parsed for this request.
-                float appliedScale = mastScale;
-                TramMast.Place[] applied = places;
-                lock (s_main) s_main.Enqueue(() => TramMast.Apply(appliedScale, applied));
+                lock (s_main) s_main.Enqueue(() => TramMast.Apply(mastScale, places));
                 Serve(context, System.Text.Encoding.UTF8.GetBytes("{\"status\":\"ok\"}"), "application/json");
                 return;
             }
