@@ -295,7 +295,7 @@ internal static class TramDockWeb
         if (pads == null)
             return;
         // At most four berths are copied; a missing yaw becomes 0 rather than keeping the old one.
-        for (int i = 0; i < 4 && i < pads.Length; i++)
+        for (int i = 0; i < TramPiece.Dock4Berths && i < pads.Length; i++)
         {
             TramPiece.Dock4Pads[i] = pads[i];
             TramPiece.Dock4Yaws[i] = yaws != null && i < yaws.Length ? yaws[i] : 0f;
@@ -309,7 +309,7 @@ internal static class TramDockWeb
         bool any = false;
         // An all-zero grid is treated as not yet measured and never saved, so it cannot overwrite
         // stored spots with zeros; 0.01 is a squared distance, about 0.1 m.
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < TramPiece.Dock4Berths; i++)
             if (TramPiece.Dock4Pads[i].sqrMagnitude > 0.01f) { any = true; break; }
         if (!any)
             return;
@@ -374,11 +374,11 @@ internal static class TramDockWeb
 
         // Exactly four berths are read; extra tokens are ignored and fewer than four reject the
         // whole input, so a partial grid never reaches the live pads.
-        if (tokens.Length < 4)
+        if (tokens.Length < TramPiece.Dock4Berths)
             return false;
-        pads = new Vector3[4];
-        yaws = new float[4];
-        for (int i = 0; i < 4; i++)
+        pads = new Vector3[TramPiece.Dock4Berths];
+        yaws = new float[TramPiece.Dock4Berths];
+        for (int i = 0; i < TramPiece.Dock4Berths; i++)
         {
             string[] parts = tokens[i].Split(',');
             if (parts.Length < 3)
@@ -408,7 +408,7 @@ internal static class TramDockWeb
     {
         var sb = new System.Text.StringBuilder();
         sb.Append("{\"pads\":[");
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < TramPiece.Dock4Berths; i++)
         {
             Vector3 p = TramPiece.Dock4Pads[i];
             if (i > 0)
