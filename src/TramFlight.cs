@@ -25,7 +25,7 @@ namespace DvergrSkyTram
 
         private const int StateDocked = 0;
         private const int StateEnRoute = 2;
-        private const int StateWrecked = 3;
+        private const int StateStored = 3;
 
         /// <summary>Waypoints of the live route, world space. Bake it and follow it.</summary>
         private static readonly List<Vector3> s_points = new List<Vector3>(16);
@@ -309,10 +309,10 @@ namespace DvergrSkyTram
                 Tell(why + " The rig is turning back.");
             }
 
-            float home = Cruise(zdo);
+            float cruise = Cruise(zdo);
             // Backing off runs at 45% of cruise and steps back from the travel value read this
             // step, so the ship reverses along the same baked route toward its first point.
-            travel = Mathf.Max(0f, before - home * 0.45f * Mathf.Max(0f, dt));
+            travel = Mathf.Max(0f, before - cruise * 0.45f * Mathf.Max(0f, dt));
             if (travel <= 0.05f)
             {
                 Recall(zdo);
@@ -439,7 +439,7 @@ namespace DvergrSkyTram
             {
                 ZDO zdo = ships[i];
                 if (zdo == null) continue;
-                if (zdo.GetInt("tram_state", StateDocked) == StateWrecked) continue;
+                if (zdo.GetInt("tram_state", StateDocked) == StateStored) continue;
 
                 if (zdo.GetInt("tram_state", StateDocked) == StateEnRoute)
                 {
@@ -654,7 +654,7 @@ namespace DvergrSkyTram
             ZDO zdo = ship.Zdo;
             if (zdo == null) return;
             int state = zdo.GetInt("tram_state", StateDocked);
-            if (state == StateEnRoute || state == StateWrecked) return;
+            if (state == StateEnRoute || state == StateStored) return;
 
             TramNode home = TramNode.Find(zdo.GetZDOID("tram_home"));
             if (home == null || !home.IsDepot) return;
