@@ -186,11 +186,11 @@ namespace DvergrSkyTram
             // rather than trusted from the caller.
             if (rig > 0)
             {
-                string lock_ = TramHeavy.BuildLock(rig);
-                if (lock_ != null) { return lock_; }
+                string locked = TramHeavy.BuildLock(rig);
+                if (locked != null) { return locked; }
 
-                string short_ = TramHeavy.SurchargeShort(depot, builder, rig);
-                if (short_ != null) { return short_; }
+                string shortfall = TramHeavy.SurchargeShort(depot, builder, rig);
+                if (shortfall != null) { return shortfall; }
             }
 
             ZNetScene scene = ZNetScene.instance;
