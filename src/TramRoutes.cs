@@ -237,11 +237,11 @@ namespace DvergrSkyTram
             // Compute dynamic distance and transit time
             float distance = 100f;
             int[] nodes;
-            float dist2d;
-            int cost;
-            if (TramGraph.TryPath(originDepot.m_uid, route.DestId, out nodes, out dist2d, out cost))
+            float metres;
+            int hops;
+            if (TramGraph.TryPath(originDepot.m_uid, route.DestId, out nodes, out metres, out hops))
             {
-                distance = dist2d;
+                distance = metres;
             }
             else
             {
