@@ -174,12 +174,12 @@ namespace DvergrSkyTram
                 DvergrSkyTramPlugin.Log.LogWarning("Sky-Tram: " + def.Surcharge + " is not an item, so the " + def.Name + " has no extra cost.");
                 return null;
             }
-            int pockets; int chest; string english;
-            TramYard.CountPrefab(depot, player, def.Surcharge, out pockets, out chest, out english);
+            int pockets; int chest; string label;
+            TramYard.CountPrefab(depot, player, def.Surcharge, out pockets, out chest, out label);
             // Pockets and chest are counted together against the surcharge, so either one alone
             // may hold the items.
             if (pockets + chest >= def.SurchargeCount) return null;
-            return "The " + def.Name + " also needs " + def.SurchargeCount + " " + english + ". You have " + pockets + " in pockets and " + chest + " in the chest.";
+            return "The " + def.Name + " also needs " + def.SurchargeCount + " " + label + ". You have " + pockets + " in pockets and " + chest + " in the chest.";
         }
 
         internal static void TakeSurcharge(TramNode depot, Player player, int tier)
@@ -213,11 +213,11 @@ namespace DvergrSkyTram
             for (int i = 0; i < points.Count - 1; i++)
             {
                 Vector3 a = points[i]; Vector3 b = points[i + 1];
-                float flat = Vector3.Distance(a, b);
+                float length = Vector3.Distance(a, b);
                 // Each leg gets ceil(length / 40) steps, at least 1, and both ends are sampled. A
                 // 100 m leg gives 3 steps and points at 0, 33.3, 66.7 and 100 m. Inner joints are
                 // sampled twice, once by each leg.
-                int steps = Mathf.Max(1, Mathf.CeilToInt(flat / 40f));
+                int steps = Mathf.Max(1, Mathf.CeilToInt(length / 40f));
                 for (int s = 0; s <= steps; s++) s_samples.Add(Vector3.Lerp(a, b, (float)s / steps));
             }
             for (int i = 0; i < s_samples.Count; i++)
