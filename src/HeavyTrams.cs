@@ -489,7 +489,7 @@ namespace DvergrSkyTram
         {
             int state = ship.GetInt("tram_state", 0);
             string doing;
-            if (state == 2)
+            if (state == TramShip.EnRoute)
             {
                 float left = Remain(ship);
                 float pace = TramFlight.Cruise(ship);
@@ -501,7 +501,7 @@ namespace DvergrSkyTram
                 if (ship.GetInt(KeyRetreat, 0) == 1) doing = "turning back";
                 else if (min > 0) doing += ", about " + min + " min";
             }
-            else if (state == 3) doing = "in storage";
+            else if (state == TramShip.Stored) doing = "in storage";
             else doing = "docked";
             return doing;
         }

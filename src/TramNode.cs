@@ -235,7 +235,7 @@ namespace DvergrSkyTram
                 {
                     continue;
                 }
-                if (ship.GetInt("tram_state", 0) != 2)
+                if (ship.GetInt("tram_state", 0) != TramShip.EnRoute)
                 {
                     return ship.m_uid;
                 }
@@ -336,10 +336,10 @@ namespace DvergrSkyTram
             ZDOID dst = ship.GetZDOID("tram_dst");
 
             // On its way, to or from this depot.
-            bool travelling = state == 2 && (home == depot.m_uid || dst == depot.m_uid);
+            bool travelling = state == TramShip.EnRoute && (home == depot.m_uid || dst == depot.m_uid);
 
             // At home here, and within 40 m of the depot on the level.
-            bool anchored = state != 3 && state != 2 && home == depot.m_uid;
+            bool anchored = state != TramShip.Stored && state != TramShip.EnRoute && home == depot.m_uid;
             if (anchored)
             {
                 Vector3 there = ship.GetPosition();

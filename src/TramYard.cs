@@ -562,7 +562,7 @@ namespace DvergrSkyTram
             {
                 ZDO z = s_found[i];
                 // State 3 means stored. Ships in any other state are left out.
-                if (z == null || z.GetInt("tram_state", 0) != 3) { continue; }
+                if (z == null || z.GetInt("tram_state", 0) != TramShip.Stored) { continue; }
 
                 KeptShip k;
                 k.Id = z.m_uid;
@@ -588,8 +588,8 @@ namespace DvergrSkyTram
 
             int state = z.GetInt("tram_state");
             // State 2 is flying. Such a ship must be docked first.
-            if (state == 2) { return "The airship is flying. It has to be docked before it can be stored."; }
-            if (state == 3) { return "That airship is already in storage."; }
+            if (state == TramShip.EnRoute) { return "The airship is flying. It has to be docked before it can be stored."; }
+            if (state == TramShip.Stored) { return "That airship is already in storage."; }
 
             TramShip ship = TramShip.Find(shipId);
             if (ship != null && Ridden(ship))
@@ -607,7 +607,7 @@ namespace DvergrSkyTram
             z.Set("tram_dst_name", string.Empty);
             z.Set("tram_path", string.Empty);
             z.Set("tram_travel", 0f);
-            z.Set("tram_state", 3);
+            z.Set("tram_state", TramShip.Stored);
             z.Persistent = true;
             // The ZDO, the transform and the rigidbody are all moved, so no part of the ship is
             // left standing at the old spot.
@@ -646,7 +646,7 @@ namespace DvergrSkyTram
             ZDO z = man != null ? man.GetZDO(shipId) : null;
             if (z == null) { return "That airship is no longer in storage."; }
             // Only a stored ship, state 3, can be placed.
-            if (z.GetInt("tram_state") != 3) { return "That airship is already out."; }
+            if (z.GetInt("tram_state") != TramShip.Stored) { return "That airship is already out."; }
 
             int code = TramPiece.HullKind(z);
             bool heavy = code != 0;
@@ -674,7 +674,7 @@ namespace DvergrSkyTram
             z.Set("tram_berth", berth);
             // State 0 is the docked state the ship is given when placed. The path and travel are
             // cleared, so it does not resume an old trip.
-            z.Set("tram_state", 0);
+            z.Set("tram_state", TramShip.Docked);
             z.Set("tram_path", string.Empty);
             z.Set("tram_travel", 0f);
             z.Persistent = true;
