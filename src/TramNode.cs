@@ -223,12 +223,12 @@ namespace DvergrSkyTram
         public ZDOID ParkedId()
         {
             ZDO zdo = Zdo;
-            ZDOID hold = ZDOID.None;
-            int last = BerthCount;
+            ZDOID enRoute = ZDOID.None;
+            int berths = BerthCount;
             // State 2 means on its way, as in Occupant. The first ship not in state 2 is returned
             // at once. Failing that, the first ship on its way is returned, and ZDOID.None when
             // every berth is empty.
-            for (int i = 0; i < last; i++)
+            for (int i = 0; i < berths; i++)
             {
                 ZDO ship = Occupant(zdo, i);
                 if (ship == null)
@@ -239,12 +239,12 @@ namespace DvergrSkyTram
                 {
                     return ship.m_uid;
                 }
-                if (hold.IsNone())
+                if (enRoute.IsNone())
                 {
-                    hold = ship.m_uid;
+                    enRoute = ship.m_uid;
                 }
             }
-            return hold;
+            return enRoute;
         }
 
         public bool Holds(ZDOID ship)
@@ -253,8 +253,8 @@ namespace DvergrSkyTram
             {
                 return false;
             }
-            int last = BerthCount;
-            for (int i = 0; i < last; i++)
+            int berths = BerthCount;
+            for (int i = 0; i < berths; i++)
             {
                 // DockedAt reads the stored key without the checks in Occupant, so a ship that is
                 // recorded but gone or departed still counts here.
@@ -275,14 +275,14 @@ namespace DvergrSkyTram
             {
                 return -1;
             }
-            int last = BerthCountOf(depot);
+            int berths = BerthCountOf(depot);
             int held = -1;
             int free = -1;
             // Occupant runs for every berth before a free one is chosen, so stale entries are
             // cleared and can be reused in the same pass. A berth the ship already holds wins over
             // a free one, so a second call for the same ship keeps its berth. If the ship sits in
             // several berths, the highest one is returned.
-            for (int i = 0; i < last; i++)
+            for (int i = 0; i < berths; i++)
             {
                 ZDO z = Occupant(depot, i);
                 if (z != null && z.m_uid == ship)
@@ -365,8 +365,8 @@ namespace DvergrSkyTram
             {
                 return;
             }
-            int last = BerthCountOf(depot);
-            for (int i = 0; i < last; i++)
+            int berths = BerthCountOf(depot);
+            for (int i = 0; i < berths; i++)
             {
                 // This reads the raw keys rather than going through Occupant, so every berth
                 // naming this ship is cleared, stale ones included.
@@ -391,8 +391,8 @@ namespace DvergrSkyTram
         {
             ZDO zdo = Zdo;
             int n = 0;
-            int last = BerthCount;
-            for (int i = 0; i < last; i++)
+            int berths = BerthCount;
+            for (int i = 0; i < berths; i++)
             {
                 if (Occupant(zdo, i) != null)
                 {
@@ -405,8 +405,8 @@ namespace DvergrSkyTram
         public int FirstFreeBerth()
         {
             ZDO zdo = Zdo;
-            int last = BerthCount;
-            for (int i = 0; i < last; i++)
+            int berths = BerthCount;
+            for (int i = 0; i < berths; i++)
             {
                 // A berth freed by Occupant during this pass counts as free; -1 when every berth
                 // is held.
