@@ -32,7 +32,7 @@ namespace DvergrSkyTram
         private float m_useDown;
         private float m_holdUsed;
 
-        private bool m_wheels;
+        private bool m_ironCubes;
         private bool m_lamps;
         public ZDO Zdo => (m_nview != null && m_nview.IsValid()) ? m_nview.GetZDO() : null;
 
@@ -184,12 +184,12 @@ namespace DvergrSkyTram
             TramUpgrades.Apply(this);
             // The iron cubes are added once per instance. The base prefab never gets them, but the
             // flag is still set so the check is not repeated.
-            if (!m_wheels)
+            if (!m_ironCubes)
             {
                 ZDO mz = Zdo;
                 if (mz == null || mz.GetPrefab() != "ELVOTIA_SkyTramBase".GetStableHashCode())
                     TramPiece.IronCubes(Visual(transform), !IsSmallHull(mz));
-                m_wheels = true;
+                m_ironCubes = true;
             }
             // Hang is retried every frame until it reports success.
             if (!m_lamps) m_lamps = TramLamps.Hang(this);
