@@ -901,7 +901,7 @@ namespace DvergrSkyTram
         {
             if (depot == null) return null;
             ZDOMan zdoMan = ZDOMan.instance;
-            ZDO docked = null;
+            ZDO enRoute = null;
 
             int berths = depot.BerthCount;
             for (int i = 0; i < berths; i++)
@@ -913,12 +913,12 @@ namespace DvergrSkyTram
                 // A docked ship at any berth wins over an en-route one; an en-route ship is
                 // returned only when none is docked, and ShipOnPad is the last resort.
                 if (z.GetInt("tram_state", StateDocked) != StateEnRoute) return z;
-                if (docked == null) docked = z;
+                if (enRoute == null) enRoute = z;
             }
-            if (docked != null) return docked;
+            if (enRoute != null) return enRoute;
 
-            TramShip part = TramShip.ShipOnPad(depot);
-            return part != null ? part.Zdo : null;
+            TramShip onPad = TramShip.ShipOnPad(depot);
+            return onPad != null ? onPad.Zdo : null;
         }
 
         /// <summary>
