@@ -628,7 +628,7 @@ namespace DvergrSkyTram
             int shown = 0;
             int vertices = 0;
             Bounds seen = new Bounds(transform.position, Vector3.zero);
-            bool first = false;
+            bool seenAny = false;
             for (int i = 0; i < all.Length; i++)
             {
                 Renderer r = all[i];
@@ -662,10 +662,10 @@ namespace DvergrSkyTram
                 shown++;
                 // The bounds start from the first shown renderer, not from the zero-size box at
                 // the node, so the logged span covers only drawn parts.
-                if (!first)
+                if (!seenAny)
                 {
                     seen = r.bounds;
-                    first = true;
+                    seenAny = true;
                 }
                 else
                 {
@@ -678,7 +678,7 @@ namespace DvergrSkyTram
             string key = (m_prefabName ?? name) + (ghost ? " ghost" : "");
             if (s_drawLogged.Add(key))
             {
-                string spans = !first ? " has nothing to draw"
+                string spans = !seenAny ? " has nothing to draw"
                     : " spans " + seen.size.x.ToString("0.0") + " x " + seen.size.y.ToString("0.0") + " x " + seen.size.z.ToString("0.0")
                         + " m around " + seen.center.ToString("0.0");
                 DvergrSkyTramPlugin.Log.LogInfo("Sky-Tram: " + key + " shows " + shown + " mesh(es), " + vertices + " vertices," + spans + ".");
