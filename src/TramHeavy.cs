@@ -7,7 +7,7 @@ namespace DvergrSkyTram
     {
         /// <summary>ZDO key of a rig's tier: 0 the Airship, 1 Sylvan Skiff, 2 Bog Hauler, 3 Frost Gondola, 4 Sky-Dreadnought.</summary>
         public const string KeyTier = "tram_rig";
-        /// <summary>Present on a scuttled rig.</summary>
+        /// <summary>1 on a rig that is turning back.</summary>
         public const string KeyRetreat = "tram_retreat";
         /// <summary>Body-hauling roster: "user:id:lx:ly:lz:qx:qy:qz:qw" entries joined by ';'.</summary>
         public const string KeyFollow = "tram_follow";

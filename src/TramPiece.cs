@@ -706,7 +706,7 @@ namespace DvergrSkyTram
                         + deckBox.size.z.ToString("0.00") + " m, top "
                         + deckTop.ToString("0.00") + ".");
                 }
-                IronCubes(model.transform, false);
+                HideMagentaBlocks(model.transform, false);
             }
 
             WearNTear wearNtear = obj.GetComponent<WearNTear>();
@@ -768,7 +768,7 @@ namespace DvergrSkyTram
                     "Sky-Tram: large airship measures " + TramRig.Describe(bounds));
                 AddBigSeats(obj, model.transform);
                 MeasureBigContact(obj, model.transform);
-                IronCubes(model.transform, true);
+                HideMagentaBlocks(model.transform, true);
                 LogPrefabState("large airship", obj, model);
             }
 
@@ -1181,7 +1181,7 @@ namespace DvergrSkyTram
         /// Hides the small blocks in the hull models that draw as flat
         /// magenta, and any part whose shader failed to compile.
         /// </summary>
-        internal static void IronCubes(Transform model, bool big)
+        internal static void HideMagentaBlocks(Transform model, bool big)
         {
             if (model == null)
             {

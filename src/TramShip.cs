@@ -32,7 +32,7 @@ namespace DvergrSkyTram
         private float m_useDown;
         private float m_holdUsed;
 
-        private bool m_ironCubes;
+        private bool m_blocksHidden;
         private bool m_lamps;
         public ZDO Zdo => (m_nview != null && m_nview.IsValid()) ? m_nview.GetZDO() : null;
 
@@ -182,14 +182,14 @@ namespace DvergrSkyTram
             TramSeat.Glue(this);
             if (Zdo != null) TramHold.Migrate(Zdo);
             TramUpgrades.Apply(this);
-            // The iron cubes are added once per instance. The base prefab never gets them, but the
+            // The magenta blocks are hidden once per instance. The base prefab is skipped, but the
             // flag is still set so the check is not repeated.
-            if (!m_ironCubes)
+            if (!m_blocksHidden)
             {
                 ZDO mz = Zdo;
                 if (mz == null || mz.GetPrefab() != "ELVOTIA_SkyTramBase".GetStableHashCode())
-                    TramPiece.IronCubes(Visual(transform), !IsSmallHull(mz));
-                m_ironCubes = true;
+                    TramPiece.HideMagentaBlocks(Visual(transform), !IsSmallHull(mz));
+                m_blocksHidden = true;
             }
             // Hang is retried every frame until it reports success.
             if (!m_lamps) m_lamps = TramLamps.Hang(this);
