@@ -285,14 +285,14 @@ namespace DvergrSkyTram
             if (kind < 0) { return; }
             // The check passes only when the bank-only flag matches the plant being a bank. Each
             // plant is therefore applied in exactly one of the two passes.
-            if (cellsOnly != (kind == 5)) { return; }
+            if (cellsOnly != (kind == TramPlant.Cell)) { return; }
             if (plant.GetInt(KeyWire, 0) != 1) { plant.Set(KeyOut, 0f); return; }
             // A wired plant whose node is not in this pass's list, because it is gone or is a
             // ghost, produces nothing.
             Bus bus = Find(plant.GetZDOID(KeyBus));
             if (bus == null) { plant.Set(KeyOut, 0f); return; }
 
-            if (kind == 5)
+            if (kind == TramPlant.Cell)
             {
                 bus.Cap += CellAdd();
                 bus.Lines.Append("Capacitor bank|holds ").Append(CellAdd().ToString("0")).Append('\n');
@@ -303,12 +303,12 @@ namespace DvergrSkyTram
             float rate = Rate(kind);
             float scale = 1f;
             string why = null;
-            if (kind == 4)
+            if (kind == TramPlant.Turbine)
             {
                 scale = DepthScale(plant);
                 if (scale <= 0) { why = "out of water"; }
             }
-            else if (kind == 8)
+            else if (kind == TramPlant.Geothermal)
             {
                 string openFault = TramVent.Block(plant);
                 if (openFault != null) { why = openFault; }
@@ -366,17 +366,17 @@ namespace DvergrSkyTram
 
         private static float Bundle(int kind)
         {
-            if (kind == 1) { return 4f; }
-            if (kind == 6) { return Mathf.Max(0.1f, Cfg(DvergrSkyTramPlugin.CoalPerItem, 2f)); }
-            if (kind == 7) { return Mathf.Max(0.1f, Cfg(DvergrSkyTramPlugin.TarPerItem, 8f)); }
+            if (kind == TramPlant.Furnace) { return 4f; }
+            if (kind == TramPlant.Coal) { return Mathf.Max(0.1f, Cfg(DvergrSkyTramPlugin.CoalPerItem, 2f)); }
+            if (kind == TramPlant.Tar) { return Mathf.Max(0.1f, Cfg(DvergrSkyTramPlugin.TarPerItem, 8f)); }
             return 1f;
         }
 
         private static bool Spend(ZDO plant, int kind)
         {
-            if (kind == 1) { return TramHold.Consume(plant, "SurtlingCore", 1) == 1; }
-            if (kind == 6) { return TramHold.Consume(plant, "Coal", 1) == 1; }
-            if (kind == 7) { return TramHold.Consume(plant, "Tar", 1) == 1; }
+            if (kind == TramPlant.Furnace) { return TramHold.Consume(plant, "SurtlingCore", 1) == 1; }
+            if (kind == TramPlant.Coal) { return TramHold.Consume(plant, "Coal", 1) == 1; }
+            if (kind == TramPlant.Tar) { return TramHold.Consume(plant, "Tar", 1) == 1; }
             // Plants without their own fuel rule, including the hearth boiler, take one coal
             // first. If there is none they take five wood, and the bundle is 1 unit for either.
             return TramHold.Consume(plant, "Coal", 1) == 1 || TramHold.Consume(plant, "Wood", 5) == 5;
@@ -562,43 +562,43 @@ namespace DvergrSkyTram
         private static int KindOf(ZDO plant)
         {
             int prefab = plant.GetPrefab();
-            if (prefab == "ELVOTIA_SkyTramHearth".GetStableHashCode()) { return 0; }
-            if (prefab == "ELVOTIA_SkyTramFurnace".GetStableHashCode()) { return 1; }
-            if (prefab == "ELVOTIA_SkyTramSpindle".GetStableHashCode()) { return 2; }
-            if (prefab == "ELVOTIA_SkyTramDynamo".GetStableHashCode()) { return 3; }
-            if (prefab == "ELVOTIA_SkyTramTurbine".GetStableHashCode()) { return 4; }
-            if (prefab == "ELVOTIA_SkyTramCell".GetStableHashCode()) { return 5; }
-            if (prefab == "ELVOTIA_SkyTramCoal".GetStableHashCode()) { return 6; }
-            if (prefab == "ELVOTIA_SkyTramTar".GetStableHashCode()) { return 7; }
-            if (prefab == "ELVOTIA_SkyTramVent".GetStableHashCode()) { return 8; }
+            if (prefab == "ELVOTIA_SkyTramHearth".GetStableHashCode()) { return TramPlant.Hearth; }
+            if (prefab == "ELVOTIA_SkyTramFurnace".GetStableHashCode()) { return TramPlant.Furnace; }
+            if (prefab == "ELVOTIA_SkyTramSpindle".GetStableHashCode()) { return TramPlant.Spindle; }
+            if (prefab == "ELVOTIA_SkyTramDynamo".GetStableHashCode()) { return TramPlant.Dynamo; }
+            if (prefab == "ELVOTIA_SkyTramTurbine".GetStableHashCode()) { return TramPlant.Turbine; }
+            if (prefab == "ELVOTIA_SkyTramCell".GetStableHashCode()) { return TramPlant.Cell; }
+            if (prefab == "ELVOTIA_SkyTramCoal".GetStableHashCode()) { return TramPlant.Coal; }
+            if (prefab == "ELVOTIA_SkyTramTar".GetStableHashCode()) { return TramPlant.Tar; }
+            if (prefab == "ELVOTIA_SkyTramVent".GetStableHashCode()) { return TramPlant.Geothermal; }
             return -1;
         }
 
-        private static bool Fueled(int kind) { return kind == 0 || kind == 1 || kind == 6 || kind == 7; }
+        private static bool Fueled(int kind) { return kind == TramPlant.Hearth || kind == TramPlant.Furnace || kind == TramPlant.Coal || kind == TramPlant.Tar; }
 
         private static string Label(int kind)
         {
-            if (kind == 0) { return "Hearth boiler"; }
-            if (kind == 1) { return "Core furnace"; }
-            if (kind == 2) { return "Wind spindle"; }
-            if (kind == 3) { return "Eitr dynamo"; }
-            if (kind == 4) { return "Water turbine"; }
-            if (kind == 6) { return "Coal generator"; }
-            if (kind == 7) { return "Tar generator"; }
-            if (kind == 8) { return "Geothermal"; }
+            if (kind == TramPlant.Hearth) { return "Hearth boiler"; }
+            if (kind == TramPlant.Furnace) { return "Core furnace"; }
+            if (kind == TramPlant.Spindle) { return "Wind spindle"; }
+            if (kind == TramPlant.Dynamo) { return "Eitr dynamo"; }
+            if (kind == TramPlant.Turbine) { return "Water turbine"; }
+            if (kind == TramPlant.Coal) { return "Coal generator"; }
+            if (kind == TramPlant.Tar) { return "Tar generator"; }
+            if (kind == TramPlant.Geothermal) { return "Geothermal"; }
             return "Capacitor bank";
         }
 
         private static float Rate(int kind)
         {
-            if (kind == 0) { return Cfg(DvergrSkyTramPlugin.HearthPerMin, 1f); }
-            if (kind == 1) { return Cfg(DvergrSkyTramPlugin.FurnacePerMin, 4f); }
-            if (kind == 2) { return Cfg(DvergrSkyTramPlugin.WindPerMin, 1f); }
-            if (kind == 3) { return Cfg(DvergrSkyTramPlugin.DynamoPerMin, 3f); }
-            if (kind == 4) { return Cfg(DvergrSkyTramPlugin.TurbinePerMin, 2f); }
-            if (kind == 6) { return Cfg(DvergrSkyTramPlugin.CoalPerMin, 10f); }
-            if (kind == 7) { return Cfg(DvergrSkyTramPlugin.TarPerMin, 16f); }
-            if (kind == 8) { return Cfg(DvergrSkyTramPlugin.GeothermalPerMin, 12f); }
+            if (kind == TramPlant.Hearth) { return Cfg(DvergrSkyTramPlugin.HearthPerMin, 1f); }
+            if (kind == TramPlant.Furnace) { return Cfg(DvergrSkyTramPlugin.FurnacePerMin, 4f); }
+            if (kind == TramPlant.Spindle) { return Cfg(DvergrSkyTramPlugin.WindPerMin, 1f); }
+            if (kind == TramPlant.Dynamo) { return Cfg(DvergrSkyTramPlugin.DynamoPerMin, 3f); }
+            if (kind == TramPlant.Turbine) { return Cfg(DvergrSkyTramPlugin.TurbinePerMin, 2f); }
+            if (kind == TramPlant.Coal) { return Cfg(DvergrSkyTramPlugin.CoalPerMin, 10f); }
+            if (kind == TramPlant.Tar) { return Cfg(DvergrSkyTramPlugin.TarPerMin, 16f); }
+            if (kind == TramPlant.Geothermal) { return Cfg(DvergrSkyTramPlugin.GeothermalPerMin, 12f); }
             return 0f;
         }
 
