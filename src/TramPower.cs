@@ -310,8 +310,7 @@ namespace DvergrSkyTram
             }
             else if (kind == TramPlant.Geothermal)
             {
-                string openFault = TramVent.Block(plant);
-                if (openFault != null) { why = openFault; }
+                why = TramVent.Block(plant);
             }
             float room = bus.Cap - bus.Stored;
             // A full node marks the plant as banked and skips it. No fuel is paid and the plant's
