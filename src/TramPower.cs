@@ -399,7 +399,7 @@ namespace DvergrSkyTram
                     if (ship == null) { continue; }
                     // Only ships whose tram_state is 0 charge. Example: at 2/s a 30-unit cell
                     // fills from empty in 15 seconds, shown as 120/min.
-                    if (ship.GetInt("tram_state", 0) != 0) { continue; }
+                    if (ship.GetInt("tram_state", TramShip.Docked) != TramShip.Docked) { continue; }
                     float cell = ship.GetFloat(KeyCell, 0f);
                     float room = cap - cell;
                     if (room <= 0.001f || bus.Stored <= 0.001f) { continue; }
