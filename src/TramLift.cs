@@ -156,23 +156,23 @@ namespace DvergrSkyTram
             Transform existing = transform.Find( "PowerLift" );
             if ( existing == null )
             {
-                GameObject bench = GameObject.CreatePrimitive( PrimitiveType.Cube );
-                bench.name = "PowerLift";
-                bench.layer = layer;
-                bench.transform.SetParent( transform, false );
+                GameObject car = GameObject.CreatePrimitive( PrimitiveType.Cube );
+                car.name = "PowerLift";
+                car.layer = layer;
+                car.transform.SetParent( transform, false );
                 float full = Mathf.Max( 1.6f, TramPiece.PowerLiftHalf * 2f );
                 float len = ( TramPiece.PowerLiftSizeX > 0.2f ) ? TramPiece.PowerLiftSizeX : full;
                 float wid = ( TramPiece.PowerLiftSizeZ > 0.2f ) ? TramPiece.PowerLiftSizeZ : full;
                 float thk = ( TramPiece.PowerLiftThick > 0.05f ) ? TramPiece.PowerLiftThick : Thick;
-                bench.transform.localScale = new Vector3( len, thk, wid );
+                car.transform.localScale = new Vector3( len, thk, wid );
                 if ( wrought != null )
                 {
-                    Renderer shown = bench.GetComponent<Renderer>();
+                    Renderer shown = car.GetComponent<Renderer>();
                     if ( shown != null ) shown.sharedMaterial = wrought;
                 }
                 // The car is given floor -1, unlike the call posts, which are given 0 and 1.
-                bench.AddComponent<TramLiftCall>().Floor = -1;
-                existing = bench.transform;
+                car.AddComponent<TramLiftCall>().Floor = -1;
+                existing = car.transform;
             }
             m_car = existing;
 
