@@ -42,7 +42,7 @@ public static class TramLamps
         holder.transform.SetParent( ship.transform, false );
 
         int hung = 0;
-        var seat = new StringBuilder();
+        var hungFrom = new StringBuilder();
         for ( int i = 0; i < Parts.Length; i++ )
         {
             Transform part = Find( ship.transform, Parts[i] );
@@ -53,8 +53,8 @@ public static class TramLamps
             if ( !Place( holder.transform, prefab, hook ) ) continue;
 
             hung++;
-            if ( seat.Length > 0 ) seat.Append( ", " );
-            seat.Append( Parts[i] );
+            if ( hungFrom.Length > 0 ) hungFrom.Append( ", " );
+            hungFrom.Append( Parts[i] );
         }
 
         if ( hung == 0 )
@@ -64,7 +64,7 @@ public static class TramLamps
             return true;
         }
 
-        DvergrSkyTramPlugin.Log.LogInfo( "Sky-Tram: hung " + hung + " lantern(s) from " + seat + "." );
+        DvergrSkyTramPlugin.Log.LogInfo( "Sky-Tram: hung " + hung + " lantern(s) from " + hungFrom + "." );
         return true;
     }
 
@@ -176,11 +176,11 @@ public static class TramLamps
 
         float low = float.MaxValue;
         float high = float.MinValue;
-        Vector3[] mine = new Vector3[points.Length];
+        Vector3[] inShip = new Vector3[points.Length];
         for ( int i = 0; i < points.Length; i++ )
         {
             Vector3 here = ship.InverseTransformPoint( mf.transform.TransformPoint( points[i] ) );
-            mine[i] = here;
+            inShip[i] = here;
             if ( here.y < low ) low = here.y;
             if ( here.y > high ) high = here.y;
         }
@@ -189,10 +189,10 @@ public static class TramLamps
 
         Vector3 sum = Vector3.zero;
         int seen = 0;
-        for ( int i = 0; i < mine.Length; i++ )
+        for ( int i = 0; i < inShip.Length; i++ )
         {
-            if ( mine[i].y > hem ) continue;
-            sum += mine[i];
+            if ( inShip[i].y > hem ) continue;
+            sum += inShip[i];
             seen++;
         }
         if ( seen == 0 ) return false;
