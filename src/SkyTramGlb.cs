@@ -1126,18 +1126,18 @@ public static class SkyTramGlb
         var boneWeights = new BoneWeight[count];
         for (int i = 0; i < count; i++)
         {
-            var wIdx = joints[i];
-            var wW = weights[i];
+            var joint = joints[i];
+            var weight = weights[i];
             // Joint indices arrive as floats from ReadVec4Accessor and are rounded back to whole
             // bone indices.
-            boneWeights[i].boneIndex0 = Mathf.RoundToInt(wIdx.x);
-            boneWeights[i].boneIndex1 = Mathf.RoundToInt(wIdx.y);
-            boneWeights[i].boneIndex2 = Mathf.RoundToInt(wIdx.z);
-            boneWeights[i].boneIndex3 = Mathf.RoundToInt(wIdx.w);
-            boneWeights[i].weight0 = wW.x;
-            boneWeights[i].weight1 = wW.y;
-            boneWeights[i].weight2 = wW.z;
-            boneWeights[i].weight3 = wW.w;
+            boneWeights[i].boneIndex0 = Mathf.RoundToInt(joint.x);
+            boneWeights[i].boneIndex1 = Mathf.RoundToInt(joint.y);
+            boneWeights[i].boneIndex2 = Mathf.RoundToInt(joint.z);
+            boneWeights[i].boneIndex3 = Mathf.RoundToInt(joint.w);
+            boneWeights[i].weight0 = weight.x;
+            boneWeights[i].weight1 = weight.y;
+            boneWeights[i].weight2 = weight.z;
+            boneWeights[i].weight3 = weight.w;
         }
         return boneWeights;
     }
