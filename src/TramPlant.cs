@@ -41,7 +41,7 @@ namespace DvergrSkyTram
         {
             public string Prefab;
             public string File;
-            public string Scale;
+            public string KeyPrefix;
             public string Display;
             public string Description;
             public string Icon;
@@ -57,31 +57,31 @@ namespace DvergrSkyTram
         /// </summary>
         private static readonly Spec[] s_specs = new Spec[]
         {
-            new Spec { Prefab = HearthPrefab,   File = "part_hearth.glb",   Scale = "Hearth",   Kind = Hearth,   Fuel = true,
+            new Spec { Prefab = HearthPrefab,   File = "part_hearth.glb",   KeyPrefix = "Hearth",   Kind = Hearth,   Fuel = true,
                 Icon = "icon_hearth.png", Display = "Hearth Boiler",
                 Description = "Burns wood or coal into the tram grid. Binds to the nearest depot, quay or pylon." },
-            new Spec { Prefab = FurnacePrefab,  File = "part_furnace.glb",  Scale = "Furnace",  Kind = Furnace,  Fuel = true,
+            new Spec { Prefab = FurnacePrefab,  File = "part_furnace.glb",  KeyPrefix = "Furnace",  Kind = Furnace,  Fuel = true,
                 Icon = "icon_furnace.png", Display = "Core Furnace",
                 Description = "Burns Surtling cores into the tram grid, faster than the hearth." },
-            new Spec { Prefab = SpindlePrefab,  File = "part_spindle.glb",  Scale = "Spindle",  Kind = Spindle,
+            new Spec { Prefab = SpindlePrefab,  File = "part_spindle.glb",  KeyPrefix = "Spindle",  Kind = Spindle,
                 Icon = "icon_spindle.png", Display = "Wind Spindle",
                 Description = "A trickle of power with no fuel. The rotor turns while it is generating." },
-            new Spec { Prefab = DynamoPrefab,   File = "part_dynamo.glb",   Scale = "Dynamo",   Kind = Dynamo,
+            new Spec { Prefab = DynamoPrefab,   File = "part_dynamo.glb",   KeyPrefix = "Dynamo",   Kind = Dynamo,
                 Icon = "icon_dynamo.png", Display = "Eitr Dynamo",
                 Description = "Steady power with no fuel. Place it beside the node it should feed." },
-            new Spec { Prefab = TurbinePrefab,  File = "water_turbine.glb", Scale = "Turbine",  Kind = Turbine, Water = true,
+            new Spec { Prefab = TurbinePrefab,  File = "water_turbine.glb", KeyPrefix = "Turbine",  Kind = Turbine, Water = true,
                 Icon = "icon_turbine.png", Display = "Water Turbine",
                 Description = "Power from the sea. It runs only while its base is underwater, and it can stand off the end of a quay." },
-            new Spec { Prefab = CellPrefab,     File = "part_cell.glb",     Scale = "Cell",     Kind = Cell,
+            new Spec { Prefab = CellPrefab,     File = "part_cell.glb",     KeyPrefix = "Cell",     Kind = Cell,
                 Icon = "icon_cell.png", Display = "Capacitor Bank",
                 Description = "Adds storage to the nearest node's bus. It does not generate." },
-            new Spec { Prefab = CoalPrefab,     File = "part_furnace.glb",  Scale = "Coal",     Kind = Coal,     Fuel = true,
+            new Spec { Prefab = CoalPrefab,     File = "part_furnace.glb",  KeyPrefix = "Coal",     Kind = Coal,     Fuel = true,
                 Icon = "icon_furnace.png", Display = "Coal Generator",
                 Description = "Burns coal into the grid, faster than the hearth and hungrier. One coal is two charge. It does not take wood." },
-            new Spec { Prefab = TarPrefab,      File = "part_dynamo.glb",   Scale = "Tar",      Kind = Tar,      Fuel = true,
+            new Spec { Prefab = TarPrefab,      File = "part_dynamo.glb",   KeyPrefix = "Tar",      Kind = Tar,      Fuel = true,
                 Icon = "icon_dynamo.png", Display = "Tar Generator",
                 Description = "Burns tar. The strongest fuel on the grid. One tar is eight charge." },
-            new Spec { Prefab = GeothermalPrefab, File = "part_hearth.glb", Scale = "Vent",     Kind = Geothermal,
+            new Spec { Prefab = GeothermalPrefab, File = "part_hearth.glb", KeyPrefix = "Vent",     Kind = Geothermal,
                 Icon = "icon_hearth.png", Display = "Geothermal Generator",
                 Description = "Stands on a swamp geyser and runs with no fuel. One generator to a vent. It can stand further from its node than the other machines." },
         };
@@ -369,13 +369,13 @@ namespace DvergrSkyTram
             // The scale, yaw and height live in the config. SetParent with worldPositionStays
             // disabled centres the model on the root.
             //
-            GameObject model = TramPiece.LoadModel(spec.File, spec.Scale + "Scale", spec.Scale + "Yaw", spec.Scale + "OffsetY");
+            GameObject model = TramPiece.LoadModel(spec.File, spec.KeyPrefix + "Scale", spec.KeyPrefix + "Yaw", spec.KeyPrefix + "OffsetY");
             if (model != null)
             {
                 // With worldPositionStays false the model keeps its own local transform under the
                 // root, which ApplyModelTransform then sets from the config keys.
                 model.transform.SetParent(prefab.transform, false);
-                TramPiece.ApplyModelTransform(prefab, model.transform, spec.Scale + "Scale", spec.Scale + "Yaw", spec.Scale + "OffsetY");
+                TramPiece.ApplyModelTransform(prefab, model.transform, spec.KeyPrefix + "Scale", spec.KeyPrefix + "Yaw", spec.KeyPrefix + "OffsetY");
             }
 
             //
