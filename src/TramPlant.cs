@@ -654,8 +654,8 @@ namespace DvergrSkyTram
                 return false;
             }
 
-            GameObject made = TramPiece.LoadModel("part_mast.glb", "MastScale", "MastYaw", "MastOffsetY");
-            if (made == null)
+            GameObject mast = TramPiece.LoadModel("part_mast.glb", "MastScale", "MastYaw", "MastOffsetY");
+            if (mast == null)
             {
                 if (!s_mastWarned)
                 {
@@ -666,9 +666,9 @@ namespace DvergrSkyTram
                 }
                 return false;
             }
-            made.name = "tram_antenna";
-            made.transform.SetParent(transform, false);
-            m_mast = made.transform;
+            mast.name = "tram_antenna";
+            mast.transform.SetParent(transform, false);
+            m_mast = mast.transform;
 
             //
             // Where the top of the machine is, in this prefab's own frame so the setting is the
@@ -677,7 +677,7 @@ namespace DvergrSkyTram
             Vector3 top = new Vector3(roof.center.x, roof.max.y, roof.center.z);
             m_roofLocal = transform.InverseTransformPoint(top);
 
-            Transform[] all = made.GetComponentsInChildren<Transform>(true);
+            Transform[] all = mast.GetComponentsInChildren<Transform>(true);
             for (int i = 0; i < all.Length; i++)
             {
                 if (all[i] != null)
@@ -687,13 +687,13 @@ namespace DvergrSkyTram
                 }
             }
 
-            GameObject at = new GameObject("tip");
-            at.layer = gameObject.layer;
-            at.transform.SetParent(made.transform, false);
+            GameObject tip = new GameObject("tip");
+            tip.layer = gameObject.layer;
+            tip.transform.SetParent(mast.transform, false);
             // The tip sits one unit up the mast in the mast's frame, so it moves with the mast's
             // scale.
-            at.transform.localPosition = new Vector3(0f, 1f, 0f);
-            m_tip = at.transform;
+            tip.transform.localPosition = new Vector3(0f, 1f, 0f);
+            m_tip = tip.transform;
 
             PoseAntenna();
             return true;
