@@ -154,9 +154,7 @@ public static class TramBuildGuide
 
         // The configured cap is clamped to 1..64. For example, a setting of 100 links to at most
         // 64 towers, and a setting of 0 links to 1.
-        int cap = DvergrSkyTramPlugin.MaxLinksPerNode != null
-            ? Mathf.Clamp(DvergrSkyTramPlugin.MaxLinksPerNode.Value, 1, 64)
-            : 16;
+        int cap = TramNode.MaxLinks;
         // Takes the nearest min(count, cap) ids. For example, 5 ranked towers with a cap of 3 arm
         // the 3 nearest.
         int wanted = s_rank.Count < cap ? s_rank.Count : cap;

@@ -492,7 +492,7 @@ namespace DvergrSkyTram
         // Read per call, not cached across the file: the Mathf.Clamp keeps a
         // ZDO that once held a higher count from stringing more cables than
         // the config now allows.
-        private static int MaxLinks
+        internal static int MaxLinks
         { get { return DvergrSkyTramPlugin.MaxLinksPerNode == null ? 16 : Mathf.Clamp(DvergrSkyTramPlugin.MaxLinksPerNode.Value, 1, 64); } }
 
         public ZDOID EdgeTarget(int index)
